@@ -1,0 +1,6 @@
+/*
+ * Immutable row of four display strings; the record compares by value.
+ */
+namespace NumerologyPro.Presentation.ViewModels;
+
+public sealed record SpecialLetterRow(string Role, string Letter, string Value, string Trait);
