@@ -2,7 +2,6 @@
  * Immutable records holding numerology results; only the challenge entry derives a value, its
  * age-range label.
  */
-using FortuneKit.Core.Domain;
 
 namespace NumerologyPro.Core.Domain;
 
