@@ -27,11 +27,11 @@ public static class NumberDictionary
             Theme: theme,
             Keywords: NumberCatalog.Keywords(n),
             Meaning: NumberCatalog.Meaning(n),
-            LifePathText: "人生の幹として：" + theme + "を軸に生きるテーマ。" + NumberCatalog.Meaning(n),
-            ExpressionText: "社会での表現として：" + theme + "の形で役割を果たしやすい人です。",
-            SoulUrgeText: "心の奥の欲求として：本音では「" + theme + "」を強く求めます。満たされないと不調の原因になります。",
-            PersonalityText: "周囲に映る顔として：第一印象は「" + theme + "」の雰囲気で伝わりやすいです。",
-            PersonalYearHint: $"パーソナルイヤー{n}の年：{NumberCatalog.PersonalYearGuide(n)}",
+            AsLifePath: "人生の幹として：" + theme + "を軸に生きるテーマ。" + NumberCatalog.Meaning(n),
+            AsExpression: "社会での表現として：" + theme + "の形で役割を果たしやすい人です。",
+            AsSoul: "心の奥の欲求として：本音では「" + theme + "」を強く求めます。満たされないと不調の原因になります。",
+            AsPersonality: "周囲に映る顔として：第一印象は「" + theme + "」の雰囲気で伝わりやすいです。",
+            AsPersonalYear: $"パーソナルイヤー{n}の年：{NumberCatalog.PersonalYearGuide(n)}",
             IsMaster: n >= 11);
     }
 }

@@ -18,14 +18,14 @@ public static class NumberReducer
     }
 
     /// <summary>
-    /// Single digits always stop. 11 and 22 stop under Keep or Keep112233, and 33 stops only under
+    /// Single digits always stop. 11 and 22 stop under Keep1122 or Keep112233, and 33 stops only under
     /// Keep112233. Every other value is reduced again.
     /// </summary>
     private static bool IsStopValue(long value, MasterNumberMode mode) => value switch
     {
         <= 9 => true,
-        11 => mode is MasterNumberMode.Keep or MasterNumberMode.Keep112233,
-        22 => mode is MasterNumberMode.Keep or MasterNumberMode.Keep112233,
+        11 => mode is MasterNumberMode.Keep1122 or MasterNumberMode.Keep112233,
+        22 => mode is MasterNumberMode.Keep1122 or MasterNumberMode.Keep112233,
         33 => mode == MasterNumberMode.Keep112233,
         _ => false,
     };
@@ -47,7 +47,7 @@ public static class NumberReducer
         }
 
         int? debt = null;
-        if (debtMode == KarmicDebtMode.On)
+        if (debtMode == KarmicDebtMode.Detect)
         {
             foreach (var c in cycles)
             {

@@ -82,9 +82,9 @@ public sealed class NumerologyCalculationEngine : INumerologyCalculationEngine
 
     private static CoreNumber ComputeLifePath(DateOnly birthDate, CalculationProfile ruleset)
     {
-        // The Single method sums the raw digits of year, month and day, then reduces once. For
+        // The DigitSumAll method sums the raw digits of year, month and day, then reduces once. For
         // example, 1990-12-25 gives 19+3+7=29, then 11.
-        if (ruleset.LifePath == LifePathMethod.Single)
+        if (ruleset.LifePath == LifePathMethod.DigitSumAll)
         {
             var total = NumberReducer.SumDigits(birthDate.Year) + NumberReducer.SumDigits(birthDate.Month) + NumberReducer.SumDigits(birthDate.Day);
             return NumberReducer.Reduce(total, ruleset);
@@ -100,11 +100,11 @@ public sealed class NumerologyCalculationEngine : INumerologyCalculationEngine
 
     public static CoreNumber ComputeBirthdayNumber(int day, CalculationProfile ruleset)
     {
-        // Only the Single birthday mode keeps master numbers, so day 22 otherwise becomes 4. Days
+        // Only the PreserveMaster birthday mode keeps master numbers, so day 22 otherwise becomes 4. Days
         // 13, 14, 16 and 19 still report a debt when debt checking is on.
-        var mode = ruleset.BirthdayNumber == BirthdayNumberMode.Single
+        var mode = ruleset.BirthdayNumber == BirthdayNumberMode.PreserveMaster
             ? ruleset.MasterNumber
-            : MasterNumberMode.None;
+            : MasterNumberMode.ReduceAll;
         return NumberReducer.Reduce(day, mode, ruleset.KarmicDebt);
     }
 
@@ -118,11 +118,11 @@ public sealed class NumerologyCalculationEngine : INumerologyCalculationEngine
 
     private static CoreNumber ReduceCycle(long total, CalculationProfile ruleset)
     {
-        // Cycle numbers never report karmic debt, and they keep master numbers only in Single
-        // cycle mode.
-        var mode = ruleset.PersonalCycle == PersonalCycleMode.Single
+        // Cycle numbers never report karmic debt, and they keep master numbers only in
+        // PreserveMaster cycle mode.
+        var mode = ruleset.PersonalCycle == PersonalCycleMode.PreserveMaster
             ? ruleset.MasterNumber
-            : MasterNumberMode.None;
+            : MasterNumberMode.ReduceAll;
         return NumberReducer.Reduce(total, mode, KarmicDebtMode.None);
     }
 

@@ -151,13 +151,13 @@ public static class NumerologyFollowUpDetector
     /// Used whenever Detect or DetectAll receives no profile.
     /// </summary>
     public static readonly CalculationProfile DefaultProfile = new(
-        CalculationProfileId: "STANDARD_JP",
-        Name: "ピタゴラス式標準",
-        LetterMapMode: Domain.LetterMapMode.Pythagorean,
-        MasterNumberMode: Domain.MasterNumberMode.Keep112233,
-        YClassificationMode: Domain.YClassificationMode.AlwaysConsonant,
-        LifePathMethod: Domain.LifePathMethod.DigitSumAll,
-        KarmicDebtMode: Domain.KarmicDebtMode.Detect,
-        BirthdayNumberMode: Domain.BirthdayNumberMode.PreserveMaster,
-        PersonalCycleMode: Domain.PersonalCycleMode.PreserveMaster);
+        RuleSetId: "STANDARD_JP",
+        DisplayName: "ピタゴラス式標準",
+        LetterMap: Domain.LetterMapMode.Pythagorean,
+        MasterNumber: Domain.MasterNumberMode.Keep112233,
+        YClassification: Domain.YClassificationMode.AlwaysConsonant,
+        LifePath: Domain.LifePathMethod.DigitSumAll,
+        KarmicDebt: Domain.KarmicDebtMode.Detect,
+        BirthdayNumber: Domain.BirthdayNumberMode.PreserveMaster,
+        PersonalCycle: Domain.PersonalCycleMode.PreserveMaster);
 }
