@@ -12,24 +12,6 @@ using NumerologyPro.Core.Domain;
 namespace NumerologyPro.Rulesets;
 
 /// <summary>
-/// Read-only view of the available rule sets: callers either enumerate every entry or fetch one by
-/// its exact identifier.
-/// </summary>
-public interface IRuleSetCatalog
-{
-    /// <summary>
-    /// Returns every rule set in the order the implementation built it, including the user-defined
-    /// one.
-    /// </summary>
-    IReadOnlyList<RuleSetDescriptor> GetAll();
-    /// <summary>
-    /// Fetches the entry whose RuleSetId equals the given string, and fails instead of returning
-    /// null when none does.
-    /// </summary>
-    RuleSetDescriptor GetRequired(string ruleSetId);
-}
-
-/// <summary>
 /// Keeps every rule set in one list built at construction, so lookups need no file access
 /// afterwards.
 /// </summary>
@@ -51,7 +33,7 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
         // checks that the two copies match, so edit both together. Only USER_DEFINED is Editable.
         // The presets that depart from STANDARD_JP do so narrowly: COMPONENT_KEI changes the life
         // path method, VOWEL_Y_KEI the Y rule, MASTER_1122 the master-number mode, and
-        // CHALDEAN_REF and VEDIC the letter map. NINE_TYPE uses ReduceAllTo1To9, and
+        // CHALDEAN_REF and VEDIC the letter map. NINE_TYPE uses ReduceAll, and
         // CLASSIC_SINGLE uses it as well while also disabling karmic debt and changing the
         // birthday and personal cycle modes.
         _ruleSets = new List<RuleSetDescriptor>
@@ -65,13 +47,13 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "STANDARD_JP",
                     DisplayName: "ピタゴラス式標準",
-                    LetterMapMode: LetterMapMode.PythagoreanWestern,
-                    MasterNumberMode: MasterNumberMode.KeepMasterNumbers,
+                    LetterMap: LetterMapMode.Pythagorean,
+                    MasterNumber: MasterNumberMode.Keep112233,
                     YClassification: YClassificationMode.AlwaysConsonant,
-                    LifePathMethod: LifePathMethod.FullDateSum,
-                    KarmicDebtMode: KarmicDebtMode.Standard,
-                    BirthdayMode: BirthdayNumberMode.BirthDayField,
-                    PersonalCycleMode: PersonalCycleMode.CalendarDateSum
+                    LifePath: LifePathMethod.DigitSumAll,
+                    KarmicDebt: KarmicDebtMode.Detect,
+                    BirthdayNumber: BirthdayNumberMode.PreserveMaster,
+                    PersonalCycle: PersonalCycleMode.PreserveMaster
                 )
             ),
             new(
@@ -83,13 +65,13 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "COMPONENT_KEI",
                     DisplayName: "個別還元系",
-                    LetterMapMode: LetterMapMode.PythagoreanWestern,
-                    MasterNumberMode: MasterNumberMode.KeepMasterNumbers,
+                    LetterMap: LetterMapMode.Pythagorean,
+                    MasterNumber: MasterNumberMode.Keep112233,
                     YClassification: YClassificationMode.AlwaysConsonant,
-                    LifePathMethod: LifePathMethod.SeparateYMD_Then_Sum,
-                    KarmicDebtMode: KarmicDebtMode.Standard,
-                    BirthdayMode: BirthdayNumberMode.BirthDayField,
-                    PersonalCycleMode: PersonalCycleMode.CalendarDateSum
+                    LifePath: LifePathMethod.ComponentReduce,
+                    KarmicDebt: KarmicDebtMode.Detect,
+                    BirthdayNumber: BirthdayNumberMode.PreserveMaster,
+                    PersonalCycle: PersonalCycleMode.PreserveMaster
                 )
             ),
             new(
@@ -101,13 +83,13 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "VOWEL_Y_KEI",
                     DisplayName: "Y母音判定系",
-                    LetterMapMode: LetterMapMode.PythagoreanWestern,
-                    MasterNumberMode: MasterNumberMode.KeepMasterNumbers,
-                    YClassification: YClassificationMode.VowelIfIsolatedY,
-                    LifePathMethod: LifePathMethod.FullDateSum,
-                    KarmicDebtMode: KarmicDebtMode.Standard,
-                    BirthdayMode: BirthdayNumberMode.BirthDayField,
-                    PersonalCycleMode: PersonalCycleMode.CalendarDateSum
+                    LetterMap: LetterMapMode.Pythagorean,
+                    MasterNumber: MasterNumberMode.Keep112233,
+                    YClassification: YClassificationMode.VowelWhenIsolated,
+                    LifePath: LifePathMethod.DigitSumAll,
+                    KarmicDebt: KarmicDebtMode.Detect,
+                    BirthdayNumber: BirthdayNumberMode.PreserveMaster,
+                    PersonalCycle: PersonalCycleMode.PreserveMaster
                 )
             ),
             new(
@@ -119,13 +101,13 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "MASTER_1122",
                     DisplayName: "マスター11・22系",
-                    LetterMapMode: LetterMapMode.PythagoreanWestern,
-                    MasterNumberMode: MasterNumberMode.ReduceTo33ButKeep11And22,
+                    LetterMap: LetterMapMode.Pythagorean,
+                    MasterNumber: MasterNumberMode.Keep1122,
                     YClassification: YClassificationMode.AlwaysConsonant,
-                    LifePathMethod: LifePathMethod.FullDateSum,
-                    KarmicDebtMode: KarmicDebtMode.Standard,
-                    BirthdayMode: BirthdayNumberMode.BirthDayField,
-                    PersonalCycleMode: PersonalCycleMode.CalendarDateSum
+                    LifePath: LifePathMethod.DigitSumAll,
+                    KarmicDebt: KarmicDebtMode.Detect,
+                    BirthdayNumber: BirthdayNumberMode.PreserveMaster,
+                    PersonalCycle: PersonalCycleMode.PreserveMaster
                 )
             ),
             new(
@@ -137,13 +119,13 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "CLASSIC_SINGLE",
                     DisplayName: "古典1桁簡明",
-                    LetterMapMode: LetterMapMode.PythagoreanWestern,
-                    MasterNumberMode: MasterNumberMode.ReduceAllTo1To9,
+                    LetterMap: LetterMapMode.Pythagorean,
+                    MasterNumber: MasterNumberMode.ReduceAll,
                     YClassification: YClassificationMode.AlwaysConsonant,
-                    LifePathMethod: LifePathMethod.FullDateSum,
-                    KarmicDebtMode: KarmicDebtMode.Disabled,
-                    BirthdayMode: BirthdayNumberMode.ClassicOne,
-                    PersonalCycleMode: PersonalCycleMode.IndividualReduceThenSum
+                    LifePath: LifePathMethod.DigitSumAll,
+                    KarmicDebt: KarmicDebtMode.None,
+                    BirthdayNumber: BirthdayNumberMode.SingleDigit,
+                    PersonalCycle: PersonalCycleMode.SingleDigit
                 )
             ),
             new(
@@ -155,13 +137,13 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "CHALDEAN_REF",
                     DisplayName: "カルデア式参考",
-                    LetterMapMode: LetterMapMode.Chaldean,
-                    MasterNumberMode: MasterNumberMode.KeepMasterNumbers,
+                    LetterMap: LetterMapMode.Chaldean,
+                    MasterNumber: MasterNumberMode.Keep112233,
                     YClassification: YClassificationMode.AlwaysConsonant,
-                    LifePathMethod: LifePathMethod.FullDateSum,
-                    KarmicDebtMode: KarmicDebtMode.Standard,
-                    BirthdayMode: BirthdayNumberMode.BirthDayField,
-                    PersonalCycleMode: PersonalCycleMode.CalendarDateSum
+                    LifePath: LifePathMethod.DigitSumAll,
+                    KarmicDebt: KarmicDebtMode.Detect,
+                    BirthdayNumber: BirthdayNumberMode.PreserveMaster,
+                    PersonalCycle: PersonalCycleMode.PreserveMaster
                 )
             ),
             new(
@@ -173,13 +155,13 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "KABBALAH",
                     DisplayName: "カバラ数秘術",
-                    LetterMapMode: LetterMapMode.PythagoreanWestern,
-                    MasterNumberMode: MasterNumberMode.KeepMasterNumbers,
+                    LetterMap: LetterMapMode.Pythagorean,
+                    MasterNumber: MasterNumberMode.Keep112233,
                     YClassification: YClassificationMode.AlwaysConsonant,
-                    LifePathMethod: LifePathMethod.FullDateSum,
-                    KarmicDebtMode: KarmicDebtMode.Standard,
-                    BirthdayMode: BirthdayNumberMode.BirthDayField,
-                    PersonalCycleMode: PersonalCycleMode.CalendarDateSum
+                    LifePath: LifePathMethod.DigitSumAll,
+                    KarmicDebt: KarmicDebtMode.Detect,
+                    BirthdayNumber: BirthdayNumberMode.PreserveMaster,
+                    PersonalCycle: PersonalCycleMode.PreserveMaster
                 )
             ),
             new(
@@ -191,13 +173,13 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "MODERN",
                     DisplayName: "モダン・ヌメロロジー（現代数秘術）",
-                    LetterMapMode: LetterMapMode.PythagoreanWestern,
-                    MasterNumberMode: MasterNumberMode.KeepMasterNumbers,
+                    LetterMap: LetterMapMode.Pythagorean,
+                    MasterNumber: MasterNumberMode.Keep112233,
                     YClassification: YClassificationMode.AlwaysConsonant,
-                    LifePathMethod: LifePathMethod.FullDateSum,
-                    KarmicDebtMode: KarmicDebtMode.Standard,
-                    BirthdayMode: BirthdayNumberMode.BirthDayField,
-                    PersonalCycleMode: PersonalCycleMode.CalendarDateSum
+                    LifePath: LifePathMethod.DigitSumAll,
+                    KarmicDebt: KarmicDebtMode.Detect,
+                    BirthdayNumber: BirthdayNumberMode.PreserveMaster,
+                    PersonalCycle: PersonalCycleMode.PreserveMaster
                 )
             ),
             new(
@@ -209,13 +191,13 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "VEDIC",
                     DisplayName: "ヴェーディック数秘術",
-                    LetterMapMode: LetterMapMode.Chaldean,
-                    MasterNumberMode: MasterNumberMode.KeepMasterNumbers,
+                    LetterMap: LetterMapMode.Chaldean,
+                    MasterNumber: MasterNumberMode.Keep112233,
                     YClassification: YClassificationMode.AlwaysConsonant,
-                    LifePathMethod: LifePathMethod.FullDateSum,
-                    KarmicDebtMode: KarmicDebtMode.Standard,
-                    BirthdayMode: BirthdayNumberMode.BirthDayField,
-                    PersonalCycleMode: PersonalCycleMode.CalendarDateSum
+                    LifePath: LifePathMethod.DigitSumAll,
+                    KarmicDebt: KarmicDebtMode.Detect,
+                    BirthdayNumber: BirthdayNumberMode.PreserveMaster,
+                    PersonalCycle: PersonalCycleMode.PreserveMaster
                 )
             ),
             new(
@@ -227,13 +209,13 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "CHINESE",
                     DisplayName: "中国数秘術",
-                    LetterMapMode: LetterMapMode.PythagoreanWestern,
-                    MasterNumberMode: MasterNumberMode.KeepMasterNumbers,
+                    LetterMap: LetterMapMode.Pythagorean,
+                    MasterNumber: MasterNumberMode.Keep112233,
                     YClassification: YClassificationMode.AlwaysConsonant,
-                    LifePathMethod: LifePathMethod.FullDateSum,
-                    KarmicDebtMode: KarmicDebtMode.Standard,
-                    BirthdayMode: BirthdayNumberMode.BirthDayField,
-                    PersonalCycleMode: PersonalCycleMode.CalendarDateSum
+                    LifePath: LifePathMethod.DigitSumAll,
+                    KarmicDebt: KarmicDebtMode.Detect,
+                    BirthdayNumber: BirthdayNumberMode.PreserveMaster,
+                    PersonalCycle: PersonalCycleMode.PreserveMaster
                 )
             ),
             new(
@@ -245,13 +227,13 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "SYMBOLIC_KEI",
                     DisplayName: "象意リーディング系",
-                    LetterMapMode: LetterMapMode.PythagoreanWestern,
-                    MasterNumberMode: MasterNumberMode.KeepMasterNumbers,
+                    LetterMap: LetterMapMode.Pythagorean,
+                    MasterNumber: MasterNumberMode.Keep112233,
                     YClassification: YClassificationMode.AlwaysConsonant,
-                    LifePathMethod: LifePathMethod.FullDateSum,
-                    KarmicDebtMode: KarmicDebtMode.Standard,
-                    BirthdayMode: BirthdayNumberMode.BirthDayField,
-                    PersonalCycleMode: PersonalCycleMode.CalendarDateSum
+                    LifePath: LifePathMethod.DigitSumAll,
+                    KarmicDebt: KarmicDebtMode.Detect,
+                    BirthdayNumber: BirthdayNumberMode.PreserveMaster,
+                    PersonalCycle: PersonalCycleMode.PreserveMaster
                 )
             ),
             new(
@@ -263,13 +245,13 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "NINE_TYPE",
                     DisplayName: "9タイプ数秘（1桁還元）",
-                    LetterMapMode: LetterMapMode.PythagoreanWestern,
-                    MasterNumberMode: MasterNumberMode.ReduceAllTo1To9,
+                    LetterMap: LetterMapMode.Pythagorean,
+                    MasterNumber: MasterNumberMode.ReduceAll,
                     YClassification: YClassificationMode.AlwaysConsonant,
-                    LifePathMethod: LifePathMethod.FullDateSum,
-                    KarmicDebtMode: KarmicDebtMode.Standard,
-                    BirthdayMode: BirthdayNumberMode.BirthDayField,
-                    PersonalCycleMode: PersonalCycleMode.CalendarDateSum
+                    LifePath: LifePathMethod.DigitSumAll,
+                    KarmicDebt: KarmicDebtMode.Detect,
+                    BirthdayNumber: BirthdayNumberMode.PreserveMaster,
+                    PersonalCycle: PersonalCycleMode.PreserveMaster
                 )
             ),
             new(
@@ -281,13 +263,13 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "USER_DEFINED",
                     DisplayName: "ユーザー定義",
-                    LetterMapMode: LetterMapMode.PythagoreanWestern,
-                    MasterNumberMode: MasterNumberMode.KeepMasterNumbers,
+                    LetterMap: LetterMapMode.Pythagorean,
+                    MasterNumber: MasterNumberMode.Keep112233,
                     YClassification: YClassificationMode.AlwaysConsonant,
-                    LifePathMethod: LifePathMethod.FullDateSum,
-                    KarmicDebtMode: KarmicDebtMode.Standard,
-                    BirthdayMode: BirthdayNumberMode.BirthDayField,
-                    PersonalCycleMode: PersonalCycleMode.CalendarDateSum
+                    LifePath: LifePathMethod.DigitSumAll,
+                    KarmicDebt: KarmicDebtMode.Detect,
+                    BirthdayNumber: BirthdayNumberMode.PreserveMaster,
+                    PersonalCycle: PersonalCycleMode.PreserveMaster
                 )
             )
         };

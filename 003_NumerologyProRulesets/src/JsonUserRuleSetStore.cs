@@ -10,12 +10,6 @@ using NumerologyPro.Core.Domain;
 
 namespace NumerologyPro.Rulesets;
 
-public interface IUserRuleSetStore
-{
-    CalculationProfile? Load();
-    void Save(CalculationProfile profile);
-}
-
 /// <summary>ユーザー定義の流派を JSON に保存する（保存先：%LOCALAPPDATA%\NumerologyPro\user-ruleset.json）。</summary>
 public sealed class JsonUserRuleSetStore : IUserRuleSetStore
 {

@@ -66,8 +66,8 @@ public static class CalculationExplainer
         var consonantSum = chart.Letters.Where(l => !l.IsVowel).Sum(l => l.Value);
         var total = chart.Letters.Sum(l => l.Value);
 
-        // Every LetterMap value other than ChaldeanEstablished gets the Pythagorean rule text.
-        var rule = chart.Profile.LetterMap == LetterMapMode.ChaldeanEstablished
+        // Every LetterMap value other than Chaldean gets the Pythagorean rule text.
+        var rule = chart.Profile.LetterMap == LetterMapMode.Chaldean
             ? "カルデア式の対応表（1〜8のみ・9は割り当てない）で各文字を数値に変換します。母音はソウル、子音はパーソナリティに使います（参考値）。"
             : "ピタゴラス式は『アルファベット順を9で割った余り＋1』で数値化します（A=1〜I=9／J=1〜R=9／S=1〜Z=8）。母音(A・E・I・O・U)はソウル、子音はパーソナリティに使い、Yは標準では常に子音として扱います（流派で変更可）。";
 
@@ -78,7 +78,7 @@ public static class CalculationExplainer
     {
         var d = chart.Input.BirthDate;
         string derivation, rule;
-        if (chart.Profile.LifePath == LifePathMethod.Reduce)
+        if (chart.Profile.LifePath == LifePathMethod.DigitSumAll)
         {
             // The year is padded to four digits and the month and day to two, so every digit of
             // yyyymmdd is listed; for example, 1990-03-07 shows 1+9+9+0, 0+3 and 0+7. The total

@@ -6,7 +6,6 @@
  * call order is needed beyond the runtime's own static initialization. Only the numbers 1 through
  * 9, 11, 22 and 33 are present, each with a way passage and a caution passage.
  */
-using NumerologyPro.Application.Reading;
 
 namespace NumerologyPro.Text.Library;
 

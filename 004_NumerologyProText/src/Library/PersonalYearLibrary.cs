@@ -8,7 +8,6 @@
  * null.
  */
 #nullable enable
-using NumerologyPro.Application.CoreCalculation;
 
 namespace NumerologyPro.Text.Library;
 
