@@ -38,6 +38,7 @@ public sealed partial class OfflineTextPolisher(string trailer) : ILocalTextPoli
 {
     // A character of Japanese script or full-width form: CJK punctuation, kana, kanji, full-width.
     private const string Jp = @"[\u3000-\u30FF\u3400-\u9FFF\uFF01-\uFF60]";
+    private const string JpMark = @"[\u3001-\u3011！（），．：？]";
 
     public Task<TextPolishResult> PolishAsync(string text, CancellationToken cancellationToken = default)
     {
@@ -51,7 +52,7 @@ public sealed partial class OfflineTextPolisher(string trailer) : ILocalTextPoli
             m => m.Groups[1].Value + m.Groups[2].Value switch { "," or "，" => "、", "." or "．" => "。", "!" => "！", _ => "？" })).ToList();
         if (!widened.SequenceEqual(lines)) notes.Add("半角カナ・句読点を全角に統一しました。");
         // 2. Spaces: trimmed at both ends, runs made one space, and none left between Japanese
-        //    characters ("です。 次に" → "です。次に"), while "SAMPLE TARO" keeps its space.
+        //    characters or marks ("です。 次に" → "です。次に"), while "SAMPLE TARO" keeps its space.
         var spaced = widened.Select(l => IsHeading(l) ? l.Trim() : SpaceBetweenJapanese().Replace(SpaceRun().Replace(l.Trim(), " "), "")).ToList();
 
         // 3. Repeats: a sentence already seen in the same section (since the last heading) is dropped.
@@ -90,7 +91,8 @@ public sealed partial class OfflineTextPolisher(string trailer) : ILocalTextPoli
     private static bool IsHeading(string line) => line.TrimStart().StartsWith('【');
 
     [GeneratedRegex(@"[ \t\u3000]+")] private static partial Regex SpaceRun();
-    [GeneratedRegex(@"(?<=" + Jp + @") (?=" + Jp + @")")] private static partial Regex SpaceBetweenJapanese();
+    // Also beside Japanese punctuation and brackets: "です、 3.5" → "です、3.5".
+    [GeneratedRegex(@"(?<=" + Jp + @") (?=" + Jp + @")|(?<=" + JpMark + @") | (?=" + JpMark + @")")] private static partial Regex SpaceBetweenJapanese();
     [GeneratedRegex(@"[\uFF61-\uFF9F]+")] private static partial Regex HalfWidthKana();
     // The punctuation must follow a Japanese character, so "3.5", "1,000" and "32/5" are left alone.
     [GeneratedRegex(@"(" + Jp + @")([,，.．!?])(?![0-9])")] private static partial Regex PunctuationAfterJapanese();
