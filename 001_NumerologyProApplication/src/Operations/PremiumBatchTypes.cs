@@ -37,7 +37,7 @@ public static class PremiumBatchKinds
         foreach (var token in text.Split(new[] { ',', '、', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             var kind = Labels.TryGetValue(token, out var k) ? k
-                : Enum.TryParse<PremiumBatchKind>(token, ignoreCase: true, out k) || Enum.TryParse(token + "Pdf", true, out k) ? k
+                : (Enum.TryParse<PremiumBatchKind>(token, ignoreCase: true, out k) || Enum.TryParse(token + "Pdf", true, out k)) && Enum.IsDefined(k) ? k
                 : throw new ArgumentException($"不明な帳票の種類です: {token}（{string.Join("、", Labels.Keys)}）");
             if (!kinds.Contains(kind)) kinds.Add(kind);
         }
