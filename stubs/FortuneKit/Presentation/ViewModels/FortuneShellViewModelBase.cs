@@ -12,6 +12,7 @@ using FortuneKit.Application.Operations;
 using FortuneKit.Application.Startup;
 using FortuneKit.Diagnostics;
 using FortuneKit.Licensing;
+using FortuneKit.LocalAi;
 using FortuneKit.Pdf;
 using FortuneKit.Security;
 
