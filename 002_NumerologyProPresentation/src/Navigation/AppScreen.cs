@@ -1,8 +1,6 @@
 /*
  * Defines a navigation entry record and the rule that limits specialist screens to Premium.
  */
-using NumerologyPro.Core.Culture;
-using NumerologyPro.Core.Glossary;
 
 namespace NumerologyPro.Presentation.Navigation;
 

@@ -279,7 +279,9 @@ public partial class ShellViewModel
     /// <summary>
     /// Any screen without its own title falls back to ProductName.
     /// </summary>
-    public string CurrentScreenTitle => SelectedScreen switch
+    public string CurrentScreenTitle => ScreenTitle(SelectedScreen);
+
+    private string ScreenTitle(AppScreen screen) => screen switch
     {
         AppScreen.FirstRunDiagnostics => "初回起動・自動診断",
         AppScreen.ManualActivation => "手動認証（オフライン認証）",

@@ -242,6 +242,114 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
     public PresentationModeViewModel Presentation { get; }
 
     public LibraryViewerViewModel Library { get; }
+
+    /// <summary>
+    /// Takes what the readonly fields and the kit's shell need, as App.ConfigureServices registers
+    /// them; builds the child screens, fills the reference tables, then loads the rule sets and
+    /// customers and opens the start-up route's screen.
+    /// </summary>
+    public ShellViewModel(
+        FortuneKit.Licensing.GetLicenseStatusUseCase licenseStatus,
+        FortuneKit.Licensing.ActivateLicenseUseCase activateLicense,
+        FortuneKit.Licensing.CreateManualActivationRequestUseCase createActivationRequest,
+        FortuneKit.Diagnostics.RunFirstDiagnosticsUseCase runDiagnostics,
+        FortuneKit.Application.Startup.GetStartupRouteUseCase startupRoute,
+        FortuneKit.Security.CreateBackupUseCase createBackup,
+        FortuneKit.Security.RestoreBackupUseCase restoreBackup,
+        FortuneKit.Application.Operations.IPractitionerProfileStore profileStore,
+        FortuneKit.Application.Startup.IAppStateStore appState,
+        FortuneKit.Application.Operations.ISaveLocationPicker saveLocationPicker,
+        FortuneKit.Application.Operations.AskAiAssistantUseCase askAi,
+        FortuneKit.Application.Operations.GenerateSocialPostUseCase generateSocialPost,
+        GetUserRuleSetUseCase getUserRuleSet,
+        SaveUserRuleSetUseCase saveUserRuleSet,
+        GetRuleSetsUseCase getRuleSets,
+        FortuneKit.Application.Customers.InitializeCustomerStoreUseCase initializeCustomerStore,
+        FortuneKit.Application.Customers.SearchCustomersUseCase searchCustomers,
+        FortuneKit.Application.Customers.CreateCustomerUseCase createCustomer,
+        FortuneKit.Application.Customers.CreateReadingSessionUseCase createReadingSession,
+        FortuneKit.Application.Customers.ListReadingSessionsUseCase listReadingSessions,
+        FortuneKit.Application.Customers.DeleteCustomerUseCase deleteCustomer,
+        NumerologyPro.Application.Readings.ExecuteReadingUseCase executeReading,
+        NumerologyPro.Application.Readings.ICompatibilityReadingTextGenerator compatibilityTextGenerator,
+        FortuneKit.Application.Operations.ExportPdfReportUseCase exportPdf,
+        FortuneKit.Application.Operations.IReadingReportPreviewer previewer,
+        FortuneKit.Presentation.Services.IConfirmationDialog confirmationDialog,
+        FortuneKit.Application.Operations.PolishReadingTextUseCase polishText,
+        FortuneKit.Application.Practice.InitializePracticeStoreUseCase initializePractice,
+        FortuneKit.Application.Practice.CreateAppointmentUseCase createAppointment,
+        FortuneKit.Application.Practice.ListAppointmentsUseCase listAppointments,
+        FortuneKit.Application.Practice.GetRevenueSummaryUseCase getRevenue,
+        FortuneKit.Application.Practice.GetMonthlyRevenueUseCase getMonthlyRevenue,
+        INumerologyCalculationEngine engine,
+        ISpellingStore spellingStore,
+        ICustomerNoteStore noteStore,
+        ICockpitNoteStore cockpitNoteStore,
+        ITakujitsuReportPdfExporter takujitsuPdfExporter,
+        ITextReportExporter textReportExporter,
+        IIcsExporter icsExporter,
+        IKaiunTechoPdfExporter kaiunTechoPdfExporter,
+        IDiffReportPdfExporter diffReportPdfExporter,
+        IMonthlyDeepReportPdfExporter monthlyDeepReportPdfExporter,
+        IReportLayoutStore reportLayoutStore,
+        IMailTemplateStore mailTemplateStore,
+        IMailReadingPdfExporter mailReadingPdfExporter)
+        : base(licenseStatus, activateLicense, createActivationRequest, runDiagnostics, startupRoute, createBackup, restoreBackup,
+            profileStore, appState, saveLocationPicker, askAi, generateSocialPost)
+    {
+        _getUserRuleSet = getUserRuleSet;
+        _saveUserRuleSet = saveUserRuleSet;
+        _getRuleSets = getRuleSets;
+        _initializeCustomerStore = initializeCustomerStore;
+        _searchCustomers = searchCustomers;
+        _createCustomer = createCustomer;
+        _createReadingSession = createReadingSession;
+        _listReadingSessions = listReadingSessions;
+        _deleteCustomer = deleteCustomer;
+        _executeReading = executeReading;
+        _compatibilityTextGenerator = compatibilityTextGenerator;
+        _exportPdf = exportPdf;
+        _previewer = previewer;
+        _confirmationDialog = confirmationDialog;
+        _polishText = polishText;
+        _initializePractice = initializePractice;
+        _createAppointment = createAppointment;
+        _listAppointments = listAppointments;
+        _getRevenue = getRevenue;
+        _getMonthlyRevenue = getMonthlyRevenue;
+        _engine = engine;
+        _spellingStore = spellingStore;
+        _noteStore = noteStore;
+        _takujitsuPdfExporter = takujitsuPdfExporter;
+        _textReportExporter = textReportExporter;
+        _icsExporter = icsExporter;
+        _kaiunTechoPdfExporter = kaiunTechoPdfExporter;
+        _diffReportPdfExporter = diffReportPdfExporter;
+        _monthlyDeepReportPdfExporter = monthlyDeepReportPdfExporter;
+
+        ReportStudio = new ReportStudioViewModel(reportLayoutStore);
+        LiveCockpit = new LiveCockpitViewModel(engine, cockpitNoteStore, confirmationDialog);
+        MailReadingPack = new MailReadingPackViewModel(executeReading, mailTemplateStore, mailReadingPdfExporter, profileStore);
+        Presentation = new PresentationModeViewModel();
+        Library = new LibraryViewerViewModel();
+        MasterRows = MasterCatalog.BuildMasterRows();
+        GlossaryRows = MasterCatalog.Glossary;
+        LuckyRows = MasterCatalog.BuildLuckyRows();
+        AngelRows = MasterCatalog.BuildAngelRows();
+        ReadingThemeOptions = ["総合鑑定", "恋愛", "結婚", "仕事", "転職", "健康", "金運"];
+        EditionNavItems = Enum.GetValues<AppScreen>()
+            .Where(s => s is not (AppScreen.FirstRunDiagnostics or AppScreen.ManualActivation) && AppScreenPolicy.IsAllowed(s))
+            .Select(s => new NavItem(s, ScreenTitle(s), ""))
+            .ToArray();
+        PropertyChanged += OnShellPropertyChanged;
+
+        _initializeCustomerStore.ExecuteAsync().GetAwaiter().GetResult();
+        _initializePractice.ExecuteAsync().GetAwaiter().GetResult();
+        LoadUserRuleSet();
+        InitializeShell();
+        LoadCustomers();
+        RecomputeChart();
+    }
     /// <summary>
     /// Checks AppEdition.Kind directly, while the sidebar properties and IsPremiumEdition use
     /// AppEdition.IsPremium.
