@@ -515,15 +515,15 @@ public partial class App : Application
 
         if (presentationYearScreen)
         {
-            shell.Presentation.SelectThemeCommand.Execute(PresentationTheme.Year);
+            shell.Presentation.SelectThemeCommand.Execute(PresentationTheme.ThisYearFortune);
         }
         if (presentationCycleScreen)
         {
-            shell.Presentation.SelectThemeCommand.Execute(PresentationTheme.Cycle);
+            shell.Presentation.SelectThemeCommand.Execute(PresentationTheme.CycleFlow);
         }
         if (presentationUniversalScreen)
         {
-            shell.Presentation.SelectThemeCommand.Execute(PresentationTheme.Universal);
+            shell.Presentation.SelectThemeCommand.Execute(PresentationTheme.UniversalNow);
         }
         if (presentationScriptScreen)
         {
@@ -922,34 +922,34 @@ public partial class App : Application
         }
         shell.SelectedScreen = screen.ToLowerInvariant() switch
         {
-            "diagnostics" or "first-run" => AppScreen.Diagnostics,
-            "activation" or "manual-activation" => AppScreen.Activation,
+            "diagnostics" or "first-run" => AppScreen.FirstRunDiagnostics,
+            "activation" or "manual-activation" => AppScreen.ManualActivation,
             "dashboard" => AppScreen.Dashboard,
-            "customers" or "customer" => AppScreen.Customers,
-            "intake" => AppScreen.Intake,
-            "workbench" or "chart" or "numbers" or "core" => AppScreen.Workbench,
-            "karmic" or "details" or "distribution" => AppScreen.Details,
-            "cycles" or "fortune" => AppScreen.Cycles,
-            "comparison" or "ruleset" => AppScreen.Comparison,
+            "customers" or "customer" => AppScreen.CustomerManagement,
+            "intake" => AppScreen.IntakeExecution,
+            "workbench" or "chart" or "numbers" or "core" => AppScreen.ChartWorkbench,
+            "karmic" or "details" or "distribution" => AppScreen.ChartDetails,
+            "cycles" or "fortune" => AppScreen.FortuneCycles,
+            "comparison" or "ruleset" => AppScreen.RuleSetComparison,
             "compatibility" => AppScreen.Compatibility,
-            "editor" or "reading-editor" => AppScreen.Editor,
-            "pdf" => AppScreen.Pdf,
+            "editor" or "reading-editor" => AppScreen.ReadingTextEditor,
+            "pdf" => AppScreen.PdfReport,
             "ruleset-settings" => AppScreen.RuleSetSettings,
-            "master-data" or "master" => AppScreen.MasterData,
+            "master-data" or "master" => AppScreen.MasterDataManagement,
             "practice" or "appointments" => AppScreen.Practice,
             "naming" or "ネーミング" => AppScreen.Naming,
             "talk-script" or "talkscript" or "script" => AppScreen.TalkScript,
-            "dictionary" or "number-dictionary" or "encyclopedia" => AppScreen.Dictionary,
+            "dictionary" or "number-dictionary" or "encyclopedia" => AppScreen.NumberDictionary,
             "learning" or "tutorial" or "learn" => AppScreen.Learning,
-            "assistant" or "chat" or "ai-assistant" or "ai" => AppScreen.Assistant,
+            "assistant" or "chat" or "ai-assistant" or "ai" => AppScreen.AiAssistant,
             "studio" or "report-studio" => AppScreen.ReportStudio,
             "calendar" or "world-calendar" or "universal-calendar" => AppScreen.UniversalCalendar,
-            "cockpit" or "live" or "live-cockpit" => AppScreen.Cockpit,
-            "mail-pack" or "mail-reading-pack" or "mail" => AppScreen.MailPack,
-            "presentation-mode" or "present" or "presentation" => AppScreen.Presentation,
-            "bunko" or "library" or "library-viewer" => AppScreen.Bunko,
+            "cockpit" or "live" or "live-cockpit" => AppScreen.LiveCockpit,
+            "mail-pack" or "mail-reading-pack" or "mail" => AppScreen.MailReadingPack,
+            "presentation-mode" or "present" or "presentation" => AppScreen.PresentationMode,
+            "bunko" or "library" or "library-viewer" => AppScreen.LibraryViewer,
             "settings" => AppScreen.Settings,
-            _ => AppScreen.Workbench
+            _ => AppScreen.ChartWorkbench
         };
     }
 

@@ -59,7 +59,7 @@ public partial class MainWindow
         PageHost.Content = view;
 
         // The screen first picks tab 0 or 1, then a stored chart tab above 0 overrides it: after
-        // RequestChartTab(2), both Chart and NumberChart open on tab 2, while a stored 0 leaves
+        // RequestChartTab(2), both ChartWorkbench and ChartDetails open on tab 2, while a stored 0 leaves
         // the screen's own choice.
         if (view is ChartView chart)
         {
@@ -100,12 +100,12 @@ public partial class MainWindow
 
     private FrameworkElement ResolveView(AppScreen screen)
     {
-        // Aliases share one cached page: NumberChart maps to Chart and Glossary to RuleSet, and
+        // Aliases share one cached page: ChartDetails maps to ChartWorkbench and MasterDataManagement to RuleSetSettings, and
         // ShowScreen still picks the tab from the original screen value.
         var key = screen switch
         {
-            AppScreen.NumberChart => AppScreen.Chart,
-            AppScreen.Glossary => AppScreen.RuleSet,
+            AppScreen.ChartDetails => AppScreen.ChartWorkbench,
+            AppScreen.MasterDataManagement => AppScreen.RuleSetSettings,
             _ => screen
         };
 
@@ -116,30 +116,30 @@ public partial class MainWindow
         // the Dashboard screen's instance.
         FrameworkElement view = key switch
         {
-            AppScreen.FirstRun => new FirstRunView(),
-            AppScreen.Activation => new ActivationView(),
+            AppScreen.FirstRunDiagnostics => new FirstRunView(),
+            AppScreen.ManualActivation => new ActivationView(),
             AppScreen.Dashboard => new DashboardView(),
-            AppScreen.Customers => new CustomersView(),
-            AppScreen.Intake => new IntakeView(),
-            AppScreen.Chart => new ChartView(),
-            AppScreen.Fortune => new FortuneView(),
-            AppScreen.Comparison => new ComparisonView(),
+            AppScreen.CustomerManagement => new CustomersView(),
+            AppScreen.IntakeExecution => new IntakeView(),
+            AppScreen.ChartWorkbench => new ChartView(),
+            AppScreen.FortuneCycles => new FortuneView(),
+            AppScreen.RuleSetComparison => new ComparisonView(),
             AppScreen.Compatibility => new CompatibilityView(),
-            AppScreen.Editor => new EditorView(),
-            AppScreen.Pdf => new PdfView(),
+            AppScreen.ReadingTextEditor => new EditorView(),
+            AppScreen.PdfReport => new PdfView(),
             AppScreen.ReportStudio => new ReportStudioView(),
-            AppScreen.Calendar => new UniversalCalendarView(),
+            AppScreen.UniversalCalendar => new UniversalCalendarView(),
             AppScreen.LiveCockpit => new LiveCockpitView(),
             AppScreen.MailReadingPack => new MailReadingPackView(),
             AppScreen.PresentationMode => new PresentationModeView(),
             AppScreen.LibraryViewer => new LibraryViewerView(),
-            AppScreen.RuleSet => new RuleSetView(),
-            AppScreen.Technique => new PracticeView(),
+            AppScreen.RuleSetSettings => new RuleSetView(),
+            AppScreen.Practice => new PracticeView(),
             AppScreen.Naming => new NamingView(),
-            AppScreen.Talk => new TalkScriptView(),
-            AppScreen.Dictionary => new NumberDictionaryView(),
+            AppScreen.TalkScript => new TalkScriptView(),
+            AppScreen.NumberDictionary => new NumberDictionaryView(),
             AppScreen.Learning => new LearningView(),
-            AppScreen.Ai => new AiAssistantView(),
+            AppScreen.AiAssistant => new AiAssistantView(),
             AppScreen.SocialPost => new SocialPostView(),
             AppScreen.Settings => new SettingsView(),
             _ => new DashboardView()

@@ -18,7 +18,7 @@ public partial class ChartView
     }
 
     public void SelectTabFor(AppScreen screen)
-        => ChartTabs.SelectedIndex = ResolveIndex(screen == AppScreen.NumberChart ? 1 : 0);
+        => ChartTabs.SelectedIndex = ResolveIndex(screen == AppScreen.ChartDetails ? 1 : 0);
 
     public void SelectTab(int index) => ChartTabs.SelectedIndex = ResolveIndex(index);
 
