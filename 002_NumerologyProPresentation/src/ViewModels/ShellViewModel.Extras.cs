@@ -17,28 +17,15 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
-using NumerologyPro.Application.Chats;
-using NumerologyPro.Application.NumberPresence;
-using NumerologyPro.Application.Persistence;
-using NumerologyPro.Application.Practice;
 using NumerologyPro.Application.Readings;
-using NumerologyPro.Application.Recipients;
-using NumerologyPro.Application.Reports;
-using NumerologyPro.Application.Ai;
 using NumerologyPro.Application.RuleSets;
-using NumerologyPro.Application.Templates;
 using NumerologyPro.Core.Domain;
 using NumerologyPro.Core.Services;
 using NumerologyPro.Presentation.Models;
 using NumerologyPro.Presentation.Navigation;
 using NumerologyPro.Text;
 using FortuneKit.Application.Practice;
-using FortuneKit.Application.Persistence;
-using FortuneKit.Application.Templates;
-using FortuneKit.Application.Clients;
-using FortuneKit.Application.UniversalCalendar;
 using FortuneKit.Licensing;
-using FortuneKit.Presentation.Engines.Numerology;
 
 namespace NumerologyPro.Presentation.ViewModels;
 

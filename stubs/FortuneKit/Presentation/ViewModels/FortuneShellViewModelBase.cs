@@ -117,8 +117,10 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
         OnIsActivatedChanged(IsActivated);
         ChatMessages.Add(new ChatMessageItem(AssistantIntroText, IsUser: false, IsWelcome: true));
         var profile = CurrentProfile();
-        ProfileBrand = profile.Brand;
-        ProfileDisclaimer = profile.Disclaimer;
+        BrandName = profile.Brand;
+        PractitionerName = profile.PractitionerName;
+        PractitionerContact = profile.Contact;
+        PractitionerDisclaimer = profile.Disclaimer;
         PdfSaveFolder = AppState.Load().LastPdfFolder;
         Route();
     }
@@ -186,8 +188,10 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
     }
 
     // ---- practitioner profile, PDF folder, design theme ----
-    [ObservableProperty] private string _profileBrand = string.Empty;
-    [ObservableProperty] private string _profileDisclaimer = string.Empty;
+    [ObservableProperty] private string _brandName = string.Empty;
+    [ObservableProperty] private string _practitionerName = string.Empty;
+    [ObservableProperty] private string _practitionerContact = string.Empty;
+    [ObservableProperty] private string _practitionerDisclaimer = string.Empty;
     [ObservableProperty] private string? _pdfSaveFolder;
     [ObservableProperty] private bool _askPdfLocationEachTime = true;
     [ObservableProperty] private string? _pdfStatusMessage;
@@ -212,8 +216,12 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
     {
         var fallback = DefaultProfile;
         _profileStore.Save(new PractitionerProfile(
-            string.IsNullOrWhiteSpace(ProfileBrand) ? fallback.Brand : ProfileBrand.Trim(),
-            string.IsNullOrWhiteSpace(ProfileDisclaimer) ? fallback.Disclaimer : ProfileDisclaimer.Trim()));
+            string.IsNullOrWhiteSpace(BrandName) ? fallback.Brand : BrandName.Trim(),
+            string.IsNullOrWhiteSpace(PractitionerDisclaimer) ? fallback.Disclaimer : PractitionerDisclaimer.Trim())
+        {
+            PractitionerName = PractitionerName.Trim(),
+            Contact = PractitionerContact.Trim(),
+        });
         StatusMessage = "鑑定者プロフィールを保存しました。";
     }
 
