@@ -9,7 +9,7 @@ namespace NumerologyPro.Application.Operations;
 public sealed record MailTemplateSet
 {
     public string Greeting { get; init; } =
-        "{customerName} 様\n\nこの度は「{category}」のメール鑑定をお申し込みいただき、誠にありがとうございます。\n数秘術で読み解いた結果を、以下にお届けいたします。";
+        "{customerName} 様\n\nいつもありがとうございます。\n数秘術の鑑定「{category}」を、以下にお届けいたします。";
 
     public string Closing { get; init; } =
         "最後までお読みいただき、ありがとうございました。\nご不明な点やご感想がございましたら、どうぞお気軽にこのメールへご返信ください。";
