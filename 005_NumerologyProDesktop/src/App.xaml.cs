@@ -555,7 +555,7 @@ public partial class App : Application
             "annual" or "年運" => ReportExportKind.Annual,
             "相性" or "compatibility" => ReportExportKind.Compatibility,
             "一生" or "lifetime" or "lifelong" or "一生鑑定書" => ReportExportKind.Lifetime,
-            _ => ReportExportKind.Standard
+            _ => ReportExportKind.Natal
         };
 
         var shell = provider.GetRequiredService<ShellViewModel>();

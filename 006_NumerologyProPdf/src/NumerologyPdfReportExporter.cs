@@ -89,7 +89,7 @@ public sealed class NumerologyPdfReportExporter : IReadingReportExporter, IReadi
         var label = request.Kind switch
         {
             ReportExportKind.Summary => "要約版鑑定書",
-            ReportExportKind.AnnualFortune => "年運レポート",
+            ReportExportKind.Annual => "年運レポート",
             ReportExportKind.Compatibility => "相性鑑定書",
             ReportExportKind.Lifetime => "一生鑑定書",
             _ => "標準版鑑定書",
@@ -145,7 +145,7 @@ public sealed class NumerologyPdfReportExporter : IReadingReportExporter, IReadi
         return request.Kind switch
         {
             ReportExportKind.Summary => BuildSummary(request, ctx),
-            ReportExportKind.AnnualFortune => BuildAnnualFortune(request, ctx),
+            ReportExportKind.Annual => BuildAnnualFortune(request, ctx),
             ReportExportKind.Compatibility => BuildCompatibility(request, ctx),
             ReportExportKind.Lifetime => BuildLifetime(request, ctx, layoutSettings),
             _ => BuildStandard(request, ctx, layoutSettings),

@@ -73,8 +73,8 @@ public sealed class RuleSetComparisonPdfExporter : IRuleSetComparisonPdfExporter
             request.IsTrial,
             FontName,
             NumerologyPremiumDesignThemes.Resolve(request.DesignThemeId),
-            trialMarkLabel: "体験版　SAMPLE",
-            trialNoticePrefix: "【体験版・SAMPLE】 ");
+            TrialFooterText: "体験版　SAMPLE",
+            TrialLabel: "【体験版・SAMPLE】 ");
 
         var entries = request.Entries;
         // The baseline is chosen by position, not by id. Reordering entries changes which cells

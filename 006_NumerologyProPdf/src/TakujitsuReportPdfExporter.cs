@@ -73,8 +73,8 @@ public sealed class TakujitsuReportPdfExporter : ITakujitsuReportPdfExporter
             request.IsTrial,
             FontName,
             NumerologyPremiumDesignThemes.Resolve(request.DesignThemeId),
-            TrialWatermark: "体験版　SAMPLE",
-            TrialFileMarker: "【体験版・SAMPLE】 ");
+            TrialFooterText: "体験版　SAMPLE",
+            TrialLabel: "【体験版・SAMPLE】 ");
 
         // Keeps the period between 7 and 366 days; for example, a request for 3 days becomes 7 and
         // one for 400 becomes 366.

@@ -50,9 +50,9 @@ public sealed class UniversalCalendarPdfExporter : IUniversalCalendarPdfExporter
         // When the caller gives no profile, this fixed default is used, so requests without one
         // always get the same numbers for a given year.
         var calcProfile = request.CalcProfile ?? new CalculationProfile("STANDARD_JP", "ピタゴラス式標準",
-            LetterMapMode.Pythagorean, MasterNumberMode.Reduce, YClassificationMode.Vowel,
-            LifePathMethod.MonthDayYear, KarmicDebtMode.Show, BirthdayNumberMode.Day22,
-            PersonalCycleMode.StandardReduce);
+            LetterMapMode.Pythagorean, MasterNumberMode.Keep112233, YClassificationMode.AlwaysConsonant,
+            LifePathMethod.DigitSumAll, KarmicDebtMode.Detect, BirthdayNumberMode.PreserveMaster,
+            PersonalCycleMode.PreserveMaster);
         var yearEpoch = new DateOnly(request.Year, 1, 1);
         // Only the UniversalYear of this January 1 result is used, on the cover. Month and day
         // values come from separate per-date calls on the month pages.
