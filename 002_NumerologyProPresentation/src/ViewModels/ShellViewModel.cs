@@ -288,7 +288,7 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
         IKaiunTechoPdfExporter kaiunTechoPdfExporter,
         IDiffReportPdfExporter diffReportPdfExporter,
         IMonthlyDeepReportPdfExporter monthlyDeepReportPdfExporter,
-        IReportLayoutStore reportLayoutStore,
+        FortuneKit.Application.Operations.IReportLayoutStore reportLayoutStore,
         IMailTemplateStore mailTemplateStore,
         IMailReadingPdfExporter mailReadingPdfExporter)
         : base(licenseStatus, activateLicense, createActivationRequest, runDiagnostics, startupRoute, createBackup, restoreBackup,

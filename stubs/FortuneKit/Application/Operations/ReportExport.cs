@@ -73,10 +73,12 @@ public interface IReportLayoutStore
 {
     /// <summary>保存がなければ null。</summary>
     ReportLayoutSettings? Load();
+    void Save(ReportLayoutSettings settings);
 }
 
 /// <summary>A missing or unreadable file loads as null (no saved layout).</summary>
 public sealed class JsonReportLayoutStore(string path) : IReportLayoutStore
 {
     public ReportLayoutSettings? Load() => JsonFile.Read<ReportLayoutSettings>(path);
+    public void Save(ReportLayoutSettings settings) => JsonFile.Write(path, settings);
 }
