@@ -96,12 +96,12 @@ public static class KarmicLibrary
     private static readonly (string Key, string Label)[] DebtDomains = [("love", "恋愛"), ("work", "仕事"), ("money", "金運"), ("habit", "暮らしの習慣")];
 
     public static IReadOnlyList<PremiumReadingEntry> Entries { get; } =
-        NumberCatalog.KarmicDebtNumbers.SelectMany(d => DebtDomains.Select(x => PremiumReadingLibrary.Compose("カルミック",
+        NumberCatalog.KarmicDebtNumbers.SelectMany(d => DebtDomains.Select(x => PremiumReadingLibrary.Compose("カルミック・チャレンジ",
                 $"debt-{d}-{x.Key}", $"カルミックデット{d} × {x.Label}の深読み",
                 $"{x.Label}の場面でカルミックデット{d}が表れやすい方へ。{NumberCatalog.KarmicDebtMeaning(d)}")))
-            .Concat(NumberCatalog.BaseNumbers.Select(n => PremiumReadingLibrary.Compose("カルミック",
+            .Concat(NumberCatalog.BaseNumbers.Select(n => PremiumReadingLibrary.Compose("カルミック・チャレンジ",
                 $"lesson-{n}", $"カルミックレッスン{n}の深読み", NumberCatalog.KarmicLessonMeaning(n))))
-            .Concat(Enumerable.Range(0, 9).Select(n => PremiumReadingLibrary.Compose("カルミック",
+            .Concat(Enumerable.Range(0, 9).Select(n => PremiumReadingLibrary.Compose("カルミック・チャレンジ",
                 $"challenge-{n}", $"チャレンジ{n}の深読み", NumberCatalog.ChallengeGuide(n))))
             .ToList();
 
@@ -116,7 +116,7 @@ public static class PinnacleChallengeLibrary
     private static readonly string[] Stages = ["土台をつくる", "伸ばしていく", "実りを受け取る", "次へ手渡す"];
 
     public static IReadOnlyList<PremiumReadingEntry> Entries { get; } =
-        Enumerable.Range(1, 4).SelectMany(i => NumberCatalog.AllNumbers.Select(n => PremiumReadingLibrary.Compose("ピナクル",
+        Enumerable.Range(1, 4).SelectMany(i => NumberCatalog.AllNumbers.Select(n => PremiumReadingLibrary.Compose("ピナクル×期",
             $"pin-{i}-{n}", $"第{i}ピナクル{n}の深読み",
             $"第{i}期は人生の「{Stages[i - 1]}」時期です。この期間のテーマは「{NumberCatalog.Theme(n)}」。{NumberCatalog.PinnacleGuide(n)}"))).ToList();
 
