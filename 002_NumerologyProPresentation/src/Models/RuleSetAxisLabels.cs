@@ -38,8 +38,8 @@ public static class RuleSetAxisLabels
     /// <summary>文字対応表。ピタゴラス式（標準）・カルデア式（参考）。</summary>
     public static readonly (string Label, LetterMapMode Value)[] LetterMap =
     [
-        new("ピタゴラス式対応表（標準）", LetterMapMode.PythagoreanExact),
-        new("カルデア式対応表（参考）", LetterMapMode.ChaldeanReference),
+        new("ピタゴラス式対応表（標準）", LetterMapMode.Pythagorean),
+        new("カルデア式対応表（参考）", LetterMapMode.Chaldean),
     ];
 
     /// <summary>
@@ -48,21 +48,21 @@ public static class RuleSetAxisLabels
     /// </summary>
     public static readonly (string Label, MasterNumberMode Value)[] MasterNumber =
     [
-        new("11・22・33を保持（標準）", MasterNumberMode.Master11_22_33),
-        new("11・22のみ保持（33は還元）", MasterNumberMode.Master11_22),
-        new("すべて1桁へ還元（簡明）", MasterNumberMode.AlwaysReduceToSingleDigit),
+        new("11・22・33を保持（標準）", MasterNumberMode.Keep112233),
+        new("11・22のみ保持（33は還元）", MasterNumberMode.Keep1122),
+        new("すべて1桁へ還元（簡明）", MasterNumberMode.ReduceAll),
     ];
 
     public static readonly (string Label, YClassificationMode Value)[] YClassification =
     [
-        new("Yは常に子音（標準）", YClassificationMode.ConsonantStandard),
-        new("前後に母音が無いYは母音（参考）", YClassificationMode.DynamicByContext),
+        new("Yは常に子音（標準）", YClassificationMode.AlwaysConsonant),
+        new("前後に母音が無いYは母音（参考）", YClassificationMode.VowelWhenIsolated),
     ];
 
     public static readonly (string Label, LifePathMethod Value)[] LifePath =
     [
-        new("生年月日8桁を一括合算（標準）", LifePathMethod.CombineThenReduce),
-        new("年・月・日を個別還元して合算（参考）", LifePathMethod.ReduceEachThenSum),
+        new("生年月日8桁を一括合算（標準）", LifePathMethod.DigitSumAll),
+        new("年・月・日を個別還元して合算（参考）", LifePathMethod.ComponentReduce),
     ];
 
     /// <summary>
@@ -71,18 +71,18 @@ public static class RuleSetAxisLabels
     public static readonly (string Label, KarmicDebtMode Value)[] KarmicDebt =
     [
         new("13/14/16/19を検出する（標準）", KarmicDebtMode.Detect),
-        new("検出しない", KarmicDebtMode.DoNotDetect),
+        new("検出しない", KarmicDebtMode.None),
     ];
 
     public static readonly (string Label, BirthdayNumberMode Value)[] BirthdayNumber =
     [
-        new("マスターナンバーを保持（標準）", BirthdayNumberMode.KeepMasterNumbers),
-        new("常に1桁へ還元", BirthdayNumberMode.AlwaysReduceToSingleDigit),
+        new("マスターナンバーを保持（標準）", BirthdayNumberMode.PreserveMaster),
+        new("常に1桁へ還元", BirthdayNumberMode.SingleDigit),
     ];
 
     public static readonly (string Label, PersonalCycleMode Value)[] PersonalCycle =
     [
-        new("マスターナンバーを保持（標準）", PersonalCycleMode.KeepMasterNumbers),
-        new("常に1桁へ還元", PersonalCycleMode.AlwaysReduceToSingleDigit),
+        new("マスターナンバーを保持（標準）", PersonalCycleMode.PreserveMaster),
+        new("常に1桁へ還元", PersonalCycleMode.SingleDigit),
     ];
 }

@@ -11,4 +11,4 @@ public sealed record MasterRow(string Section, string Item, string Value, string
 public sealed record LuckyRow(string Number, string Color, string Weekday, string Item, string Compatible);
 
 /// <summary>用語辞書の1件（用語と補説）。</summary>
-public sealed record GlossaryEntry(string Term, string Description);
+public sealed record GlossaryEntry(string Label, string Value);

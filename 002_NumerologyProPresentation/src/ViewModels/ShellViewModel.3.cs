@@ -682,8 +682,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 from,
                 forDays,
                 LastChart,
-                SaveFolder: saveFolder,
-                Practitioner: CurrentProfile(),
+                OutputDirectory: saveFolder,
+                Profile: CurrentProfile(),
                 IsTrial: IsTrial,
                 DesignThemeId: SelectedDesignThemeId);
 
@@ -725,13 +725,13 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         var calcProfile = LastChart?.Profile ?? new CalculationProfile(
             "STANDARD_JP",
             "ピタゴラス式標準",
-            LetterMapMode.PythagoreanJapanese,
-            MasterNumberMode.KeepThenReduce,
-            YClassificationMode.Auto,
-            LifePathMethod.DaySumSingle,
-            KarmicDebtMode.AllPositions,
+            LetterMapMode.Pythagorean,
+            MasterNumberMode.Keep112233,
+            YClassificationMode.AlwaysConsonant,
+            LifePathMethod.DigitSumAll,
+            KarmicDebtMode.Detect,
             BirthdayNumberMode.SingleDigit,
-            PersonalCycleMode.SeparateStartOfCalendarYear);
+            PersonalCycleMode.PreserveMaster);
 
         var daysInMonth = DateTime.DaysInMonth(year, month);
         var numbers = Enumerable.Range(1, daysInMonth)

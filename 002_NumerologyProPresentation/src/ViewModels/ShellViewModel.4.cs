@@ -100,7 +100,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         {
             "男" or "男性" => Gender.Male,
             "女" or "女性" => Gender.Female,
-            _ => Gender.NotSpecified
+            _ => Gender.Unspecified
         };
 
         var displayName = string.IsNullOrWhiteSpace(IntakeDisplayName) ? "ご相談者" : IntakeDisplayName.Trim();
@@ -130,7 +130,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             spelling ?? "",
             saved?.AltSpelling,
             customer.BirthDate,
-            customer.GenderLabel == "男" ? Gender.Male : customer.GenderLabel == "女" ? Gender.Female : Gender.NotSpecified);
+            customer.GenderLabel == "男" ? Gender.Male : customer.GenderLabel == "女" ? Gender.Female : Gender.Unspecified);
     }
 
     private void SaveSpellingFor(string customerId)
@@ -191,7 +191,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         var currentAge = global::System.Math.Max(0, chart.ReferenceDate.Year - chart.Input.BirthDate.Year);
         foreach (var row in global::NumerologyPro.Core.Services.EssenceTransitCalculator.Timeline(chart, global::System.Math.Max(0, currentAge - 1), 12))
         {
-            lines.Add(new global::FortuneKit.Application.Operations.ReadingLineDto("エッセンス", $"{row.Year}年（{row.Age}歳）", row.Essence.Label, $"トランジット{row.TransitLabel}・{global::NumerologyPro.Core.Services.AdvancedNumberCatalog.EssenceGuide(row.Essence.Value)}" + (row.Age == currentAge ? "（今年）" : "")));
+            lines.Add(new global::FortuneKit.Application.Operations.ReadingLineDto("エッセンス", $"{row.Year}年（{row.Age}歳）", row.Essence.Label, $"トランジット{row.TransitLabel}・{(global::NumerologyPro.Core.Services.AdvancedNumberCatalog.EssenceGuide(row.Essence.Value))}" + (row.Age == currentAge ? "（今年）" : "")));
         }
 
         foreach (var pinnacle in chart.Pinnacles)

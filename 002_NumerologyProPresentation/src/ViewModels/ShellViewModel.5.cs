@@ -384,7 +384,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 {
                     switch (kind)
                     {
-                        case PremiumBatchKind.KaiunTecho:
+                        case PremiumBatchKind.KaiunTechoPdf:
                             _kaiunTechoPdfExporter.Export(new KaiunTechoPdfRequest(
                                 target.DisplayName,
                                 year,
@@ -395,7 +395,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                                 SelectedDesignThemeId));
                             generated++;
                             break;
-                        case PremiumBatchKind.DiffReport:
+                        case PremiumBatchKind.DiffReportPdf:
                             // The timeline covers today through six months ahead. The cockpit
                             // snapshot describes today.
                             var timeline = NumerologyChangeTimelineBuilder.Build(_engine, update, today, today.AddMonths(6));
@@ -421,7 +421,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                                 SelectedDesignThemeId));
                             generated++;
                             break;
-                        case PremiumBatchKind.MonthlyDeepReport:
+                        case PremiumBatchKind.MonthlyDeepReportPdf:
                             var now = DateTime.Now;
                             // The monthly chart is computed for day 1 of the current calendar
                             // month, but in the requested batch year. For year Y run in month M,

@@ -215,13 +215,13 @@ public partial class ShellViewModel
     public IReadOnlyList<string> ReadingThemeOptions { get; }
 
     // ユーザー定義流派の編集肢と状態
-    public IReadOnlyList<string> UserLetterMapOptions { get; } = RuleSetAxisLabels.LetterMap;
-    public IReadOnlyList<string> UserMasterNumberOptions { get; } = RuleSetAxisLabels.MasterNumber;
-    public IReadOnlyList<string> UserYClassificationOptions { get; } = RuleSetAxisLabels.YClassification;
-    public IReadOnlyList<string> UserLifePathOptions { get; } = RuleSetAxisLabels.LifePath;
-    public IReadOnlyList<string> UserKarmicDebtOptions { get; } = RuleSetAxisLabels.KarmicDebt;
-    public IReadOnlyList<string> UserBirthdayNumberOptions { get; } = RuleSetAxisLabels.BirthdayNumber;
-    public IReadOnlyList<string> UserPersonalCycleOptions { get; } = RuleSetAxisLabels.PersonalCycle;
+    public IReadOnlyList<string> UserLetterMapOptions { get; } = RuleSetAxisLabels.Labels(RuleSetAxisLabels.LetterMap);
+    public IReadOnlyList<string> UserMasterNumberOptions { get; } = RuleSetAxisLabels.Labels(RuleSetAxisLabels.MasterNumber);
+    public IReadOnlyList<string> UserYClassificationOptions { get; } = RuleSetAxisLabels.Labels(RuleSetAxisLabels.YClassification);
+    public IReadOnlyList<string> UserLifePathOptions { get; } = RuleSetAxisLabels.Labels(RuleSetAxisLabels.LifePath);
+    public IReadOnlyList<string> UserKarmicDebtOptions { get; } = RuleSetAxisLabels.Labels(RuleSetAxisLabels.KarmicDebt);
+    public IReadOnlyList<string> UserBirthdayNumberOptions { get; } = RuleSetAxisLabels.Labels(RuleSetAxisLabels.BirthdayNumber);
+    public IReadOnlyList<string> UserPersonalCycleOptions { get; } = RuleSetAxisLabels.Labels(RuleSetAxisLabels.PersonalCycle);
 
     /// <summary>
     /// Screens with no navigation entry of their own map to the entry they are shown under, so the

@@ -121,7 +121,7 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
     /// <summary>
     /// Naming inputs stay as text, including the target number "1", until a command converts them.
     /// </summary>
-    [ObservableProperty] private string _namingMode = NamingMode.Transfer;
+    [ObservableProperty] private string _namingMode = "本人の名（家族名で）";
     [ObservableProperty] private string _namingInput = string.Empty;
     [ObservableProperty] private string _namingTargetNumber = "1";
     [ObservableProperty] private bool _namingUseOwnerLifePath = true;
@@ -132,7 +132,7 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
     /// Starts as ChartPresenter.Empty rather than null, so the property always holds an object
     /// before the first chart exists.
     /// </summary>
-    [ObservableProperty] private ChartPresenter _presenter = ChartPresenter.Empty;
+    [ObservableProperty] private ChartPresenter? _presenter;
 
     /// <summary>サイドバーの大項目ナビ</summary>
     [ObservableProperty]
@@ -457,8 +457,8 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
         Kana: "さとう たろう",
         BirthDate: new DateOnly(1985, 6, 15),
         BirthTime: null,
-        Gender: "男",
-        LatestTheme: "サンプル鑑定");
+        GenderLabel: "男",
+        LastReading: "サンプル鑑定");
 
     private void OnShellPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
