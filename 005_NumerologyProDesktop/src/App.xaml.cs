@@ -19,11 +19,8 @@ using Microsoft.Extensions.DependencyInjection;
 using NumerologyPro.Application.Readings;
 using NumerologyPro.Core.Domain;
 using NumerologyPro.Core.Services;
-using FortuneKit.Application.Startup;
 using NumerologyPro.Application.Operations;
 using NumerologyPro.Application.RuleSets;
-using NumerologyPro.Application.Readings;
-using NumerologyPro.Core.Services;
 using NumerologyPro.Pdf;
 using NumerologyPro.Presentation.ViewModels;
 using NumerologyPro.Presentation.Navigation;
@@ -32,7 +29,7 @@ using NumerologyPro.Text;
 
 namespace NumerologyPro.Desktop;
 
-public partial class App : Application
+public partial class App : System.Windows.Application
 {
     private ServiceProvider? _serviceProvider;
 
