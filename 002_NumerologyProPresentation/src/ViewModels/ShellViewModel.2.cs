@@ -378,6 +378,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [RelayCommand]
     private async Task ExportPdfReportAsync(string? kind = null)
     {
+        if (TrialBlocked("PDF出力")) return;
         // This mapping is narrower than MapPreviewKind: "business", "naming" and the other ids not
         // listed here fall back to Natal.
         var kindValue = (kind ?? "").ToLowerInvariant() switch

@@ -306,6 +306,7 @@ public partial class ShellViewModel
     [RelayCommand(CanExecute = nameof(CanDeleteSelectedCustomer))]
     private void DeleteSelectedCustomer()
     {
+        if (TrialBlocked("顧客の削除")) return;
         var target = SelectedCustomer;
         if (target is null) return;
 

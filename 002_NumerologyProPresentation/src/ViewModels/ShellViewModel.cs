@@ -243,7 +243,7 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
     /// <summary>
     /// Takes what the readonly fields and the kit's shell need, as App.ConfigureServices registers
     /// them; builds the child screens, fills the reference tables, then loads the rule sets and
-    /// customers and opens the start-up route's screen.
+    /// customers, opens the start-up route's screen and, in the trial, fills the intake with the sample.
     /// </summary>
     public ShellViewModel(
         FortuneKit.Licensing.GetLicenseStatusUseCase licenseStatus,
@@ -333,6 +333,8 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
         GlossaryRows = MasterCatalog.Glossary;
         LuckyRows = MasterCatalog.BuildLuckyRows();
         AngelRows = MasterCatalog.BuildAngelRows();
+        LearningFaqRows = MasterCatalog.LearningFaq;
+        SocialPostHashtagSeeds = ["数秘術", "数秘術鑑定", "占い"];
         ReadingThemeOptions = ["総合鑑定", "恋愛", "結婚", "仕事", "転職", "健康", "金運"];
         EditionNavItems = Enum.GetValues<AppScreen>()
             .Where(s => s is not (AppScreen.FirstRunDiagnostics or AppScreen.ManualActivation) && AppScreenPolicy.IsAllowed(s))
@@ -345,6 +347,7 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
         LoadUserRuleSet();
         InitializeShell();
         LoadCustomers();
+        if (IsTrial) EnforceTrialSample();
         RecomputeChart();
     }
     /// <summary>
