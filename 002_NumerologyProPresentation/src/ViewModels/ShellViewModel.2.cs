@@ -176,6 +176,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // after a failed save.
         SaveSpellingFor(listItem.CustomerId);
         Customers.Insert(0, listItem);
+        GroupMembers.Insert(0, new SelectableMember(listItem));
         SelectedCustomer = listItem;
         // On failure the status is left alone so the database error message stays visible,
         // although the item was still added and selected.

@@ -67,10 +67,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         if (LastChart is null) { StatusMessage = "鑑定実行後に検索できます。"; return; }
 
         // In the first pattern `and` binds tighter than `or`, so it reads as below 1, or above 9
-        // and neither 11 nor 22; the second pattern admits only the listed values, and a number
-        // must clear both to go on.
+        // and none of 11, 22 and 33; the second pattern admits only the listed values, and a
+        // number must clear both to go on.
         if (!int.TryParse(NumberDayQuery.Trim(), out var number)
-            || number is < 1 or > 9 and not (11 or 22)
+            || number is < 1 or > 9 and not (11 or 22 or 33)
             || number is not (1 or 2 or 3 or 4 or 5 or 6 or 7 or 8 or 9 or 11 or 22 or 33))
         {
             StatusMessage = "検索する数は 1〜9・11・22・33 のいずれかを入力してください。";

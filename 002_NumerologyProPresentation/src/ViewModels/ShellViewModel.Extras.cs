@@ -334,9 +334,10 @@ public partial class ShellViewModel
             return;
         }
 
-        // The list changes only after the store delete succeeded; selection moves to the first
-        // remaining customer, or null when none remain.
+        // The list and the group picker change only after the store delete succeeded; selection
+        // moves to the first remaining customer, or null when none remain.
         Customers.Remove(target);
+        foreach (var member in GroupMembers.Where(m => m.Customer == target).ToList()) GroupMembers.Remove(member);
         SelectedCustomer = Customers.FirstOrDefault();
         StatusMessage = $"顧客「{target.DisplayName}」を削除しました。";
     }
@@ -414,7 +415,7 @@ public partial class ShellViewModel
 
     // ---- 計算の根拠（段階解説・FAQ） ----
     public ObservableCollection<LearningStepRow> ExplanationSteps { get; } = new();
-    public IReadOnlyList<LearningFaqRow> LearningFaqRows { get; }
+    public IReadOnlyList<LearningFaqRow> LearningFaqRows { get; } = MasterCatalog.LearningFaq;
 
     private void RefreshExplanationSteps()
     {

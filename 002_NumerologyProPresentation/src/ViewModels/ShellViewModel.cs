@@ -218,7 +218,7 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
     [ObservableProperty] private string _icsExportStatus = string.Empty;
 
     // 一括出力
-    [ObservableProperty] private string _premiumBatchKindsText = "目次,鑑定書,1年版,年運PDF";
+    [ObservableProperty] private string _premiumBatchKindsText = "開運手帳,差分レポート,月間深掘りレポート";
     [ObservableProperty] private string _premiumBatchYearText = "2026";
     [ObservableProperty] private string _premiumBatchStatus = string.Empty;
     /// <summary>
@@ -242,8 +242,8 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
 
     /// <summary>
     /// Takes what the readonly fields and the kit's shell need, as App.ConfigureServices registers
-    /// them; builds the child screens, fills the reference tables, then loads the rule sets and
-    /// customers and opens the start-up route's screen.
+    /// them; builds the child screens, fills the reference tables, then loads the rule sets,
+    /// customers and appointments and opens the start-up route's screen.
     /// </summary>
     public ShellViewModel(
         FortuneKit.Licensing.GetLicenseStatusUseCase licenseStatus,
@@ -345,6 +345,7 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
         LoadUserRuleSet();
         InitializeShell();
         LoadCustomers();
+        LoadPractice();
         RecomputeChart();
     }
     /// <summary>
