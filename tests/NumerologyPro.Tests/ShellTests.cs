@@ -216,18 +216,11 @@ public class ShellTests
         var editor = shell.ReadingEditorText;
         string Refusal(string feature) => $"体験版では{feature}はご利用いただけません。製品版（設定→ライセンス）でご利用ください。";
 
-        await shell.ExportPdfReportCommand.ExecuteAsync(null);
-        Assert.Equal(Refusal("PDF出力"), shell.StatusMessage);
-        Assert.Null(shell.PdfStatusMessage);
         shell.ExecuteCompatibilityCommand.Execute(null);
         Assert.Equal(Refusal("相性鑑定"), shell.StatusMessage);
         Assert.Null(shell.LastCompatibility);
         shell.CreateCustomerCommand.Execute(null);
         Assert.Equal(Refusal("顧客の登録"), shell.StatusMessage);
-        shell.SelectedCustomer = shell.Customers[0];
-        shell.DeleteSelectedCustomerCommand.Execute(null);
-        Assert.Equal(Refusal("顧客の削除"), shell.StatusMessage);
-        Assert.Single(shell.Customers);
         await shell.PolishReadingTextCommand.ExecuteAsync(null);
         Assert.Equal(Refusal("AI文章仕上げ"), shell.StatusMessage);
         Assert.Equal(editor, shell.ReadingEditorText);

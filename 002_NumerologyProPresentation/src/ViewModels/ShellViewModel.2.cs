@@ -176,6 +176,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // after a failed save.
         SaveSpellingFor(listItem.CustomerId);
         Customers.Insert(0, listItem);
+        GroupMembers.Insert(0, new SelectableMember(listItem));
         SelectedCustomer = listItem;
         // On failure the status is left alone so the database error message stays visible,
         // although the item was still added and selected.
@@ -378,7 +379,6 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [RelayCommand]
     private async Task ExportPdfReportAsync(string? kind = null)
     {
-        if (TrialBlocked("PDF出力")) return;
         // This mapping is narrower than MapPreviewKind: "business", "naming" and the other ids not
         // listed here fall back to Natal.
         var kindValue = (kind ?? "").ToLowerInvariant() switch

@@ -218,7 +218,7 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
     [ObservableProperty] private string _icsExportStatus = string.Empty;
 
     // 一括出力
-    [ObservableProperty] private string _premiumBatchKindsText = "目次,鑑定書,1年版,年運PDF";
+    [ObservableProperty] private string _premiumBatchKindsText = "開運手帳,差分レポート,月間深掘りレポート";
     [ObservableProperty] private string _premiumBatchYearText = "2026";
     [ObservableProperty] private string _premiumBatchStatus = string.Empty;
     /// <summary>
@@ -242,8 +242,9 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
 
     /// <summary>
     /// Takes what the readonly fields and the kit's shell need, as App.ConfigureServices registers
-    /// them; builds the child screens, fills the reference tables, then loads the rule sets and
-    /// customers, opens the start-up route's screen and, in the trial, fills the intake with the sample.
+    /// them; builds the child screens, fills the reference tables, then loads the rule sets,
+    /// customers and appointments, opens the start-up route's screen and, in the trial, fills the
+    /// intake with the sample.
     /// </summary>
     public ShellViewModel(
         FortuneKit.Licensing.GetLicenseStatusUseCase licenseStatus,
@@ -333,7 +334,6 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
         GlossaryRows = MasterCatalog.Glossary;
         LuckyRows = MasterCatalog.BuildLuckyRows();
         AngelRows = MasterCatalog.BuildAngelRows();
-        LearningFaqRows = MasterCatalog.LearningFaq;
         SocialPostHashtagSeeds = ["数秘術", "数秘術鑑定", "占い"];
         ReadingThemeOptions = ["総合鑑定", "恋愛", "結婚", "仕事", "転職", "健康", "金運"];
         EditionNavItems = Enum.GetValues<AppScreen>()
@@ -347,6 +347,7 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
         LoadUserRuleSet();
         InitializeShell();
         LoadCustomers();
+        LoadPractice();
         if (IsTrial) EnforceTrialSample();
         RecomputeChart();
     }
