@@ -210,8 +210,8 @@ public sealed class ApplicationTests : IDisposable
         Assert.Equal(new[] { PremiumBatchKind.MonthlyDeepReportPdf, PremiumBatchKind.DiffReportPdf },
             PremiumBatchKinds.Parse("月間深掘りレポート、diffreport, MonthlyDeepReportPdf"));
         Assert.Throws<ArgumentException>(() => PremiumBatchKinds.Parse("開運手帳, 年運PDF"));
-        // A number is no kind's name either.
-        Assert.Throws<ArgumentException>(() => PremiumBatchKinds.Parse("9"));
+        // A number is no kind's name either, not even one of the enum's own values.
+        Assert.Throws<ArgumentException>(() => PremiumBatchKinds.Parse("1"));
     }
 
     [Fact]

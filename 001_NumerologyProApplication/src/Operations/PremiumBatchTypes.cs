@@ -28,7 +28,7 @@ public static class PremiumBatchKinds
 
     /// <summary>
     /// "KaiunTechoPdf, 月間深掘りレポート" gives both kinds once each, in the order written. A blank
-    /// text gives every kind; an unknown name is an error so that a typo never silently drops a report.
+    /// text gives every kind; an unknown name or a number is an error so that a typo never silently drops a report.
     /// </summary>
     public static IReadOnlyList<PremiumBatchKind> Parse(string? text)
     {
@@ -37,7 +37,7 @@ public static class PremiumBatchKinds
         foreach (var token in text.Split(new[] { ',', '、', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             var kind = Labels.TryGetValue(token, out var k) ? k
-                : (Enum.TryParse<PremiumBatchKind>(token, ignoreCase: true, out k) || Enum.TryParse(token + "Pdf", true, out k)) && Enum.IsDefined(k) ? k
+                : char.IsLetter(token[0]) && (Enum.TryParse<PremiumBatchKind>(token, ignoreCase: true, out k) || Enum.TryParse(token + "Pdf", true, out k)) && Enum.IsDefined(k) ? k
                 : throw new ArgumentException($"不明な帳票の種類です: {token}（{string.Join("、", Labels.Keys)}）");
             if (!kinds.Contains(kind)) kinds.Add(kind);
         }

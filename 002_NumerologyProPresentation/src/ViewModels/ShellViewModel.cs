@@ -342,8 +342,6 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
             .ToArray();
         PropertyChanged += OnShellPropertyChanged;
 
-        _initializeCustomerStore.ExecuteAsync().GetAwaiter().GetResult();
-        _initializePractice.ExecuteAsync().GetAwaiter().GetResult();
         LoadUserRuleSet();
         InitializeShell();
         LoadCustomers();
