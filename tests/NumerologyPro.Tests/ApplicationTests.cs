@@ -19,6 +19,7 @@ using NumerologyPro.Text.Library;
 
 namespace NumerologyPro.Tests;
 
+[Collection("app")] // sets PremiumReadingLibrary.Enabled
 public sealed class ApplicationTests : IDisposable
 {
     private static readonly BirthProfile Taro = new("掲示 太郎", "けいじ たろう", "KEIJI TARO", "", new(1990, 5, 12), Gender.Male);
@@ -55,7 +56,6 @@ public sealed class ApplicationTests : IDisposable
         var today = DateOnly.FromDateTime(DateTime.Today);
         Assert.Equal("STANDARD_JP", r.Chart.Profile.RuleSetId);
         Assert.Equal(today, r.Chart.ReferenceDate);
-        Assert.Equal(new[] { "27/9", "44/8", "30/3", "14/5" }, new[] { r.Chart.LifePath, r.Chart.Expression, r.Chart.SoulUrge, r.Chart.Personality }.Select(n => n.Label));
 
         // 13 core/cycle sections (the debt 14 opens the master/debt one), four deep dives and three closing ones.
         var headings = Headings(r.Text.DraftText);

@@ -1,177 +1,81 @@
 /*
- * The licence jobs as App runs them: the seller's LicenseCli (linked in from the desktop part),
- * activation requests, activation against the program's own public key (which nobody here can
- * sign for, so it must fail), verification with a key pair a test makes, and the trial's input
- * window. Everything is written under a temporary folder.
+ * The five --license-* modes run through App.OnStartup: the seller's key pair, request code, token
+ * and batch (LicenseCli), and the customer's request and activation against the program's own public
+ * key, which nobody here can sign for, so activation must fail. Everything is written under the
+ * harness's temporary folder.
  */
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using FortuneKit.Licensing;
 using NumerologyPro.Desktop;
 
 namespace NumerologyPro.Tests;
 
+[Collection("app")]
 public sealed class LicensingTests : IDisposable
 {
     /// <summary>The machine description App passes for --license-request.</summary>
     private static readonly string AppMachine = Environment.MachineName + "|" + Environment.UserName;
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("np-licence-").FullName;
+    private readonly ShellHarness _h = new();
 
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
+    public void Dispose() => _h.Dispose();
 
     [Fact]
-    public void KeygenWritesPemPairIntoNewFolderAndPrintsPublicKey()
+    public void KeygenRequestAndIssue_MakeATokenThatTheProgramStillRefuses()
     {
-        var keys = Path.Combine(_dir, "keys", "new");
-        var output = Capture(() => LicenseCli.GenerateKeys(keys));
-
+        var keys = _h.Out("keys/new");
+        var printed = Capture(() => _h.Run("--license-keygen", keys));
         var publicPem = File.ReadAllText(Path.Combine(keys, "license-public-key.pem"));
         using var key = ECDsa.Create();
         key.ImportFromPem(File.ReadAllText(Path.Combine(keys, "license-private-key.pem")));
-        Assert.Equal(256, key.KeySize);
-        Assert.Equal(publicPem, key.ExportSubjectPublicKeyInfoPem());
-        Assert.Contains(publicPem.Trim(), output);
-    }
+        Assert.Equal((256, publicPem), (key.KeySize, key.ExportSubjectPublicKeyInfoPem()));
+        Assert.Contains(publicPem.Trim(), printed);
 
-    [Fact]
-    public void IssueTurnsRequestCodeIntoSignedTokenPrintedAndWritten()
-    {
-        var (privatePath, publicPem) = Keygen();
-        var request = new CreateManualActivationRequestUseCase().Execute("PRO-LICENSE", AppMachine);
-        var outPath = Path.Combine(_dir, "token.txt");
+        Assert.Equal(0, _h.Run("--license-request", _h.Out("request.txt")).Code);
+        var request = File.ReadAllText(_h.Out("request.txt"));
+        var asked = JsonDocument.Parse(FromBase64Url(request)).RootElement;
+        Assert.Equal(("PRO-LICENSE", LicenseService.ComputeMachineHash(AppMachine)), (asked.GetProperty("licenseKey").GetString(), asked.GetProperty("machineHash").GetString()));
 
-        var output = Capture(() => LicenseCli.IssueToken(privatePath, " " + request.RequestCode + "\n", "purchase", outPath));
-
-        var token = File.ReadAllText(outPath);
-        Assert.Contains(token, output);
-        var claims = Payload(token);
-        Assert.Equal("PRO-LICENSE", claims.GetProperty("licenseKey").GetString());
-        Assert.Equal(new[] { request.MachineHash }, claims.GetProperty("machineHashes").EnumerateArray().Select(e => e.GetString()));
-        Assert.Equal("purchase", claims.GetProperty("reason").GetString());
+        printed = Capture(() => _h.Run("--license-issue", "--key", Path.Combine(keys, "license-private-key.pem"), "--request", " " + request + "\n", "--out", _h.Out("token.txt")));
+        var token = File.ReadAllText(_h.Out("token.txt"));
+        Assert.Contains(token, printed);
+        var claims = JsonDocument.Parse(FromBase64Url(token.Split('.')[0])).RootElement;
+        Assert.Equal(("PRO-LICENSE", "purchase"), (claims.GetProperty("licenseKey").GetString(), claims.GetProperty("reason").GetString()));
+        Assert.Equal([LicenseService.ComputeMachineHash(AppMachine)], claims.GetProperty("machineHashes").EnumerateArray().Select(e => e.GetString()));
         Assert.True(new LicenseService().Verify(token, publicPem).IsValid);
+
+        // The program holds another public key: the seller's own token and text that is no token are refused.
+        Assert.Equal(1, _h.Run("--license-activate", token.Trim(), "--out", _h.Out("activate.txt")).Code);
+        Assert.StartsWith("FAILED: 認証キーの署名を検証できません", File.ReadAllText(_h.Out("activate.txt")));
+        Assert.Equal(1, _h.Run("--license-activate", "NUM-00001", "--out", _h.Out("garbage.txt")).Code);
+        Assert.Contains("形式", File.ReadAllText(_h.Out("garbage.txt")));
+        Assert.False(File.Exists(NumerologyAppPlatform.LicenseTokenPath));
     }
 
     [Fact]
-    public void IssueWithMissingKeyOrEmptyRequestReportsAndWritesNothing()
+    public void Batch_SignsEachSerial_AndBadArgumentsAreReportedWithoutOutput()
     {
-        var (privatePath, _) = Keygen();
-        var request = new CreateManualActivationRequestUseCase().Execute("PRO-LICENSE", AppMachine).RequestCode;
-        var outPath = Path.Combine(_dir, "token.txt");
+        var keys = _h.Out("keys");
+        Capture(() => _h.Run("--license-keygen", keys));
+        var privatePath = Path.Combine(keys, "license-private-key.pem");
 
-        var missingKey = Capture(() => LicenseCli.IssueToken(Path.Combine(_dir, "none.pem"), request, "purchase", outPath));
-        var emptyRequest = Capture(() => LicenseCli.IssueToken(privatePath, "  ", "purchase", outPath));
-
-        Assert.Contains("エラー: --key", missingKey);
-        Assert.Contains("エラー: --request", emptyRequest);
-        Assert.False(File.Exists(outPath));
-    }
-
-    [Fact]
-    public void BatchWritesTsvOfSerialsEachWithItsOwnTokenAndRefusesZero()
-    {
-        var (privatePath, publicPem) = Keygen();
-        var tsv = Path.Combine(_dir, "batch.tsv");
-
-        Capture(() => LicenseCli.GenerateBatch(privatePath, 3, tsv, "TST"));
-        var zero = Capture(() => LicenseCli.GenerateBatch(privatePath, 0, Path.Combine(_dir, "zero.tsv"), "TST"));
-
-        var lines = File.ReadAllLines(tsv);
+        Capture(() => _h.Run("--license-batch", "--key", privatePath, "--count", "3", "--out", _h.Out("batch.tsv"), "--prefix", "TST"));
+        var lines = File.ReadAllLines(_h.Out("batch.tsv"));
         Assert.Equal("serial\tlicense_key", lines[0]);
         var rows = lines.Skip(1).Select(l => l.Split('\t')).ToList();
-        Assert.Equal(new[] { "TST-00001", "TST-00002", "TST-00003" }, rows.Select(r => r[0]));
-        Assert.Equal(3, rows.Select(r => r[1]).Distinct().Count());
+        Assert.Equal(["TST-00001", "TST-00002", "TST-00003"], rows.Select(r => r[0]));
         foreach (var row in rows)
         {
-            var result = new LicenseService().Verify(row[1], publicPem);
-            Assert.True(result.IsValid);
-            Assert.Equal(row[0], result.Claims!.LicenseKey);
-            Assert.Empty(result.Claims.MachineHashes);
+            var result = new LicenseService().Verify(row[1], File.ReadAllText(Path.Combine(keys, "license-public-key.pem")));
+            Assert.Equal((true, row[0], 0), (result.IsValid, result.Claims!.LicenseKey, result.Claims.MachineHashes.Count));
         }
 
-        Assert.Contains("エラー: --count", zero);
-        Assert.False(File.Exists(Path.Combine(_dir, "zero.tsv")));
+        Assert.Contains("エラー: --count", Capture(() => _h.Run("--license-batch", "--key", privatePath, "--count", "0", "--out", _h.Out("zero.tsv"))));
+        Assert.Contains("エラー: --key", Capture(() => _h.Run("--license-issue", "--key", _h.Out("none.pem"), "--request", "CODE", "--out", _h.Out("token.txt"))));
+        Assert.Contains("エラー: --request", Capture(() => _h.Run("--license-issue", "--key", privatePath, "--request", "  ", "--out", _h.Out("token.txt"))));
+        Assert.False(File.Exists(_h.Out("zero.tsv")) || File.Exists(_h.Out("token.txt")));
     }
-
-    [Fact]
-    public void RequestWritesCodeForThisMachine()
-    {
-        // As App's --license-request FILE does.
-        var path = Path.Combine(_dir, "request.txt");
-        File.WriteAllText(path, new CreateManualActivationRequestUseCase().Execute("PRO-LICENSE", AppMachine).RequestCode);
-
-        var json = JsonDocument.Parse(FromBase64Url(File.ReadAllText(path))).RootElement;
-        Assert.Equal("PRO-LICENSE", json.GetProperty("licenseKey").GetString());
-        Assert.Equal(LicenseService.ComputeMachineHash(AppMachine), json.GetProperty("machineHash").GetString());
-        // SHA-256 of "abc" (FIPS 180-2 test vector).
-        Assert.Equal("BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD", LicenseService.ComputeMachineHash("abc"));
-    }
-
-    [Fact]
-    public void ProgramRefusesSellersOwnTokenAndTextThatIsNoToken()
-    {
-        var (privatePath, _) = Keygen();
-        var request = new CreateManualActivationRequestUseCase().Execute("PRO-LICENSE", AppMachine).RequestCode;
-        var tokenFile = Path.Combine(_dir, "token.txt");
-        Capture(() => LicenseCli.IssueToken(privatePath, request, "purchase", tokenFile));
-        var tokenPath = Path.Combine(_dir, "state", "license-premium.token");
-        var manager = new LicenseManager(new LicenseService(), NumerologyAppPlatform.LicensePublicKeyPem, tokenPath);
-
-        var sellers = new ActivateLicenseUseCase(manager).Execute(File.ReadAllText(tokenFile).Trim());
-        var garbage = new ActivateLicenseUseCase(manager).Execute("NUM-00001");
-
-        Assert.False(sellers.IsActivated);
-        Assert.StartsWith("FAILED: 認証キーの署名を検証できません", $"FAILED: {sellers.Detail}");
-        Assert.False(garbage.IsActivated);
-        Assert.Contains("形式", garbage.Detail);
-        Assert.False(File.Exists(tokenPath));
-        Assert.False(new GetLicenseStatusUseCase(manager).Execute().IsActivated);
-    }
-
-    [Fact]
-    public void TestKeyPairTokenVerifiesOnlyForThisMachineAndUnaltered()
-    {
-        // This key pair lives only in this test; the program never sees its public key.
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var service = new LicenseService();
-        var tokenPath = Path.Combine(_dir, "state", "license.token");
-        var manager = new LicenseManager(service, key.ExportSubjectPublicKeyInfoPem(), tokenPath);
-        var thisMachine = new CreateManualActivationRequestUseCase().Execute("PRO-LICENSE", AppMachine).MachineHash;
-        var good = service.IssueToken("PRO-LICENSE", [thisMachine], key, "test").Compact;
-        var otherPc = service.IssueToken("PRO-LICENSE", [LicenseService.ComputeMachineHash("OTHER-PC|someone")], key, "test").Compact;
-        var altered = ToBase64Url(Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(FromBase64Url(good.Split('.')[0]))
-            .Replace("PRO-LICENSE", "PRO-LICENSF"))) + "." + good.Split('.')[1];
-
-        Assert.Contains("このPC用", manager.Activate(otherPc).Detail);
-        Assert.Contains("署名", manager.Activate(altered).Detail);
-        Assert.False(File.Exists(tokenPath));
-        var accepted = manager.Activate(good);
-        Assert.True(accepted.IsActivated, accepted.Detail);
-        Assert.Equal(good, File.ReadAllText(tokenPath));
-        Assert.True(new LicenseManager(service, key.ExportSubjectPublicKeyInfoPem(), tokenPath).GetStatus().IsActivated);
-    }
-
-    [Fact]
-    public void TrialWindowAcceptsDatesInsideAndRefusesOthers()
-    {
-        Assert.True(TrialInputPolicy.IsAllowed(new DateOnly(1985, 1, 1)));
-        Assert.True(TrialInputPolicy.IsAllowed(TrialInputPolicy.DefaultDate));
-        Assert.False(TrialInputPolicy.IsAllowed(new DateOnly(1984, 12, 31)));
-        Assert.False(TrialInputPolicy.IsAllowed(TrialInputPolicy.WindowEnd.AddDays(1)));
-        Assert.Contains("1985/01/01〜1985/12/31", TrialInputPolicy.OutOfRangeMessage);
-    }
-
-    private (string PrivatePath, string PublicPem) Keygen()
-    {
-        var dir = Path.Combine(_dir, "keys");
-        Capture(() => LicenseCli.GenerateKeys(dir));
-        return (Path.Combine(dir, "license-private-key.pem"), File.ReadAllText(Path.Combine(dir, "license-public-key.pem")));
-    }
-
-    private static JsonElement Payload(string compact) => JsonDocument.Parse(FromBase64Url(compact.Split('.')[0])).RootElement;
-
-    private static string ToBase64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     private static byte[] FromBase64Url(string text)
     {

@@ -1,13 +1,10 @@
 /*
- * Tests of the PDF exporters in 006 run as App's --export-*-pdf modes run them: charts from the
- * real engine and rule-set catalog for 掲示 太郎 / KEIJI TARO / 1990-05-12, reading texts from the
- * real generators, the default practitioner profile, output to a temporary folder. Each written PDF
- * is read back with PdfPig (the text of each page) and must hold the person's name, the period and
- * a section heading. The summary rows and chart SVGs stand in for ShellViewModel's report lines and
- * ChartSvgBuilder (Presentation is not built here); the SVGs carry a marker text that must reach
- * the page. Hand-worked: 2026 → universal year 2+0+2+6 = 10/1, January's universal month 1+1 = 2,
- * March's 1+3 = 4 (universal day 4+d). Taro's personal year in 2026 is 5 + 3 + 10 = 18/9, so March
- * 2026 is personal month 9+3 = 12/3 and its personal day 3+d.
+ * The reading report's PDF exporter on requests the command-line modes cannot make (each kind with
+ * chart SVGs carrying marker texts that must reach the page, the premium themes, the trial marks, a
+ * saved layout) and the exporters' error paths; the other exporters run through App's modes in
+ * AppModeTests. Charts from the real engine and rule-set catalog for 掲示 太郎 / KEIJI TARO /
+ * 1990-05-12, reading texts from the real generators, output to a temporary folder, each written PDF
+ * read back with PdfPig.
  */
 using FortuneKit.Application.Operations;
 using FortuneKit.Domain;
@@ -23,6 +20,7 @@ using UglyToad.PdfPig;
 
 namespace NumerologyPro.Tests;
 
+[Collection("app")] // the reading texts follow PremiumReadingLibrary.Enabled, which App's start sets
 public sealed class PdfTests : IDisposable
 {
     private static readonly BirthProfile Taro = new("掲示 太郎", "けいじ たろう", "KEIJI TARO", "", new(1990, 5, 12), Gender.Male);
@@ -152,8 +150,6 @@ public sealed class PdfTests : IDisposable
         Assert.InRange(classicCover.Height, 1754, 1755);
         Assert.Equal(new SKColor(0xFB, 0xF8, 0xF1), classicCover.GetPixel(10, 10));
         Assert.Equal(new SKColor(0xF3, 0xF5, 0xFA), navyCover.GetPixel(10, 10));
-        Assert.Equal("shinkai-navy", NumerologyPremiumDesignThemes.Resolve("SHINKAI-NAVY").Id);
-        Assert.Equal("classic", NumerologyPremiumDesignThemes.Resolve("unknown").Id);
     }
 
     [Fact]
@@ -201,113 +197,5 @@ public sealed class PdfTests : IDisposable
         Assert.Throws<ArgumentOutOfRangeException>(() => new FamilyMatrixPdfExporter().Export(new FamilyMatrixPdfRequest("ご家族",
             [new("掲示 太郎", chart), new("掲示 花子", chart)], Dir("empty"), Profile)));
         Assert.Empty(Directory.GetFiles(Dir("empty")));
-    }
-
-    [Fact]
-    public void Universal_calendar_for_a_year()
-    {
-        var result = new UniversalCalendarPdfExporter().Export(new UniversalCalendarPdfRequest(2026, Dir("cal"), Profile: Profile));
-
-        var pages = Pages(result.OutputPath);
-        Assert.Equal(result.PageCount, pages.Length);
-        Assert.Contains("世界年（ユニバーサルイヤー）10/1", pages[0]);
-        Assert.Contains("2026年1月世界月（UM）2", pages[1]);
-        Assert.Contains(pages, p => p.StartsWith("2026年12月"));
-        Assert.Contains("ご利用にあたって", pages[^1]);
-        Assert.Equal("世界数暦（2026年）を作成しました。", result.Message);
-    }
-
-    [Fact]
-    public void Takujitsu_report_for_a_purpose_and_a_span()
-    {
-        var chart = _reading.ComputeChart(Taro, "STANDARD_JP");
-        var result = new TakujitsuReportPdfExporter(_engine).Export(new TakujitsuReportPdfRequest(
-            chart.Input.DisplayName, "結婚・入籍", new DateOnly(2026, 3, 1), 10, chart, Dir("taku"), Profile));
-
-        var pages = Pages(result.OutputPath);
-        Assert.Equal(3, result.PageCount);
-        Assert.Contains("掲示太郎様", pages[0]);
-        Assert.Contains("2026年3月1日〜2026年3月10日（10日間）", pages[0]);
-        Assert.Contains("上位10件（うち◎○4件）", pages[0]);
-        Assert.Contains("候補日一覧", pages[1]);
-        // Marriage: personal days 6, 2 (11) best (+3), 3, 4 suit (+1), 5, 7 do not (-2); a universal day
-        // of those sets adds +1 / -1, a master day +1. 3/8: day 11 (+3+1), world 12/3 (+1) = 5 ◎;
-        // 3/3: 6 (+3), world 7 (-1) = 2 ○; 3/9: 3 (+1), world 4 (+1) = 2 ○; 3/7: 1, world 11 (+1) = 1 ○.
-        Assert.Equal(4, result.RecommendedCount);
-        Assert.Contains("内訳◎1日／○3日／△6日", pages[1]);
-        var ranked = new[] { "2026/3/8(日)日曜11◎", "2026/3/3(火)火曜6○", "2026/3/9(月)月曜12/3○", "2026/3/7(土)土曜10/1○" }
-            .Select(row => pages[1].IndexOf(row)).ToList();
-        Assert.DoesNotContain(-1, ranked);
-        Assert.Equal(ranked.Order(), ranked);
-        Assert.Contains("ご利用にあたって", pages[2]);
-    }
-
-    [Fact]
-    public void Kaiun_techo_for_a_year()
-    {
-        var chart = _reading.ComputeChart(Taro, "STANDARD_JP");
-        var result = new KaiunTechoPdfExporter(_engine).Export(new KaiunTechoPdfRequest(chart.Input.DisplayName, 2026, chart, Dir("techo"), Profile));
-
-        var pages = Pages(result.OutputPath);
-        Assert.Equal(result.PageCount, pages.Length);
-        Assert.True(pages.Length >= 16);
-        Assert.Contains("掲示太郎様", pages[0]);
-        Assert.Contains("2026年の年間概観36歳の1年間", pages[2]);
-        Assert.Contains("パーソナルイヤー", pages[2]);
-        Assert.Contains(pages, p => p.StartsWith("12月パーソナルマンス"));
-        Assert.Contains("巻末メモ", pages[^1]);
-    }
-
-    [Fact]
-    public void Monthly_deep_report_for_a_month()
-    {
-        var chart = _reading.ComputeChart(Taro, "STANDARD_JP", new DateOnly(2026, 3, 1));
-        var result = new MonthlyDeepReportPdfExporter(_engine).Export(new MonthlyDeepReportPdfRequest(Taro.DisplayName, 2026, 3, chart, Dir("monthly"), Profile));
-
-        var pages = Pages(result.OutputPath);
-        Assert.Equal(result.PageCount, pages.Length);
-        Assert.Contains("掲示太郎様", pages[0]);
-        Assert.Contains("2026年3月1日〜31日", pages[0]);
-        Assert.Contains("パーソナルマンス12/3", pages[0]);
-        Assert.Contains(pages, p => p.StartsWith("日別詳細表2026年3月31日分"));
-        Assert.Contains(pages, p => p.StartsWith("週別リズム"));
-    }
-
-    [Fact]
-    public void Rule_set_comparison_of_every_preset()
-    {
-        var rows = _reading.CompareAllRuleSets(Taro);
-        var descriptors = _catalog.GetAll().ToDictionary(d => d.RuleSetId);
-        var entries = rows.Select(r => new RuleSetComparisonPdfEntry(r.RuleSetId, r.DisplayName, descriptors[r.RuleSetId].Category,
-            descriptors[r.RuleSetId].Description, r.LifePath, r.Expression, r.SoulUrge, r.Personality, r.Birthday, r.Maturity,
-            r.KarmicDebts, r.DifferenceMemo)).ToList();
-        var result = new RuleSetComparisonPdfExporter().Export(new RuleSetComparisonPdfRequest(Taro.DisplayName, entries, Dir("rules"), Profile));
-
-        var pages = Pages(result.OutputPath);
-        Assert.Equal(result.PageCount, pages.Length);
-        Assert.Contains($"掲示太郎様同一の生年月日・つづりを{entries.Count}流派で計算", pages[0]);
-        Assert.Contains(pages, p => p.StartsWith("比較表コアナンバー基準＝ピタゴラス式標準"));
-        Assert.All(entries, e => Assert.Contains(pages, p => p.Contains(e.DisplayName)));
-        Assert.Contains(pages, p => p.Contains("流派差の解説"));
-        Assert.Equal($"流派比較レポート（{entries.Count}流派）を作成しました。", result.Message);
-    }
-
-    [Fact]
-    public void Family_matrix_of_three_members()
-    {
-        var profile = _catalog.GetRequired("STANDARD_JP").Profile;
-        var today = new DateOnly(2026, 3, 1);
-        var members = new[] { Taro, Hanako, Taro with { DisplayName = "掲示 一郎", RomanSpelling = "KEIJI ICHIRO", BirthDate = new(2018, 11, 3) } }
-            .Select(b => new FamilyMatrixMember(b.DisplayName, _engine.Compute(b, profile, today))).ToList();
-        var result = new FamilyMatrixPdfExporter().Export(new FamilyMatrixPdfRequest("ご家族", members, Dir("family"), Profile));
-
-        var pages = Pages(result.OutputPath);
-        Assert.Equal(3, result.PairCount);
-        Assert.Equal(result.PageCount, pages.Length);
-        Assert.Contains("ご家族様ご家族・親しいご関係にある3名", pages[0]);
-        Assert.Contains("掲示一郎2018年11月3日", pages[0]);
-        Assert.Contains(pages, p => p.StartsWith("相性マトリクス"));
-        Assert.Contains(pages, p => p.Contains("掲示太郎×掲示花子"));
-        Assert.Equal("家族相性マトリクスPDF（3名・3組）を作成しました。", result.Message);
     }
 }

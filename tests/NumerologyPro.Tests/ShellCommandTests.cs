@@ -1,18 +1,15 @@
 // Each shell command run as its screen runs it (bound properties set, then XxxCommand) on the shell
 // App.ConfigureServices builds, the result read back. The licence stays in force: after the trial's
-// gate a test sets IsActivated = true, as App's --social-test and --verify-compat modes do. The Cli
-// parts replicate the shell part of App's command-line modes and compare it with the commands.
+// gate a test sets IsActivated = true, as App's --social-test and --verify-compat modes do.
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using FortuneKit.Application.Customers;
-using FortuneKit.Application.Operations;
 using FortuneKit.Application.Practice;
 using FortuneKit.Application.Startup;
 using Microsoft.Extensions.DependencyInjection;
 using NumerologyPro.Application.Operations;
-using NumerologyPro.Application.Readings;
 using NumerologyPro.Application.RuleSets;
 using NumerologyPro.Core.Domain;
 using NumerologyPro.Core.Services;
@@ -20,34 +17,26 @@ using NumerologyPro.Desktop;
 using NumerologyPro.Presentation.Navigation;
 using NumerologyPro.Presentation.ViewModels;
 using NumerologyPro.Rulesets;
-using NumerologyPro.Text;
 using UglyToad.PdfPig;
 
 namespace NumerologyPro.Tests;
 
-[Collection("shell")]
+[Collection("app")]
 public sealed class ShellCommandTests : IDisposable
 {
     private const string Offline = "オフライン整文（規則による整形）";
     private static readonly string[] Suzuki = ["鈴木 一郎", "すずき いちろう", "SUZUKI ICHIRO", "1979/11/23", "男"];
     private static readonly string[] Sakura = ["高橋 桜", "たかはし さくら", "TAKAHASHI SAKURA", "1992/11/30", "女"];
-    private readonly string? _home = Environment.GetEnvironmentVariable("HOME");
     private readonly ShellHarness _h = new();
     private readonly ShellViewModel _s;
 
     public ShellCommandTests()
     {
-        Environment.SetEnvironmentVariable("HOME", _h.P("home")); // Documents, where exports go, in the harness's folder
-        Directory.CreateDirectory(_h.P("home/Documents"));
         _s = _h.Shell;
         Hanako();
     }
 
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("HOME", _home);
-        _h.Dispose();
-    }
+    public void Dispose() => _h.Dispose();
 
     // 1985/03/09 (in the trial's window): 35/8; YAMADA HANAKO 18+23 = 41/5, vowels A×5+O = 11, consonants 30/3.
     private void Hanako() => Intake("山田 花子", "やまだ はなこ", "YAMADA HANAKO", "1985/03/09", "女");
@@ -69,7 +58,7 @@ public sealed class ShellCommandTests : IDisposable
     }
 
     private T Get<T>() where T : notnull => _h.Provider.GetRequiredService<T>();
-    private string Docs(string folder) => Path.Combine(_h.P("home/Documents"), "NumerologyPro", folder);
+    private string Docs(string folder) => _h.Docs(folder);
     private IEnumerable<string> Stored() => Get<SearchCustomersUseCase>().ExecuteAsync(new("", 100, 0)).Result.Select(c => c.DisplayName).Order();
     private static string Gate(string f) => $"体験版では{f}はご利用いただけません。製品版（設定→ライセンス）でご利用ください。";
     private static string Written(string? status) => status!.Split('\n')[1];
@@ -93,7 +82,7 @@ public sealed class ShellCommandTests : IDisposable
         }
         await _s.ExportPdfReportCommand.ExecuteAsync("summary");
         var pdf = Written(_s.PdfStatusMessage);
-        Assert.Equal(("要約版鑑定書（PDF）を作成しました。", _h.P("out"), _h.P("out")),
+        Assert.Equal(("要約版鑑定書（PDF）を作成しました。", _h.Out("out"), _h.Out("out")),
             (_s.StatusMessage, Path.GetDirectoryName(pdf), new JsonAppStateStore(_h.P("app-state.json")).Load().LastPdfFolder));
         Assert.True(PdfText(pdf) is var text && text.Contains("山田") && text.Contains("体験版")); // marked by IsTrial
         var editor = _s.ReadingEditorText;
@@ -141,7 +130,7 @@ public sealed class ShellCommandTests : IDisposable
     }
 
     [Fact]
-    public async Task Appointments_GatedInTrial_BookedCountedExported_AsAppsExportIcs()
+    public void Appointments_GatedInTrial_BookedCountedExported()
     {
         Assert.Equal("今月 0 件 / 今月売上 0 円　｜　通算 0 件 / 0 円　｜　今後の予約 0 件", _s.RevenueSummaryText);
         _s.AddAppointmentCommand.Execute(null);
@@ -166,9 +155,6 @@ public sealed class ShellCommandTests : IDisposable
         var ics = Written(_s.IcsExportStatus);
         Assert.Equal(2, Regex.Count(File.ReadAllText(ics), "BEGIN:VEVENT")); // the tenth day lies outside the seven
         Assert.Contains("SUMMARY:山田 花子 様 鑑定（対面鑑定）", File.ReadAllLines(ics));
-        // --export-ics: App lists the stored appointments; the same events are written.
-        var app = Get<IIcsExporter>().Export(new(await Get<ListAppointmentsUseCase>().ExecuteAsync(5000), DateOnly.FromDateTime(today), 7, _h.P("cli")));
-        Assert.Equal(File.ReadAllLines(ics).Where(l => !l.StartsWith("DTSTAMP")), File.ReadAllLines(app.OutputPath).Where(l => !l.StartsWith("DTSTAMP")));
     }
 
     [Fact]
@@ -198,16 +184,41 @@ public sealed class ShellCommandTests : IDisposable
         Assert.Equal(("総合鑑定", "ピタゴラス式標準"), (_s.ReadingHistory.Single().Theme, _s.ReadingHistory.Single().RuleSetName));
         Assert.Equal(("鈴木 一郎様の鑑定履歴 1 件。メモは「カルテを保存」で保存されます。", "次回は転職の相談"), (_s.ReadingHistoryStatus, _s.CustomerNote));
 
-        _h.Dialogs.Answer = false;
+        _h.Confirm.Answer = false;
         _s.DeleteSelectedCustomerCommand.Execute(null);
         Assert.Contains(suzuki, _s.Customers);
-        _h.Dialogs.Answer = true;
+        _h.Confirm.Answer = true;
         _s.DeleteSelectedCustomerCommand.Execute(null);
-        Assert.Equal(("顧客「鈴木 一郎」を削除しました。", 2), (_s.StatusMessage, _h.Dialogs.Asked.Count(t => t == "顧客の削除")));
+        Assert.Equal(("顧客「鈴木 一郎」を削除しました。", 2), (_s.StatusMessage, _h.Confirm.Asked.Count(t => t == "顧客の削除")));
         Assert.DoesNotContain(_s.GroupMembers, m => m.Customer == suzuki);
         Assert.Equal(["高橋 桜"], Stored());
         Assert.DoesNotContain(suzuki, _s.Customers);
         Assert.Empty(await Get<ListReadingSessionsUseCase>().ExecuteAsync(suzuki.CustomerId, 50));
+    }
+
+    [Fact]
+    public void Backup_ToThePickedFolder_RestoresTheEarlierCustomers_AndRefusesAStrangeFile()
+    {
+        Activate();
+        Register(Suzuki);
+        _h.Picker.Folder = null;
+        _s.CreateBackupCommand.Execute(null);
+        Assert.Equal("バックアップを取り消しました。", _s.BackupStatus);
+        _h.Picker.Folder = _h.Out("backups");
+        _s.CreateBackupCommand.Execute(null);
+        var file = _s.BackupStatus.Split("バックアップを作成しました：")[1];
+        Assert.Equal((_h.Out("backups"), "NUMEROLOGY_BACKUP_V1"), (Path.GetDirectoryName(file), Encoding.ASCII.GetString(File.ReadAllBytes(file)[..20])));
+        Register(Sakura);
+
+        _s.RestoreFilePath = _h.Out("plain.bak");
+        File.WriteAllBytes(_s.RestoreFilePath, File.ReadAllBytes(Get<FortuneKit.Data.Sqlite.SqliteDataOptions>().DatabasePath));
+        _s.RestoreBackupCommand.Execute(null);
+        Assert.StartsWith("復元に失敗しました：", _s.BackupStatus);
+        Assert.Equal(["鈴木 一郎", "高橋 桜"], Stored());
+        _s.RestoreFilePath = file;
+        _s.RestoreBackupCommand.Execute(null);
+        Assert.Equal("バックアップから復元しました。再起動後に反映されます。", _s.BackupStatus);
+        Assert.Equal(["鈴木 一郎"], Stored());
     }
 
     [Fact]
@@ -216,10 +227,10 @@ public sealed class ShellCommandTests : IDisposable
         _s.ExportCustomersCsvCommand.Execute(null);
         Assert.Equal(Gate("顧客CSVの書き出し"), _s.StatusMessage);
         _s.ImportCustomersCsvCommand.Execute(null);
-        Assert.Equal((Gate("顧客CSVの取り込み"), 0), (_s.StatusMessage, _h.Dialogs.Asked.Count));
+        Assert.Equal((Gate("顧客CSVの取り込み"), 0), (_s.StatusMessage, _h.Picker.Asked.Count));
 
         Activate();
-        var csv = Path.Combine(Directory.CreateDirectory(_h.Dialogs.Folder = _h.P("csv")).FullName, "customers_in.csv");
+        var csv = Path.Combine(Directory.CreateDirectory(_h.Picker.Folder = _h.Out("csv")).FullName, "customers_in.csv");
         File.WriteAllText(csv, "氏名,かな,生年月日,性別\n\"田中, 二郎\",たなか じろう,1979/8/1,男性\n\n高橋 桜,たかはし さくら,1992-11-30,女\n日付なし,ひづけなし,いつか,女\n");
         _s.ImportCustomersCsvCommand.Execute(null);
         Assert.Equal($"CSVから 2 件を取り込みました（スキップ 1 件）。\n取り込み元: {csv}", _s.CsvStatus);
@@ -301,6 +312,8 @@ public sealed class ShellCommandTests : IDisposable
         Assert.Equal(Gate("AI下書き生成"), _s.StatusMessage);
         await _s.AskLearningQuestionCommand.ExecuteAsync(_s.LearningFaqRows[0].Question);
         Assert.Equal((Gate("AIアシスタント"), script, editor, 1), (_s.StatusMessage, _s.TalkScriptText, _s.ReadingEditorText, _s.ChatMessages.Count));
+        await _s.GenerateSocialPostCommand.ExecuteAsync(null);
+        Assert.Equal(("SNS投稿文の作成は製品版の機能です。", null), (_s.SocialPostStatus, _s.SocialPostDraftText));
 
         Activate();
         _s.TalkScriptText = "";
@@ -326,7 +339,7 @@ public sealed class ShellCommandTests : IDisposable
     }
 
     [Fact]
-    public void AngelNumbers_OfficeText_AsAppsExportText_UserRuleSet()
+    public void AngelNumbers_OfficeText_UserRuleSet()
     {
         _s.AngelQuery = "777";
         _s.LookupAngelNumberCommand.Execute(null);
@@ -342,11 +355,6 @@ public sealed class ShellCommandTests : IDisposable
         _s.ExportOfficeTextCommand.Execute("rtf");
         var rtf = Written(_s.OfficeTextExportStatus);
         Assert.True(File.ReadAllText(rtf, Encoding.ASCII) is var r && r.StartsWith("{\\rtf1") && r.Contains(string.Concat("山田 花子 様".Select(c => c < 128 ? $"{c}" : $"\\u{(short)c}?"))));
-        // --export-text: the shell's reading text and lines through the same exporter make the same file.
-        var chart = _s.LastChart!;
-        var app = Get<ITextReportExporter>().Export(new(chart.Input.DisplayName, _s.ReadingTheme, _s.SelectedRuleSetName, _s.ReadingEditorText ?? _s.PreviewText ?? "",
-            ShellViewModel.BuildReportLines(chart, _s.MonthlyCycles!, _s.YearSeries!), _h.P("cli"), TextReportFormat.Rtf, Get<IPractitionerProfileStore>().Load()));
-        Assert.Equal(File.ReadAllBytes(app.OutputPath), File.ReadAllBytes(rtf));
 
         _s.SaveUserRuleSetCommand.Execute(null);
         Assert.Equal((Gate("ユーザー定義流派の保存"), false), (_s.StatusMessage, File.Exists(_h.P("user-ruleset.json"))));
@@ -360,7 +368,7 @@ public sealed class ShellCommandTests : IDisposable
     }
 
     [Fact]
-    public async Task PremiumBatch_DefaultKindsForEachStoredCustomer_AsAppsExportBatch()
+    public async Task PremiumBatch_DefaultKindsForEachStoredCustomer()
     {
         var kinds = _s.PremiumBatchKindsText;
         await _s.RunPremiumBatchCommand.ExecuteAsync(null);
@@ -377,29 +385,6 @@ public sealed class ShellCommandTests : IDisposable
         var root = _s.PremiumBatchStatus.Split("出力先: ")[1];
         Assert.Equal(($"生成6件・エラー0件・スキップ0件（対象2名）\n出力先: {root}", Docs("PremiumBatch")), (_s.PremiumBatchStatus, Path.GetDirectoryName(root)));
         Assert.Contains("鈴木", PdfText(Directory.GetFiles(root, "鈴木*年間開運手帳_2026年.pdf", SearchOption.AllDirectories).Single()));
-
-        // --export-batch runs the three exporters itself for the stored customers; it writes the same reports.
-        var (app, today, engine, profile) = (_h.P("cli"), DateOnly.FromDateTime(DateTime.Now), Get<INumerologyCalculationEngine>(), Get<IPractitionerProfileStore>().Load());
-        var all = await Get<SearchCustomersUseCase>().ExecuteAsync(new("", 500, 0));
-        foreach (var t in PremiumBatchPlanner.SelectTargets(all.Select(c => (c.CustomerId, c.DisplayName, c.Kana, c.BirthDate, c.Gender)), null).Targets)
-        {
-            var dir = Directory.CreateDirectory(Path.Combine(app, string.Join("_", (t.DisplayName + "_" + t.CustomerId).Split(Path.GetInvalidFileNameChars())))).FullName;
-            var rec = Get<ISpellingStore>().Load(t.CustomerId);
-            var roman = string.IsNullOrWhiteSpace(rec?.RomanSpelling) ? HepburnRomanizer.ToRomaji(t.Kana) : rec.RomanSpelling;
-            var birth = new BirthProfile(t.DisplayName, t.Kana, roman ?? "", rec?.AltSpelling!, t.BirthDate, t.Gender);
-            var chart = Get<ExecuteReadingUseCase>().ComputeChart(birth, "STANDARD_JP", today);
-            var snap = NumerologyCockpitSnapshotBuilder.Build(engine, chart, today);
-            var pinnacle = snap.CurrentPinnacle is { } p ? $"・第{p.Index}ピナクル（{p.Number.Label}）" : "";
-            Get<IKaiunTechoPdfExporter>().Export(new(t.DisplayName, 2026, chart, dir, profile));
-            Get<IDiffReportPdfExporter>().Export(new(t.DisplayName, today, today, false, [], NumerologyChangeTimelineBuilder.Build(engine, chart, today, today.AddMonths(6)),
-                $"パーソナルイヤー {snap.ThisYear.Label}・パーソナルマンス {snap.ThisMonth.Label}{pinnacle}", dir, profile));
-            Get<IMonthlyDeepReportPdfExporter>().Export(new(t.DisplayName, 2026, DateTime.Now.Month,
-                Get<ExecuteReadingUseCase>().ComputeChart(birth, "STANDARD_JP", new DateOnly(2026, DateTime.Now.Month, 1)), dir, profile));
-        }
-        string[] Reports(string dir) => Directory.GetFiles(dir, "*.pdf", SearchOption.AllDirectories)
-            .Select(f => Regex.Replace(Path.GetRelativePath(dir, f), @"_\d{8}_\d{6}_", "_")).Order().ToArray();
-        Assert.Equal(6, Reports(app).Length);
-        Assert.Equal(Reports(app), Reports(root));
     }
 
     [Fact]
@@ -433,65 +418,5 @@ public sealed class ShellCommandTests : IDisposable
         }
         _s.ExitPresentationModeCommand.Execute(null);
         Assert.Equal(AppScreen.LiveCockpit, _s.SelectedScreen);
-    }
-
-    [Fact]
-    public async Task Cli_SamplePdf_MailDraft_SnsTexts_RenderUi_VerifyCompat()
-    {
-        // --export-sample-pdf: the sample intake and reading (awaited where App polls), the exporter fed the shell's chart and lines.
-        Intake("サンプル 太郎", "さんぷる たろう", "SAMPLE TARO", "1985/06/15", "男");
-        await _s.ExecuteReadingCommand.ExecuteAsync(null);
-        var chart = _s.LastChart!;
-        var lines = ShellViewModel.BuildReportLines(chart, _s.MonthlyCycles!, _s.YearSeries!).Concat(ShellViewModel.BuildCalculationGuideReportLines(chart)).ToList();
-        var sample = await Get<IReadingReportExporter>().ExportAsync(new("サンプル 太郎", "総合鑑定", _s.SelectedRuleSetName,
-            Get<IProfessionalReadingTextGenerator>().Generate(chart, "総合").DeliveryText, lines, _h.P("cli"), ReportExportKind.Natal,
-            Get<IPractitionerProfileStore>().Load(), ChartSvgBuilder.BuildForReport(_s.Presenter!, Get<INumerologyCalculationEngine>()), true));
-        await _s.ExportPdfReportCommand.ExecuteAsync(null);
-        Assert.Equal(sample.Message, _s.StatusMessage);
-        foreach (var text in new[] { PdfText(sample.OutputPath), PdfText(Written(_s.PdfStatusMessage)) })
-            Assert.True(text.Contains("サンプル") && text.Contains("39/3") && text.Contains("35/8") && text.Contains("体験版")); // SAMPLE TARO 21+18
-
-        // --export-mail-draft: App's draft for the shell's chart is the mail pack's body.
-        var category = MailDraftBuilder.ResolveCategoryFromLoose("恋愛");
-        var draft = MailDraftBuilder.Build(Get<ExecuteReadingUseCase>().Execute(chart.Input, _s.SelectedRuleSetId, category.ReadingTheme).Text.DeliveryText, category.Id, 1600);
-        _s.MailReadingPack.SelectedCategory = category;
-        _s.MailReadingPack.GenerateDraftCommand.Execute(null);
-        Assert.Equal(draft.Text, _s.MailReadingPack.BodyText);
-
-        // --export-sns: the cards' texts, from the shell chart's profile, carry the universal calendar's numbers.
-        var world = SnsContentBuilder.BuildTodayWorld(chart.Profile, new DateOnly(2025, 3, 20));
-        _s.UniversalCalendarMonthText = "2025/03";
-        _s.RefreshUniversalCalendarCommand.Execute(null);
-        Assert.StartsWith($"2025年3月　世界年（UY）{world.UniversalYearLabel}／世界月（UM）{world.UniversalMonthLabel}（", _s.UniversalCalendarStatus);
-
-        // --render-ui: App.ApplyScreen activates except for the activation screen (its names pointed at AppScreen's own).
-        void ApplyScreen(string screen, AppScreen target)
-        {
-            if (screen is not ("activation" or "manual-activation")) _s.IsActivated = true;
-            _s.SelectedScreen = target;
-        }
-        ApplyScreen("activation", AppScreen.ManualActivation);
-        Assert.Equal((AppScreen.ManualActivation, true), (_s.SelectedScreen, _s.IsTrial));
-        _s.RenameInput = "HIKARU"; // --screen naming's set-up
-        _s.SimulateRenameCommand.Execute(null);
-        ApplyScreen("naming", AppScreen.Naming);
-        Assert.Equal((AppScreen.Naming, false, 26, "32/5"), (_s.SelectedScreen, _s.IsTrial, _s.NavItems.Count, _s.RenameRows[0].After));
-        ApplyScreen("library", AppScreen.LibraryViewer);
-        Assert.Equal(AppScreen.LibraryViewer, _s.SelectedNavItem!.Screen);
-
-        // --verify-compat: two customers registered, the pair computed, its PDF written to a set folder.
-        (_s.IntakeDisplayName, _s.IntakeBirthDateText, _s.IntakeGenderText) = ("検証 太郎", "1985/06/15", "男");
-        _s.CreateCustomerCommand.Execute(null);
-        var taro = _s.SelectedCustomer;
-        (_s.IntakeDisplayName, _s.IntakeBirthDateText, _s.IntakeGenderText) = ("検証 花子", "1990/03/03", "女");
-        _s.CreateCustomerCommand.Execute(null);
-        (_s.SelectedCompatibilityCustomerB, _s.SelectedScreen) = (taro, AppScreen.Compatibility);
-        _s.ExecuteCompatibilityCommand.Execute(null);
-        Assert.Equal("検証 花子 × 検証 太郎 の相性を計算しました。", _s.StatusMessage);
-        (_s.PdfSaveFolder, _s.AskPdfLocationEachTime) = (_h.P("verify"), false);
-        await _s.ExportPdfReportCommand.ExecuteAsync("compatibility");
-        var pdf = Written(_s.PdfStatusMessage);
-        Assert.Equal(("相性鑑定書（PDF）を作成しました。", _h.P("verify")), (_s.StatusMessage, Path.GetDirectoryName(pdf)));
-        Assert.Contains("花子", PdfText(pdf));
     }
 }

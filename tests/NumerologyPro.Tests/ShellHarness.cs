@@ -1,123 +1,78 @@
-// Test helper: the service container App.ConfigureServices builds, with every JSON store and the
-// database under one temporary folder and the two WPF dialogs answered by the test.
-using FortuneKit.Application.Customers;
+// Test helper: App.ConfigureServices's own container (called through reflection), and App itself
+// started with command-line arguments, with HOME and NUMEROLOGY_PRO_DATA_DIR pointed at one temporary
+// folder so every JSON store, the database and the Documents exports land there.
+using System.Reflection;
 using FortuneKit.Application.Operations;
-using FortuneKit.Application.Practice;
 using FortuneKit.Application.Startup;
-using FortuneKit.Data.Customers;
-using FortuneKit.Data.Practice;
-using FortuneKit.Data.Sqlite;
-using FortuneKit.Diagnostics;
-using FortuneKit.Licensing;
-using FortuneKit.LocalAi;
 using FortuneKit.Presentation.Services;
-using FortuneKit.Security;
+using FortuneKit.Wpf.Services;
 using Microsoft.Extensions.DependencyInjection;
-using NumerologyPro.Application.Operations;
-using NumerologyPro.Application.Readings;
-using NumerologyPro.Application.RuleSets;
-using NumerologyPro.Core.Services;
 using NumerologyPro.Desktop;
-using NumerologyPro.Pdf;
 using NumerologyPro.Presentation.ViewModels;
-using NumerologyPro.Rulesets;
-using NumerologyPro.Text;
+using NumerologyPro.Text.Library;
 
 namespace NumerologyPro.Tests;
 
+/// <summary>Tests that set HOME, NUMEROLOGY_PRO_DATA_DIR or PremiumReadingLibrary.Enabled (App's start sets it) run alone.</summary>
+[CollectionDefinition("app", DisableParallelization = true)]
+public class AppCollection;
+
 public sealed class ShellHarness : IDisposable
 {
-    private readonly string? _previousDataDir = Environment.GetEnvironmentVariable("NUMEROLOGY_PRO_DATA_DIR");
+    private readonly string? _home = Environment.GetEnvironmentVariable("HOME");
+    private readonly string? _dataDir = Environment.GetEnvironmentVariable("NUMEROLOGY_PRO_DATA_DIR");
+    private readonly List<App> _apps = [];
+    private ServiceProvider? _provider;
 
-    public string Root { get; } = Directory.CreateTempSubdirectory("np-shell-").FullName;
-    public TestDialogs Dialogs { get; } = new();
-    public ServiceProvider Provider { get; }
-    public ShellViewModel Shell => Provider.GetRequiredService<ShellViewModel>();
+    public string Root { get; } = Directory.CreateTempSubdirectory("np-app-").FullName;
 
     public ShellHarness(bool firstRunDone = true)
     {
-        Environment.SetEnvironmentVariable("NUMEROLOGY_PRO_DATA_DIR", Path.Combine(Root, "data"));
-        Dialogs.Folder = Path.Combine(Root, "out");
+        Environment.SetEnvironmentVariable("HOME", Out("home"));
+        Environment.SetEnvironmentVariable("NUMEROLOGY_PRO_DATA_DIR", Out("data"));
+        // GetFolderPath gives "" for a folder that does not exist, as LocalAppData and Documents always do on Windows.
+        Directory.CreateDirectory(Out("home/Documents"));
+        Directory.CreateDirectory(Out("home/.local/share"));
         if (firstRunDone) new JsonAppStateStore(P("app-state.json")).Save(new AppStateData(true, null));
-        var s = new ServiceCollection();
-        s.AddSingleton<IEnvironmentProbe>(_ => new SystemEnvironmentProbe("NumerologyPro"));
-        s.AddSingleton<IDiagnosticsService, DiagnosticsService>();
-        s.AddSingleton<ILicenseService, LicenseService>();
-        s.AddSingleton<ILicenseManager>(sp => new LicenseManager(sp.GetRequiredService<ILicenseService>(),
-            NumerologyAppPlatform.LicensePublicKeyPem, P("license-premium.token")));
-        s.AddSingleton<IUserRuleSetStore>(_ => new JsonUserRuleSetStore(P("user-ruleset.json")));
-        s.AddSingleton<IRuleSetCatalog>(sp => new DefaultRuleSetCatalog(sp.GetRequiredService<IUserRuleSetStore>()));
-        s.AddSingleton<INumerologyCalculationEngine, NumerologyCalculationEngine>();
-        s.AddSingleton<IProfessionalReadingTextGenerator, ProfessionalReadingTextGenerator>();
-        s.AddSingleton<ICompatibilityReadingTextGenerator, CompatibilityReadingTextGenerator>();
-        s.AddSingleton<IReportLayoutStore>(_ => new JsonReportLayoutStore(P("report-layout.json")));
-        s.AddSingleton<IReadingReportExporter, NumerologyPdfReportExporter>();
-        s.AddSingleton<IReadingReportPreviewer>(sp => (IReadingReportPreviewer)sp.GetRequiredService<IReadingReportExporter>());
-        s.AddSingleton<IUniversalCalendarPdfExporter, UniversalCalendarPdfExporter>();
-        s.AddSingleton<ITakujitsuReportPdfExporter, TakujitsuReportPdfExporter>();
-        s.AddSingleton<IKaiunTechoPdfExporter, KaiunTechoPdfExporter>();
-        s.AddSingleton<IMonthlyDeepReportPdfExporter, MonthlyDeepReportPdfExporter>();
-        s.AddSingleton<IDiffReportPdfExporter, DiffReportPdfExporter>();
-        s.AddSingleton<IRuleSetComparisonPdfExporter, RuleSetComparisonPdfExporter>();
-        s.AddSingleton<IFamilyMatrixPdfExporter, FamilyMatrixPdfExporter>();
-        s.AddSingleton<ITextReportExporter, TextReportExporter>();
-        s.AddSingleton<IIcsExporter, IcsExporter>();
-        s.AddSingleton<ICockpitNoteStore>(_ => new JsonCockpitNoteStore(P("cockpit-notes.json")));
-        s.AddSingleton<IMailTemplateStore>(_ => new JsonMailTemplateStore(P("mail-templates.json")));
-        s.AddSingleton<IMailReadingPdfExporter, MailReadingPdfExporter>();
-        s.AddSingleton<IConfirmationDialog>(Dialogs);
-        s.AddTransient<DeleteCustomerUseCase>();
-        s.AddSingleton<ISpellingStore>(_ => new JsonSpellingStore(P("spellings.json")));
-        s.AddSingleton<ICustomerNoteStore>(_ => new JsonCustomerNoteStore(P("customer-notes.json")));
-        s.AddSingleton(_ => new LlamaServerHost(NumerologyAppPlatform.LocalAi with { ModelBasePathOverride = Root }));
-        s.AddSingleton<ILocalTextPolisher>(sp => new LlamaServerTextPolisher(sp.GetRequiredService<LlamaServerHost>(),
-            NumerologyAppPlatform.PolisherSystemPrompt, new OfflineTextPolisher(NumerologyAppPlatform.OfflinePolisherTrailer)));
-        s.AddSingleton<ILocalAiChat>(sp => new LocalAiChatService(sp.GetRequiredService<LlamaServerHost>(), NumerologyAppPlatform.ChatUnavailableGuidance));
-        s.AddTransient<AskAiAssistantUseCase>();
-        s.AddSingleton<OfflineSocialPostComposer>();
-        s.AddSingleton<ISocialPostGenerator>(sp => new LlamaServerSocialPostGenerator(sp.GetRequiredService<LlamaServerHost>(), sp.GetRequiredService<OfflineSocialPostComposer>()));
-        s.AddTransient<GenerateSocialPostUseCase>();
-        s.AddSingleton<IPractitionerProfileStore>(_ => new JsonPractitionerProfileStore(P("practitioner-profile.json"), NumerologyBranding.DefaultProfile));
-        s.AddSingleton<IAppStateStore>(_ => new JsonAppStateStore(P("app-state.json")));
-        s.AddSingleton<ISaveLocationPicker>(Dialogs);
-        s.AddSingleton(NumerologyAppPlatform.CreateDataOptions());
-        s.AddSingleton<IApplicationBackupService>(sp => new EncryptedBackupService(sp.GetRequiredService<SqliteDataOptions>().DatabasePath, NumerologyAppPlatform.BackupFormat));
-        s.AddSingleton<ISqliteConnectionFactory, SqliteConnectionFactory>();
-        s.AddSingleton<ICustomerRepository, SqliteCustomerRepository>();
-        s.AddSingleton<IPracticeRepository, SqlitePracticeRepository>();
-        foreach (var t in new[]
-        {
-            typeof(RunFirstDiagnosticsUseCase), typeof(CreateManualActivationRequestUseCase), typeof(GetLicenseStatusUseCase),
-            typeof(ActivateLicenseUseCase), typeof(GetRuleSetsUseCase), typeof(GetUserRuleSetUseCase), typeof(SaveUserRuleSetUseCase),
-            typeof(GetStartupRouteUseCase), typeof(InitializeCustomerStoreUseCase), typeof(SearchCustomersUseCase),
-            typeof(CreateCustomerUseCase), typeof(UpdateCustomerUseCase), typeof(CreateReadingSessionUseCase),
-            typeof(ListReadingSessionsUseCase), typeof(ExecuteReadingUseCase), typeof(ExportPdfReportUseCase), typeof(CreateBackupUseCase),
-            typeof(RestoreBackupUseCase), typeof(PolishReadingTextUseCase), typeof(InitializePracticeStoreUseCase),
-            typeof(CreateAppointmentUseCase), typeof(ListAppointmentsUseCase), typeof(GetRevenueSummaryUseCase), typeof(GetMonthlyRevenueUseCase),
-        })
-        {
-            s.AddTransient(t);
-        }
-        s.AddSingleton<ShellViewModel>();
-        Provider = s.BuildServiceProvider();
     }
 
-    public string P(string name) => Path.Combine(Root, name);
+    /// <summary>The container App.ConfigureServices fills, built on first use.</summary>
+    public ServiceProvider Provider => _provider ??= Build();
+    public ShellViewModel Shell => Provider.GetRequiredService<ShellViewModel>();
+    public WpfConfirmationDialog Confirm => (WpfConfirmationDialog)Provider.GetRequiredService<IConfirmationDialog>();
+    public WpfSaveLocationPicker Picker => (WpfSaveLocationPicker)Provider.GetRequiredService<ISaveLocationPicker>();
+
+    /// <summary>A file of the program's own folder (NumerologyAppPlatform.LocalAppDataRoot under this HOME).</summary>
+    public string P(string name) => Path.Combine(NumerologyAppPlatform.LocalAppDataRoot, name);
+    public string Out(string name) => Path.Combine(Root, name);
+    public string Docs(string folder) => Path.Combine(Out("home/Documents"), "NumerologyPro", folder);
+
+    private ServiceProvider Build()
+    {
+        var services = new ServiceCollection();
+        typeof(App).GetMethod("ConfigureServices", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [services]);
+        var provider = services.BuildServiceProvider();
+        ((WpfSaveLocationPicker)provider.GetRequiredService<ISaveLocationPicker>()).Folder = Out("out");
+        return provider;
+    }
+
+    /// <summary>Starts App with the arguments; gives its exit code (null when it showed its window) and its services.</summary>
+    public (int? Code, IServiceProvider Services) Run(params string[] args)
+    {
+        var app = new App();
+        _apps.Add(app);
+        var code = app.Start(args);
+        return (code, (IServiceProvider)typeof(App).GetField("_serviceProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(app)!);
+    }
 
     public void Dispose()
     {
-        Provider.Dispose();
-        Environment.SetEnvironmentVariable("NUMEROLOGY_PRO_DATA_DIR", _previousDataDir);
+        _apps.ForEach(a => a.Exit());
+        _provider?.Dispose();
+        Environment.SetEnvironmentVariable("HOME", _home);
+        Environment.SetEnvironmentVariable("NUMEROLOGY_PRO_DATA_DIR", _dataDir);
+        PremiumReadingLibrary.Enabled = false;
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(Root, true); } catch (IOException) { }
-    }
-
-    public sealed class TestDialogs : IConfirmationDialog, ISaveLocationPicker
-    {
-        public bool Answer { get; set; } = true;
-        public string? Folder { get; set; }
-        public List<string> Asked { get; } = [];
-        public bool Confirm(string title, string message) { Asked.Add(title); return Answer; }
-        public string? PickFolder(string title, string? initialFolder) { Asked.Add(title); return Folder; }
     }
 }

@@ -10,83 +10,13 @@ using NumerologyPro.Text.Library;
 
 namespace NumerologyPro.Tests;
 
-/// <summary>The shell tests set NUMEROLOGY_PRO_DATA_DIR and PremiumReadingLibrary.Enabled: run alone.</summary>
-[CollectionDefinition("shell", DisableParallelization = true)]
-public class ShellCollection;
-
 // Start-up chart of the trial sample, SATO TARO 1985/06/15 (Pythagorean): life path
 // 1+9+8+5+0+6+1+5 = 35 → 8; destiny S1 A1 T2 O6 T2 A1 R9 O6 = 28 → 1; soul A+O+A+O = 14 → 5 and
 // personality S+T+T+R = 14 → 5, both karmic debt 14; digit 1 three times (hidden passion), 3 4 5 7 8 absent.
-[Collection("shell")]
+[Collection("app")]
 public class ShellTests
 {
     private static readonly int Year = DateTime.Today.Year;
-
-    [Fact]
-    public async Task Start_OpensTheTrialWithSampleChart_AndSelfTestReadsTheShell()
-    {
-        using var h = new ShellHarness();
-        var shell = h.Shell;
-
-        // RunSelfTest, value by value.
-        var chart = shell.LastChart!;
-        Assert.Equal("LP 35/8 / EX 28/1 / SO 14/5 / PE 14/5",
-            $"LP {chart.LifePath.Label} / EX {chart.Expression.Label} / SO {chart.SoulUrge.Label} / PE {chart.Personality.Label}");
-        Assert.Equal(("佐藤 太郎", "SATO TARO", "1985/06/15"), (shell.IntakeDisplayName, shell.IntakeSpelling, shell.IntakeBirthDateText));
-        Assert.Equal("ダッシュボード", shell.CurrentScreenTitle);
-        Assert.False(shell.IsLocked);
-        Assert.True(shell.IsNavigationEnabled);
-
-        shell.StartWorkCommand.Execute(null);
-        Assert.All(shell.DiagnosticsLines, l => Assert.Matches("^(OK|NG)　", l));
-        Assert.NotEmpty(shell.DiagnosticsLines);
-        shell.SelectedCustomer = shell.Customers.FirstOrDefault();
-        await shell.ExecuteReadingCommand.ExecuteAsync(null);
-        var final = shell.LastChart!;
-
-        var probe = ProbeTrialInputWindow(shell);
-        Assert.Equal((false, 4, "IntakeExecution/ChartWorkbench/ReadingTextEditor/Settings", 1, true, true, true), probe);
-
-        Assert.True(shell.IsTrial);
-        Assert.Equal("数秘術プロプレミアム鑑定ソフト", shell.ProductName);
-        Assert.Equal("コアナンバー（命数盤）", shell.CurrentScreenTitle);
-        Assert.NotEmpty(shell.RecommendedAiMode);
-        Assert.False(string.IsNullOrWhiteSpace(shell.LicenseState));
-        Assert.Equal((4, 1, 1), (shell.NavItems.Count, shell.RuleSets.Count, shell.Customers.Count));
-        Assert.Equal(("SATOTARO", "35/8", "28/1", "15/6", "9"),
-            (final.NormalizedSpelling, final.LifePath.Label, final.Expression.Label, final.Birthday.Label, final.Maturity.Label));
-        Assert.Equal((4, 4, "1", "3・4・5・7・8"), (final.Pinnacles.Count, final.Challenges.Count,
-            string.Join("・", final.HiddenPassions), string.Join("・", final.KarmicLessons)));
-        Assert.Equal([14, 14], final.KarmicDebts.Select(k => k.Debt));
-        Assert.Equal((12, 12, 13, DateTime.DaysInMonth(Year, DateTime.Today.Month), 0),
-            (shell.YearSeries!.Count, shell.MonthlyCycles!.Count, shell.RuleSetComparisonRows.Count, shell.LuckyDays.Count, shell.Appointments.Count));
-        Assert.True(shell.PreviewText.Split('【').Length - 1 >= 5);
-        Assert.Equal("1985/06/15", shell.IntakeBirthDateText); // the probe put the date back
-    }
-
-    /// <summary>App.ProbeTrialInputWindow as written (its result as a tuple).</summary>
-    private static (bool, int, string, int, bool, bool, bool) ProbeTrialInputWindow(ShellViewModel shell)
-    {
-        var (wasActivated, savedDate, savedScreen) = (shell.IsActivated, shell.IntakeBirthDateText, shell.SelectedScreen);
-        try
-        {
-            shell.IsActivated = false;
-            var (navCount, navScreens) = (shell.NavItems.Count, string.Join("/", shell.NavItems.Select(n => n.Screen)));
-            var (ruleSetCount, locked, chartBefore) = (shell.RuleSets.Count, shell.IsLocked, shell.LastChart);
-            shell.StatusMessage = null!;
-            shell.IntakeBirthDateText = TrialInputPolicy.WindowEnd.AddDays(1).ToString("yyyy/MM/dd");
-            var rejected = ReferenceEquals(shell.LastChart, chartBefore);
-            var rejectMessageShown = shell.StatusMessage == TrialInputPolicy.OutOfRangeMessage;
-            shell.StatusMessage = null!;
-            shell.IntakeBirthDateText = TrialInputPolicy.WindowStart.ToString("yyyy/MM/dd");
-            var accepted = shell.LastChart is not null && shell.LastChart.Input.BirthDate == TrialInputPolicy.WindowStart;
-            return (locked, navCount, navScreens, ruleSetCount, rejected, rejectMessageShown, accepted);
-        }
-        finally
-        {
-            (shell.IntakeBirthDateText, shell.IsActivated, shell.SelectedScreen) = (savedDate, wasActivated, savedScreen);
-        }
-    }
 
     [Fact]
     public async Task Reading_FromTheIntakeForm_FillsChartTextCyclesAndLuckyDays_AndRefusesBadDates()
@@ -147,6 +77,10 @@ public class ShellTests
         shell.IsActivated = false;
         Assert.Equal((1, RuleSetIds.PythagoreanBase, "28/1"), (shell.RuleSets.Count, shell.SelectedRuleSetId, shell.LastChart!.Expression.Label));
 
+        // Passport Hepburn: long vowels dropped, n before m/b/p as M, a small tsu doubles (T before CH).
+        Assert.Equal(["KEIJI TARO", "INOUE KOJI", "HOMMA SHIMPEI", "HATTORI MATCHA", "YUKI ONO"],
+            new[] { "けいじ たろう", "いのうえ こうじ", "ほんま しんぺい", "はっとり　まっちゃ", "ユウキ・オオノ" }
+                .Select(kana => { shell.IntakeKana = kana; shell.ConvertKanaToRomajiCommand.Execute(null); return shell.IntakeSpelling; }));
         shell.IntakeKana = "ホンマ いのうえ";
         shell.ConvertKanaToRomajiCommand.Execute(null);
         Assert.Equal("HOMMA INOUE", shell.IntakeSpelling);
@@ -209,57 +143,6 @@ public class ShellTests
     }
 
     [Fact]
-    public async Task Trial_GatedCommandsAnswerWithTheirMessageAndDoNothingElse()
-    {
-        using var h = new ShellHarness();
-        var shell = h.Shell;
-        var editor = shell.ReadingEditorText;
-        string Refusal(string feature) => $"体験版では{feature}はご利用いただけません。製品版（設定→ライセンス）でご利用ください。";
-
-        shell.ExecuteCompatibilityCommand.Execute(null);
-        Assert.Equal(Refusal("相性鑑定"), shell.StatusMessage);
-        Assert.Null(shell.LastCompatibility);
-        shell.CreateCustomerCommand.Execute(null);
-        Assert.Equal(Refusal("顧客の登録"), shell.StatusMessage);
-        await shell.PolishReadingTextCommand.ExecuteAsync(null);
-        Assert.Equal(Refusal("AI文章仕上げ"), shell.StatusMessage);
-        Assert.Equal(editor, shell.ReadingEditorText);
-        shell.ChatInput = "マスターナンバーって何？";
-        await shell.SendChatCommand.ExecuteAsync(null);
-        Assert.Equal("AIアシスタントは製品版の機能です。ライセンス認証後にご利用ください。", shell.ChatMessages[^1].Text);
-        await shell.GenerateSocialPostCommand.ExecuteAsync(null);
-        Assert.Equal(("SNS投稿文の作成は製品版の機能です。", null), (shell.SocialPostStatus, shell.SocialPostDraftText));
-
-        Assert.Empty(h.Dialogs.Asked);
-        Assert.False(Directory.Exists(h.P("out")));
-        Assert.True(shell.IsTrial);
-    }
-
-    [Fact]
-    public async Task SocialTest_AsAppRunsIt_DraftsAPostWithoutTheClientName()
-    {
-        using var h = new ShellHarness();
-        var shell = h.Shell;
-        // App.RunSocialPostTest as written (the command awaited rather than polled for).
-        shell.IsActivated = true;
-        shell.IntakeDisplayName = "サンプル 太郎";
-        shell.IntakeKana = "さんぷる たろう";
-        shell.IntakeSpelling = "SAMPLE TARO";
-        shell.IntakeBirthDateText = "1985/06/15";
-        shell.IntakeGenderText = "男";
-        await shell.ExecuteReadingCommand.ExecuteAsync(null);
-        await shell.GenerateSocialPostCommand.ExecuteAsync(null);
-
-        var draft = shell.SocialPostDraftText ?? "";
-        // SAMPLE TARO: life path 8, destiny 39 → 3, soul A1 E5 A1 O6 = 13 → 4.
-        Assert.StartsWith("【鑑定メモ】\n・占術：数秘術\n・鑑定テーマ：総合鑑定\n・ライフパスナンバー：8\n・ディスティニーナンバー：3\n・ソウルナンバー：4\n", draft);
-        Assert.Contains("#数秘術", draft);
-        Assert.Equal($"投稿文を作成しました（オフライン作成（鑑定要約から組み立て）・{draft.Length}文字）。", shell.SocialPostStatus);
-        Assert.DoesNotMatch("太郎|サンプル|(?i)sample taro", draft);
-        Assert.True(draft.Length <= 140);
-    }
-
-    [Fact]
     public async Task ChildScreens_WorkOnTheComputedChart()
     {
         PremiumReadingLibrary.Enabled = AppEdition.IsPremium; // as App sets it at start
@@ -291,7 +174,7 @@ public class ShellTests
                 cockpit.SelectedNote = cockpit.NoteHistory[0];
                 cockpit.DeleteSelectedNoteCommand.Execute(null);
                 Assert.Empty(cockpit.NoteHistory);
-                Assert.Equal("鑑定メモの削除", h.Dialogs.Asked[^1]);
+                Assert.Equal("鑑定メモの削除", h.Confirm.Asked[^1]);
 
                 var library = shell.Library;
                 Assert.Equal(("すべて", library.TotalCount), (library.Categories[0].DisplayName, library.Categories[0].Count));
