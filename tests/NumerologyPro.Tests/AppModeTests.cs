@@ -21,7 +21,7 @@ using NumerologyPro.Rulesets;
 using NumerologyPro.Desktop;
 using NumerologyPro.Presentation.Navigation;
 using NumerologyPro.Presentation.ViewModels;
-using UglyToad.PdfPig;
+using static NumerologyPro.Tests.PdfTests;
 
 namespace NumerologyPro.Tests;
 
@@ -34,14 +34,8 @@ public sealed class AppModeTests : IDisposable
 
     private static JsonElement Json(string path) => JsonDocument.Parse(File.ReadAllText(path)).RootElement;
     private static string V(JsonElement e, string name) => e.GetProperty(name).ToString();
+    private static string Of(JsonElement e, params string[] names) => string.Join("|", names.Select(n => V(e, n)));
     private static DateTimeOffset Local(DateOnly day, int hour) => new(day.ToDateTime(new TimeOnly(hour, 0)));
-
-    /// <summary>Each page's text with spaces removed, so wrapped or spaced words still match.</summary>
-    internal static string[] Pages(string path)
-    {
-        using var pdf = PdfDocument.Open(path);
-        return pdf.GetPages().Select(p => string.Concat(p.Text.Where(c => !char.IsWhiteSpace(c)))).ToArray();
-    }
 
     private static string PdfText(string path) => string.Concat(Pages(path));
 
@@ -67,36 +61,34 @@ public sealed class AppModeTests : IDisposable
     [Fact]
     public void SelfTest_ReportsTheTrialStart_AndADataFolderItCannotWrite()
     {
-        var h = _h;
-        File.Delete(h.P("app-state.json")); // a first start
+        File.Delete(_h.P("app-state.json")); // a first start
         // A folder below a plain file cannot be created, even for root: the shell still starts and
         // its first-run diagnostics name the folder.
-        File.WriteAllText(h.Out("blocker"), "");
-        Environment.SetEnvironmentVariable("NUMEROLOGY_PRO_DATA_DIR", h.Out("blocker/data"));
-        var (code, app) = h.Run("--self-test", h.Out("blocked.json"));
-        Assert.Equal((0, "PASS"), (code, V(Json(h.Out("blocked.json")), "Result")));
+        File.WriteAllText(_h.Out("blocker"), "");
+        Environment.SetEnvironmentVariable("NUMEROLOGY_PRO_DATA_DIR", _h.Out("blocker/data"));
+        var (code, app) = _h.Run("--self-test", _h.Out("blocked.json"));
+        Assert.Equal((0, "PASS"), (code, V(Json(_h.Out("blocked.json")), "Result")));
         Assert.Contains(app.GetRequiredService<ShellViewModel>().DiagnosticsLines, l => l.StartsWith("NG　データフォルダ：書き込みできません"));
-        Assert.False(new JsonAppStateStore(h.P("app-state.json")).Load().FirstRunCompleted);
+        Assert.False(new JsonAppStateStore(_h.P("app-state.json")).Load().FirstRunCompleted);
 
-        Environment.SetEnvironmentVariable("NUMEROLOGY_PRO_DATA_DIR", h.Out("data"));
-        (code, app) = h.Run("--self-test", h.Out("self.json"));
-        var r = Json(h.Out("self.json"));
-        string Of(params string[] names) => string.Join("|", names.Select(n => V(r, n)));
+        Environment.SetEnvironmentVariable("NUMEROLOGY_PRO_DATA_DIR", _h.Out("data"));
+        (code, app) = _h.Run("--self-test", _h.Out("self.json"));
+        var r = Json(_h.Out("self.json"));
         Assert.Equal(0, code);
         Assert.Equal("True|1985/01/01〜1985/12/31|初回起動・自動診断|False|LP 35/8 / EX 28/1 / SO 14/5 / PE 14/5",
-            Of("IsTrialAtStartup", "TrialWindow", "StartupScreen", "StartupNavEnabled", "StartupCoreNumbers"));
+            Of(r, "IsTrialAtStartup", "TrialWindow", "StartupScreen", "StartupNavEnabled", "StartupCoreNumbers"));
         // The trial probe's screens and rule sets (its date checks race the reading App starts without awaiting it).
         Assert.Equal("False|4|IntakeExecution/ChartWorkbench/ReadingTextEditor/Settings|1",
-            Of("TrialIsLocked", "TrialNavCount", "TrialNavScreens", "TrialRuleSetCount"));
+            Of(r, "TrialIsLocked", "TrialNavCount", "TrialNavScreens", "TrialRuleSetCount"));
         Assert.Equal("数秘術プロプレミアム鑑定ソフト|ライセンス未認証（体験版）です。|4|1|1|4",
-            Of("ProductName", "LicenseState", "NavCount", "RuleSetCount", "CustomerCount", "DiagnosticsCount"));
+            Of(r, "ProductName", "LicenseState", "NavCount", "RuleSetCount", "CustomerCount", "DiagnosticsCount"));
         Assert.Equal("True|SATOTARO|35/8|28/1|14/5|14/5|15/6|9|4|4|1|3・4・5・7・8|ソウル14・パーソナリティ14|12|12|0",
-            Of("ReadingExecuted", "Spelling", "LifePath", "Expression", "SoulUrge", "Personality", "Birthday", "Maturity", "PinnacleCount",
+            Of(r, "ReadingExecuted", "Spelling", "LifePath", "Expression", "SoulUrge", "Personality", "Birthday", "Maturity", "PinnacleCount",
                "ChallengeCount", "HiddenPassions", "KarmicLessons", "KarmicDebts", "YearSeriesCount", "MonthlyCycleCount", "AppointmentCount"));
         var shell = app.GetRequiredService<ShellViewModel>();
         Assert.All(shell.DiagnosticsLines, l => Assert.StartsWith("OK　", l));
         Assert.Equal("1985/06/15", shell.IntakeBirthDateText); // the probe put the date back
-        Assert.True(new JsonAppStateStore(h.P("app-state.json")).Load().FirstRunCompleted);
+        Assert.True(new JsonAppStateStore(_h.P("app-state.json")).Load().FirstRunCompleted);
     }
 
     [Fact]
@@ -144,7 +136,7 @@ public sealed class AppModeTests : IDisposable
         Assert.StartsWith("【鑑定メモ】\n・占術：数秘術\n・鑑定テーマ：総合鑑定\n・ライフパスナンバー：8\n・ディスティニーナンバー：3\n・ソウルナンバー：4\n", draft);
         Assert.EndsWith("\n詳しい鑑定はお気軽にご相談ください。\n#数秘術 #数秘術鑑定 #占い", draft);
         Assert.Equal($"投稿文を作成しました（オフライン作成（鑑定要約から組み立て）・{draft.Length}文字）。", V(social, "SocialPostStatus"));
-        Assert.Equal("False|False|False", string.Join("|", new[] { "DraftContainsSampleGivenName", "DraftContainsSampleSurname", "DraftContainsSampleSpelling" }.Select(n => V(social, n))));
+        Assert.Equal("False|False|False", Of(social, "DraftContainsSampleGivenName", "DraftContainsSampleSurname", "DraftContainsSampleSpelling"));
     }
 
     [Fact]
@@ -288,7 +280,7 @@ public sealed class AppModeTests : IDisposable
         new JsonMailTemplateStore(_h.P("mail-templates.json")).Save(new MailTemplateSet { Greeting = "{customerName} 様　{category}のご鑑定です。" });
         var (code, pdf) = Export("mail", "*.pdf", "--export-mail-draft", "--chars", "800", "--theme", "仕事運");
         var r = Json(_h.Out("mail/mail-draft-result.json"));
-        Assert.Equal((0, "work|仕事|720|880|True"), (code, string.Join("|", new[] { "CategoryId", "CategoryLabel", "LowerBound", "UpperBound", "WithinBounds" }.Select(n => V(r, n)))));
+        Assert.Equal((0, "work|仕事|720|880|True"), (code, Of(r, "CategoryId", "CategoryLabel", "LowerBound", "UpperBound", "WithinBounds")));
         var headings = r.GetProperty("UsedHeadings").EnumerateArray().Select(e => e.GetString()!).ToList();
         Assert.Equal("【総合所見（仕事）】", headings[0]);
         Assert.StartsWith("【仕事の深掘り①", headings[1]);
@@ -303,14 +295,14 @@ public sealed class AppModeTests : IDisposable
     {
         var (code, pdf) = Export("kit1", "*.pdf", "--export-lecturer-kit", "--level", "beginner");
         var r = Json(_h.Out("kit1/lecturer-kit-pdf-result.json"));
-        Assert.Equal((0, "Beginner|4|2|3|5"), (code, string.Join("|", new[] { "Level", "StepCount", "MaskedStepCount", "QuizCount", "FaqCount" }.Select(n => V(r, n)))));
+        Assert.Equal((0, "Beginner|4|2|3|5"), (code, Of(r, "Level", "StepCount", "MaskedStepCount", "QuizCount", "FaqCount")));
         var text = PdfText(pdf);
         Assert.Contains("1985年6月15日生まれ・男性", text);
         Assert.DoesNotMatch("SAMPLE|サンプル", text);
 
         (code, pdf) = Export("kit2", "*.pdf", "--export-lecturer-kit", "--level", "中級");
         r = Json(_h.Out("kit2/lecturer-kit-pdf-result.json"));
-        Assert.Equal((0, "Intermediate|7|4|6|10"), (code, string.Join("|", new[] { "Level", "StepCount", "MaskedStepCount", "QuizCount", "FaqCount" }.Select(n => V(r, n)))));
+        Assert.Equal((0, "Intermediate|7|4|6|10"), (code, Of(r, "Level", "StepCount", "MaskedStepCount", "QuizCount", "FaqCount")));
         Assert.Contains("手順7", PdfText(pdf));
     }
 
@@ -323,7 +315,7 @@ public sealed class AppModeTests : IDisposable
         var (code, pdf) = Export("follow", "*.pdf", "--export-followup", "--months", "3");
 
         var r = Json(_h.Out("follow/followup-dashboard-result.json"));
-        Assert.Equal((0, "2|1|1"), (code, string.Join("|", new[] { "CustomerCount", "SkippedCustomerCount", "FollowUpTargetCount" }.Select(n => V(r, n)))));
+        Assert.Equal((0, "2|1|1"), (code, Of(r, "CustomerCount", "SkippedCustomerCount", "FollowUpTargetCount")));
         Assert.Equal("佐藤 次郎", r.GetProperty("SkippedCustomerNames")[0].GetString());
         var events = r.GetProperty("Letters")[0].GetProperty("Events").EnumerateArray().ToList();
         Assert.Contains(events, e => (V(e, "Date"), V(e, "Kind"), V(e, "Title")) == (birthday.ToString("yyyy-MM-dd"), "誕生日", "40歳の誕生日"));
@@ -359,8 +351,7 @@ public sealed class AppModeTests : IDisposable
     public void TextReport_IsTheShellsReadingInRtf()
     {
         var (code, rtf) = Export("text", "*.rtf", "--export-text", "--format", "rtf");
-        Assert.Equal((0, "Rtf", "RTF（Word）形式で鑑定書を書き出しました。"),
-            (code, V(Json(_h.Out("text/text-export-result.json")), "Format"), V(Json(_h.Out("text/text-export-result.json")), "Message")));
+        Assert.Equal((0, "Rtf|RTF（Word）形式で鑑定書を書き出しました。"), (code, Of(Json(_h.Out("text/text-export-result.json")), "Format", "Message")));
         var raw = File.ReadAllBytes(rtf);
         Assert.All(raw, b => Assert.True(b < 0x80));
         var text = Regex.Replace(Encoding.ASCII.GetString(raw), @"\\u(-?\d+)\?", m => ((char)(short)int.Parse(m.Groups[1].Value)).ToString());
@@ -409,7 +400,7 @@ public sealed class AppModeTests : IDisposable
         var (code, _) = _h.Run("--export-batch", _h.Out("batch"), "--kinds", "差分レポート,MonthlyDeepReportPdf", "--year", "2025");
 
         var r = Json(_h.Out("batch/batch-summary.json"));
-        Assert.Equal((0, "3|2|1|4|0"), (code, string.Join("|", new[] { "CustomerCount", "TargetCount", "SkippedCount", "GeneratedCount", "ErrorCount" }.Select(n => V(r, n)))));
+        Assert.Equal((0, "3|2|1|4|0"), (code, Of(r, "CustomerCount", "TargetCount", "SkippedCount", "GeneratedCount", "ErrorCount")));
         Assert.Equal(["DiffReportPdf", "MonthlyDeepReportPdf"], r.GetProperty("Kinds").EnumerateArray().Select(e => e.GetString()));
         Assert.Equal("佐藤 次郎", r.GetProperty("SkippedNames")[0].GetString());
         var written = r.GetProperty("Generated").EnumerateArray().Select(e => (Name: V(e, "DisplayName"), Path: V(e, "OutputPath"))).ToList();

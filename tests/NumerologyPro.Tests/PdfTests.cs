@@ -44,7 +44,7 @@ public sealed class PdfTests : IDisposable
     private string Dir(string name) => Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
 
     /// <summary>Each page's text with spaces removed, so wrapped or spaced words still match.</summary>
-    private static string[] Pages(string path)
+    internal static string[] Pages(string path)
     {
         using var pdf = PdfDocument.Open(path);
         return pdf.GetPages().Select(p => string.Concat(p.Text.Where(c => !char.IsWhiteSpace(c)))).ToArray();
