@@ -779,7 +779,16 @@ public partial class App : System.Windows.Application
         var dir = Path.GetFullPath(outputDirectory);
         Directory.CreateDirectory(dir);
 
-        var kinds = PremiumBatchKinds.Parse(kindsText);
+        IReadOnlyList<PremiumBatchKind> kinds;
+        try
+        {
+            kinds = PremiumBatchKinds.Parse(kindsText);
+        }
+        catch (ArgumentException ex)
+        {
+            Console.Error.WriteLine(ex.Message);
+            return false;
+        }
 
         var now = DateTime.Now;
         var year = int.TryParse(yearText, out var y) ? y : now.Year;

@@ -397,6 +397,8 @@ public sealed class AppModeTests : IDisposable
         await Customer("掲示 太郎", "けいじ たろう", new(1990, 5, 12));
         await Customer("掲示 花子", "けいじ はなこ", new(1990, 8, 10));
         await Customer("佐藤 次郎", "さとう じろう", default);
+        Assert.Equal(1, _h.Run("--export-batch", _h.Out("typo"), "--kinds", "foo").Code);
+        Assert.Empty(Directory.GetFiles(_h.Out("typo"), "*.pdf", SearchOption.AllDirectories));
         var (code, _) = _h.Run("--export-batch", _h.Out("batch"), "--kinds", "差分レポート,MonthlyDeepReportPdf", "--year", "2025");
 
         var r = Json(_h.Out("batch/batch-summary.json"));
