@@ -53,7 +53,7 @@ public sealed class CompatibilityReadingTextGenerator : ICompatibilityReadingTex
         sb.AppendLine(
             $"人生の歩き方を示すライフパスは、{nameA}様が{chartA.LifePath.Label}、{nameB}様が{chartB.LifePath.Label}です。" +
             "ライフパス同士の関係は、コアナンバー比較の中で最も重視される要素です。" +
-            (overall is null ? "" : $" 総合スコアはおよそ{overall.Score}点（{overall.Comment}）です。"));
+            (overall is null ? "" : $" 総合スコアはおよそ{overall.Score}点（{GradeOf(overall.Score)}）です。"));
         sb.AppendLine();
 
         // Pair readings are written only while the premium library is enabled; otherwise the

@@ -206,11 +206,11 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
                     }
                 }
             }
-            // This closing line is written whenever the section is, even if only karmic debts
-            // triggered it. Distinct means two masters with the same value print their reduced
-            // digit only once.
-            sb.AppendLine("マスターナンバーは「優れている」ではなく「振れ幅が大きい」数です。疲れたときは1桁に還元した数（" +
-                          string.Join("・", masters.Select(m => NumberReducer.ReduceToSingleDigit(m.Item2.Value)).Distinct()) + "）の堅実さに戻って構いません。");
+            // This closing line is written only when a core number is a master. Distinct means two
+            // masters with the same value print their reduced digit only once.
+            if (masters.Count > 0)
+                sb.AppendLine("マスターナンバーは「優れている」ではなく「振れ幅が大きい」数です。疲れたときは1桁に還元した数（" +
+                              string.Join("・", masters.Select(m => NumberReducer.ReduceToSingleDigit(m.Item2.Value)).Distinct()) + "）の堅実さに戻って構いません。");
             sb.AppendLine();
         }
 
@@ -339,7 +339,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
 
         // ---- 免責 ----
         sb.AppendLine("【本書の位置づけ・免責】");
-        sb.AppendLine("本鑑定はピタゴラス式数秘術に基づく傾向の整理であり、将来の結果を保証するものではありません。" +
+        sb.AppendLine($"本鑑定は{(chart.Profile.LetterMap == LetterMapMode.Chaldean ? "カルデア式" : "ピタゴラス式")}数秘術に基づく傾向の整理であり、将来の結果を保証するものではありません。" +
                       "マスターナンバーの扱い・Yの判定・ライフパスの算法・つづりの取り方は流派により異なり、本書は選択した流派の規則で計算しています。" +
                       "医療・法律・税務・投資など専門領域の判断は、必ず各分野の専門家へご相談ください。");
 

@@ -1703,20 +1703,21 @@ public partial class App : System.Windows.Application
         shell.StartWorkCommand.Execute(null);
 
         shell.SelectedCustomer = shell.Customers.FirstOrDefault();
-        shell.ExecuteReadingCommand.Execute(null);
-        for (var i = 0; i < 50 && string.IsNullOrEmpty(shell.PreviewText); i++)
+        // The reading is awaited, so the probe below and the result see its outcome.
+        Task.Run(async () =>
         {
-            Thread.Sleep(100);
-        }
+            await shell.ExecuteReadingCommand.ExecuteAsync(null);
+        }).GetAwaiter().GetResult();
 
         var chartFinal = shell.LastChart;
 
         // トライアルの日付枠の境界を実際に入力させて検証する（資格・入力日付・画面は検証後に戻す）
         var trialProbe = ProbeTrialInputWindow(shell);
 
+        var readingExecuted = chartFinal is not null && !string.IsNullOrEmpty(shell.PreviewText);
         var result = new
         {
-            Result = "PASS",
+            Result = readingExecuted && trialProbe is { RejectsOutOfRange: true, RejectMessageShown: true, AcceptsInRange: true } ? "PASS" : "FAIL",
             IsTrialAtStartup = shell.IsTrial,
             TrialWindow = $"{FortuneKit.Licensing.TrialInputPolicy.WindowStart:yyyy/MM/dd}〜{FortuneKit.Licensing.TrialInputPolicy.WindowEnd:yyyy/MM/dd}",
             TrialIsLocked = trialProbe.IsLocked,
@@ -1742,7 +1743,7 @@ public partial class App : System.Windows.Application
             StartupNavEnabled = navEnabled,
             ScreenAfterReading = shell.CurrentScreenTitle,
 
-            ReadingExecuted = chartFinal is not null && !string.IsNullOrEmpty(shell.PreviewText),
+            ReadingExecuted = readingExecuted,
             Spelling = chartFinal?.NormalizedSpelling,
             LifePath = chartFinal?.LifePath.Label,
             Expression = chartFinal?.Expression.Label,

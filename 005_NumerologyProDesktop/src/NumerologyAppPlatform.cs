@@ -54,10 +54,38 @@ internal static class NumerologyAppPlatform
         var dataDirectory = string.IsNullOrWhiteSpace(dataDirectoryOverride) ? Path.Combine(LocalAppDataRoot, "Data") : dataDirectoryOverride.Trim();
         var databasePath = Path.Combine(dataDirectory, "numerology-pro.db");
         var key = Environment.GetEnvironmentVariable("NUMEROLOGY_PRO_DB_KEY");
-        // Without NUMEROLOGY_PRO_DB_KEY the key is derived, so the same account on the same PC
-        // always gets the same key, and another account or PC gets a different one.
-        var databaseKey = string.IsNullOrWhiteSpace(key) ? DeriveLocalDevelopmentKey() : key.Trim();
+        // Without NUMEROLOGY_PRO_DB_KEY the key is a random one kept in database.key under
+        // LocalAppDataRoot, so the database file alone cannot be opened elsewhere.
+        var databaseKey = string.IsNullOrWhiteSpace(key) ? LoadOrCreateLocalKey(databasePath) : key.Trim();
         return new SqliteDataOptions(databasePath, databaseKey);
+    }
+
+    private static string LoadOrCreateLocalKey(string databasePath)
+    {
+        var keyPath = Path.Combine(LocalAppDataRoot, "database.key");
+        if (File.Exists(keyPath))
+        {
+            return File.ReadAllText(keyPath).Trim();
+        }
+
+        // A database made before database.key existed was keyed by DeriveLocalDevelopmentKey, so
+        // it and its backups keep that key; so does a new one when the key file cannot be written.
+        if (File.Exists(databasePath))
+        {
+            return DeriveLocalDevelopmentKey();
+        }
+
+        var created = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+        try
+        {
+            Directory.CreateDirectory(LocalAppDataRoot);
+            File.WriteAllText(keyPath, created);
+            return created;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return DeriveLocalDevelopmentKey();
+        }
     }
 
     private static string DeriveLocalDevelopmentKey()

@@ -77,7 +77,7 @@ public sealed class AppModeTests : IDisposable
         Assert.Equal(0, code);
         Assert.Equal("True|1985/01/01〜1985/12/31|初回起動・自動診断|False|LP 35/8 / EX 28/1 / SO 14/5 / PE 14/5",
             Of(r, "IsTrialAtStartup", "TrialWindow", "StartupScreen", "StartupNavEnabled", "StartupCoreNumbers"));
-        // The trial probe's screens and rule sets (its date checks race the reading App starts without awaiting it).
+        // The trial probe's screens and rule sets (its date checks go into Result).
         Assert.Equal("False|4|IntakeExecution/ChartWorkbench/ReadingTextEditor/Settings|1",
             Of(r, "TrialIsLocked", "TrialNavCount", "TrialNavScreens", "TrialRuleSetCount"));
         Assert.Equal("数秘術プロプレミアム鑑定ソフト|ライセンス未認証（体験版）です。|4|1|1|4",

@@ -152,7 +152,7 @@ public sealed class ApplicationTests : IDisposable
         Assert.Equal(new[] { "【総合所見】", "【ライフパス】", "【ソウル】", "【恋愛】", "【結婚】", "【仕事・協力】", "【つきあい方のヒント】", "【本書の位置づけ・免責】" }, Headings(text));
         Assert.Contains("掲示 太郎 と 掲示 花子 の相性は 60 点（コアナンバー比較の参考値）。ライフパスが補完の組合せ（9と1）。足りない部分を補い合って引き合う。", text);
         Assert.Contains("掲示 太郎様（ライフパス27/9）と掲示 花子様（ライフパス28/1）のコアナンバーを比較し、総合相性はおよそ60点（普通）です。", text);
-        Assert.Contains("総合スコアはおよそ60点（工夫次第で安定する相性）です。", text);
+        Assert.Contains("総合スコアはおよそ60点（普通）です。", text);
         Assert.Contains("掲示 太郎様が30/3、掲示 花子様が8です。", text);
         Assert.Contains("恋愛・結婚の相性はおよそ60点（普通）。", text);
         Assert.Contains("家庭・生活の相性はおよそ58点（普通）。", text);
@@ -227,6 +227,12 @@ public sealed class ApplicationTests : IDisposable
         store.Save("C1", new SpellingRecord("KEIJI TAROU", ""));
         Assert.Equal(new SpellingRecord("KEIJI TAROU", ""), new JsonSpellingStore(path).Load("C1"));
         Assert.Contains("\"romanSpelling\": \"HANAKO\"", File.ReadAllText(path));
+
+        // A file with one malformed entry is left as it is: the save fails and no spelling is lost.
+        File.WriteAllText(path, File.ReadAllText(path).Replace("\"HANAKO\"", "5"));
+        var damaged = File.ReadAllText(path);
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => store.Save("C3", new SpellingRecord("LYNN", "")));
+        Assert.Equal(damaged, File.ReadAllText(path));
     }
 
     [Fact]

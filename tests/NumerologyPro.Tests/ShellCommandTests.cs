@@ -123,6 +123,12 @@ public sealed class ShellCommandTests : IDisposable
         Assert.Equal(Docs("Exports"), Path.GetDirectoryName(json));
         Assert.Equal(["山田 花子", "1985-03-09", "35/8", "41/5", "11", "30/3"],
             new[] { "DisplayName", "BirthDate", "LifePath", "Expression", "SoulUrge", "Personality" }.Select(k => root.GetProperty(k).GetString()));
+        _s.UniversalCalendarMonthText = "20255/03";
+        _s.RefreshUniversalCalendarCommand.Execute(null);
+        Assert.Equal("対象月は yyyy/MM の形式で入力してください。", _s.UniversalCalendarStatus);
+        _s.LuckyMonthText = "20255/03";
+        _s.RefreshLuckyDaysCommand.Execute(null);
+        Assert.Equal((today.Year, today.Month), (_s.LuckyDays[0].Date.Year, _s.LuckyDays[0].Date.Month)); // the current month instead
         _s.UniversalCalendarMonthText = "2025/03";
         _s.RefreshUniversalCalendarCommand.Execute(null);
         Assert.StartsWith("2025年3月　世界年（UY）9／世界月（UM）12/3（", _s.UniversalCalendarStatus); // 2025 → 9; 9+3 = 12/3
@@ -207,6 +213,10 @@ public sealed class ShellCommandTests : IDisposable
         _h.Picker.Folder = _h.Out("backups");
         _s.CreateBackupCommand.Execute(null);
         var file = _s.BackupStatus.Split("バックアップを作成しました：")[1];
+        // The database key is a random one kept in database.key, not one made from the account and PC names.
+        var key = Get<FortuneKit.Data.Sqlite.SqliteDataOptions>().DatabaseKey;
+        Assert.Equal(File.ReadAllText(_h.P("database.key")), key);
+        Assert.NotEqual(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(Environment.UserName + "|" + Environment.MachineName + "|NumerologyPro"))), key);
         Assert.Equal((_h.Out("backups"), "NUMEROLOGY_BACKUP_V1"), (Path.GetDirectoryName(file), Encoding.ASCII.GetString(File.ReadAllBytes(file)[..20])));
         Register(Sakura);
 
@@ -245,6 +255,15 @@ public sealed class ShellCommandTests : IDisposable
         Assert.Equal(Docs("Exports"), Path.GetDirectoryName(written));
         Assert.Equal(("氏名,かな,生年月日,性別,直近テーマ", _s.Customers.Count + 1), (rows[0], rows.Length));
         Assert.Contains("\"田中, 二郎\",たなか じろう,1979/08/01,男,未実行", rows);
+
+        // Born on 1 January and a day whose digits make this year's personal year 1 (節目の年): the year alert shows beside the month one.
+        var next = Path.Combine(_h.Picker.Folder, "customers_next.csv");
+        File.WriteAllText(next, $"氏名,かな,生年月日\n節目 一子,ふしめ かずこ,1990/01/0{9 - DateTime.Now.Year.ToString().Sum(c => c - '0') % 9}\n");
+        File.SetLastWriteTime(next, DateTime.Now.AddMinutes(1));
+        _s.ImportCustomersCsvCommand.Execute(null);
+        var alerts = _s.CycleAlerts.Where(a => a.DisplayName == "節目 一子").Select(a => a.Headline).ToList();
+        Assert.Equal(2, alerts.Count);
+        Assert.Matches(@"^今年はパーソナルイヤー \d+/1（節目の年）$", alerts[1]);
     }
 
     [Fact]

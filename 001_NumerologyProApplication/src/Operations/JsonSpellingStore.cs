@@ -1,7 +1,8 @@
 /*
  * Keeps one SpellingRecord per customer id in a single JSON file. Load and Save both go through
  * ReadAll, which turns the whole file into a dictionary. Save then writes the entire dictionary
- * back after replacing one entry. Nothing is cached between calls, so every call rereads the file.
+ * back after replacing one entry, and writes nothing when the file cannot be read. Nothing is
+ * cached between calls, so every call rereads the file.
  */
 using System.IO;
 using System.Text.Json;
@@ -41,7 +42,7 @@ public sealed class JsonSpellingStore : ISpellingStore
 
     public void Save(string customerId, SpellingRecord record)
     {
-        Dictionary<string, SpellingRecord> all = ReadAll();
+        Dictionary<string, SpellingRecord> all = ReadAll(forSave: true);
         // The indexer replaces any existing record for the same id, where Add would throw on a
         // duplicate key.
         all[customerId] = record;
@@ -55,7 +56,7 @@ public sealed class JsonSpellingStore : ISpellingStore
         File.WriteAllText(_path, JsonSerializer.Serialize(all, Options));
     }
 
-    private Dictionary<string, SpellingRecord> ReadAll()
+    private Dictionary<string, SpellingRecord> ReadAll(bool forSave = false)
     {
         try
         {
@@ -66,9 +67,9 @@ public sealed class JsonSpellingStore : ISpellingStore
             string text = File.ReadAllText(_path);
             return JsonSerializer.Deserialize<Dictionary<string, SpellingRecord>>(text, Options) ?? new Dictionary<string, SpellingRecord>();
         }
-        catch
+        catch when (!forSave)
         {
-            // 破損ファイルを読み捨てて新規扱いにする。
+            // 読み込みでは破損ファイルを空として扱う（保存では上書きせず例外を返す）。
             return new Dictionary<string, SpellingRecord>();
         }
     }

@@ -316,6 +316,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         }
         catch (Exception ex) { PreviewStatus = "プレビュー生成でエラー: " + ex.Message; }
         finally { IsPreviewBusy = false; }
+        // A design chosen while this render ran is drawn again, so the pages follow the status.
+        if (request.DesignThemeId != SelectedDesignThemeId) await RefreshPreviewAsync(_previewKind);
     }
 
     /// <summary>
@@ -506,9 +508,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         if (LastChart is null) return;
         // Accepts "yyyy/MM" or "yyyy-MM", e.g. "2025-07" gives year 2025, month 7.
         var parts = LuckyMonthText.Split('/', '-');
-        // A missing part, non-numeric text or a month outside 1 to 12 falls back to the current
-        // month; the year is not range-checked.
-        if (parts.Length < 2 || !int.TryParse(parts[0], out var y) || !int.TryParse(parts[1], out var m) || m is < 1 or > 12)
+        // A missing part, non-numeric text, a year outside 1 to 9999 or a month outside 1 to 12
+        // falls back to the current month.
+        if (parts.Length < 2 || !int.TryParse(parts[0], out var y) || !int.TryParse(parts[1], out var m) || y is < 1 or > 9999 || m is < 1 or > 12)
         { y = DateTime.Now.Year; m = DateTime.Now.Month; }
         foreach (var d in LuckyDayCalculator.ForMonth(_engine, LastChart, y, m)) LuckyDays.Add(d);
     }

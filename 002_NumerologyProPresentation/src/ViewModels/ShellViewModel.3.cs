@@ -259,7 +259,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
     /// <summary>
     /// Computes each customer's chart for today and for the same day next month and raises an alert
-    /// when the personal month differs, or otherwise when this year's personal year is 1, 9, 11 or
+    /// when the personal month differs, and another when this year's personal year is 1, 9, 11 or
     /// 22.
     /// </summary>
     private void RefreshCycleAlerts()
@@ -289,9 +289,6 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                     CycleAlerts.Add(new CycleAlertItem(c.DisplayName,
                         $"来月パーソナルマンスが {now.PersonalMonth.Label} → {next.PersonalMonth.Label} に変わります",
                         $"{nextMonth.Year}年{nextMonth.Month}月は「{NumberCatalog.Theme(next.PersonalMonth.Value)}」の流れ。フォロー連絡の好機です。"));
-                    // A customer gets at most one alert: a month change wins and skips the year
-                    // check.
-                    continue;
                 }
 
                 if (now.PersonalYear.Value is 1 or 9 or 11 or 22)
@@ -711,10 +708,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             return;
         }
 
-        // The month text may use a slash or hyphen; only the first two parts are read, and the
-        // month must be 1 to 12.
+        // The month text may use a slash or hyphen; only the first two parts are read, the year
+        // must be 1 to 9999 and the month 1 to 12.
         var parts = (UniversalCalendarMonthText ?? "").Split('/', '-');
-        if (parts.Length < 2 || !int.TryParse(parts[0], out var year) || !int.TryParse(parts[1], out var month) || month is < 1 or > 12)
+        if (parts.Length < 2 || !int.TryParse(parts[0], out var year) || !int.TryParse(parts[1], out var month) || year is < 1 or > 9999 || month is < 1 or > 12)
         {
             UniversalCalendarStatus = "対象月は yyyy/MM の形式で入力してください。";
             return;

@@ -64,8 +64,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                     string.IsNullOrWhiteSpace(item.LastReadingTheme) ? "未実行" : item.LastReadingTheme));
             }
         }
-        catch
+        catch (Exception ex)
         {
+            StatusMessage = "顧客一覧の読み込みに失敗しました: " + ex.Message;
         }
 
         // データが無く、かつ診断起動（コマンドライン引数あり）時のみ開発用サンプルを入れる。
