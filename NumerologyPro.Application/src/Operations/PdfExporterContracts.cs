@@ -1,5 +1,5 @@
 /*
- * The PDF exporters' contracts that the shell and App call and 006_NumerologyProPdf implements:
+ * The PDF exporters' contracts that the shell and App call and NumerologyPro.Pdf implements:
  * one interface per report with its request and result records (the universal calendar's and the
  * takujitsu request live in UniversalCalendarPdfService.cs). Each result reports the written file's
  * path, size in bytes, page count read back from the file, creation time and a message.
