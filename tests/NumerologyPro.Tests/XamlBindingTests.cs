@@ -1,6 +1,6 @@
 /*
  * Checks the Desktop part's XAML without WPF (which does not run here): MainWindow.xaml, the views in
- * 005_NumerologyProDesktop/src/Views and the kit's shared views in stubs/FortuneKit.Wpf/Views are read
+ * NumerologyPro.Desktop/src/Views and the kit's shared views in stubs/FortuneKit.Wpf/Views are read
  * as XML, and every {Binding Path} is looked up, segment by segment, among the public properties of
  * the view model it binds to: ShellViewModel at the root (MainWindow's DataContext, inherited by the
  * pages), the property's type below a DataContext="{Binding X}", and the item type of an ItemsSource
@@ -36,7 +36,7 @@ public sealed class XamlBindingTests
     [Fact]
     public void MainWindow_resolves_every_screen_to_a_view_with_its_xaml()
     {
-        var code = File.ReadAllText(Path.Combine(Root, "005_NumerologyProDesktop", "src", "MainWindow.xaml.cs"));
+        var code = File.ReadAllText(Path.Combine(Root, "NumerologyPro.Desktop", "src", "MainWindow.xaml.cs"));
         Assert.All(Enum.GetNames<AppScreen>(), screen => Assert.Contains($"AppScreen.{screen} =>", code));
         var classes = ViewFiles().Select(f => XDocument.Load(f).Root!.Attribute(X + "Class")!.Value.Split('.')[^1]).ToHashSet();
         Assert.All(Regex.Matches(code, @"new (\w+View)\(\)"), m => Assert.Contains(m.Groups[1].Value, classes));
@@ -115,8 +115,8 @@ public sealed class XamlBindingTests
                 ?.GetGenericArguments()[0];
 
     private static IEnumerable<string> ViewFiles() =>
-        new[] { Path.Combine(Root, "005_NumerologyProDesktop", "src", "MainWindow.xaml") }
-            .Concat(Directory.GetFiles(Path.Combine(Root, "005_NumerologyProDesktop", "src", "Views"), "*.xaml"))
+        new[] { Path.Combine(Root, "NumerologyPro.Desktop", "src", "MainWindow.xaml") }
+            .Concat(Directory.GetFiles(Path.Combine(Root, "NumerologyPro.Desktop", "src", "Views"), "*.xaml"))
             .Concat(Directory.GetFiles(Path.Combine(Root, "stubs", "FortuneKit.Wpf", "Views"), "*.xaml"))
             .OrderBy(f => f, StringComparer.Ordinal);
 
