@@ -113,13 +113,13 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
 
         // The page count is read back from the written file because the detail section can flow
         // over several physical pages.
-        int page = PdfPageCounter.Count(path);
+        int pages = PdfPageCounter.Count(path);
         var bytes = new FileInfo(path).Length;
 
         return new FamilyMatrixPdfResult(
             path,
             bytes,
-            page,
+            pages,
             pairs.Count,
             DateTimeOffset.Now,
             $"家族相性マトリクスPDF（{members.Count}名・{pairs.Count}組）を作成しました。");
