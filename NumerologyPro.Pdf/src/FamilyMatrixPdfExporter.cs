@@ -66,9 +66,7 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
         if (memberCount is < 3 or > 6)
             throw new ArgumentOutOfRangeException(
                 nameof(request),
-                $"家族相性マトリクスは3" +
-                $"〜6" +
-                $"名に対応しています（{request.Members.Count}名が指定されました）。");
+                $"家族相性マトリクスは3〜6名に対応しています（{request.Members.Count}名が指定されました）。");
 
         // Ensures the target folder exists before GeneratePdf writes into it. Nothing fails if the
         // folder is already there.
