@@ -95,7 +95,7 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
             members.Select(m => (m.DisplayName, m.Chart)).ToList()).Summary;
 
         // The four Add calls define the page order in the output.
-        var document = QuestPDF.Fluent.Document.Create(container =>
+        var document = Document.Create(container =>
         {
             AddCoverPage(container, ctx, request.FamilyName, members, groupSummary);
             AddMatrixPage(container, ctx, members, pairs);

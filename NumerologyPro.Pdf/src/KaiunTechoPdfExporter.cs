@@ -111,7 +111,7 @@ public sealed class KaiunTechoPdfExporter : IKaiunTechoPdfExporter
 
         // Pages are added in reading order: cover, usage, overview, January through December,
         // closing.
-        var document = QuestPDF.Fluent.Document.Create(container =>
+        var document = Document.Create(container =>
         {
             AddCoverPage(container, ctx, request);
             AddUsagePage(container, ctx);

@@ -27,7 +27,7 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
     /// Engine handed to both the change-timeline builder and the lucky-day calculator, so both
     /// sections are computed by the same engine.
     /// </summary>
-    private NumerologyPro.Core.Services.INumerologyCalculationEngine _engine;
+    private INumerologyCalculationEngine _engine;
     /// <summary>
     /// Font files looked up under resources/fonts beside the application's base directory and
     /// registered under FontName.
@@ -45,9 +45,9 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
     /// </summary>
     private static readonly string[] Weekdays = ["日", "月", "火", "水", "木", "金", "土"];
 
-    public MonthlyDeepReportPdfExporter(NumerologyPro.Core.Services.INumerologyCalculationEngine engine)
+    public MonthlyDeepReportPdfExporter(INumerologyCalculationEngine engine)
     {
-        this._engine = engine;
+        _engine = engine;
     }
 
     public MonthlyDeepReportPdfResult Export(MonthlyDeepReportPdfRequest request)
@@ -73,7 +73,7 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
         // Has no effect when the directory already exists, and it must run before GeneratePdf
         // writes into it.
         Directory.CreateDirectory(request.OutputDirectory);
-        FortuneKit.Pdf.PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
+        PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
         // One context is shared by every page. A missing profile falls back to the default
         // branding, and the two trial strings travel with IsTrial so the shared components can
         // mark trial copies.
@@ -87,8 +87,8 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
         var chart = request.PersonChart;
         // The month bounds are exact calendar days. For 2024 and month 2 this gives 2024-02-01 to
         // 2024-02-29; for 2025 it gives 2025-02-01 to 2025-02-28.
-        var monthStart = new System.DateOnly(request.Year, request.Month, 1);
-        var monthEnd = new System.DateOnly(request.Year, request.Month, DateTime.DaysInMonth(request.Year, request.Month));
+        var monthStart = new DateOnly(request.Year, request.Month, 1);
+        var monthEnd = new DateOnly(request.Year, request.Month, DateTime.DaysInMonth(request.Year, request.Month));
         // The chart's stored personal month is used as is and is not recomputed from
         // request.Year/Month, so the caller must supply a chart that matches the requested month.
         var personalMonth = chart.PersonalMonth;
@@ -105,7 +105,7 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
         var weeks = MonthlyWeekGrouper.GroupByWeek(days);
 
         // Every page is added in this fixed order, so reordering these calls reorders the report.
-        var document = QuestPDF.Fluent.Document.Create(container =>
+        var document = Document.Create(container =>
         {
             AddCoverPage(container, ctx, request, personalMonth, universalMonth, changeEvents.Count);
             AddOverviewPage(container, ctx, request, personalMonth, universalMonth, changeEvents);
