@@ -222,12 +222,11 @@ public sealed class TakujitsuReportPdfExporter : ITakujitsuReportPdfExporter
                         // bottom border, so the five calls below fill the five columns in order.
                         var rowCell = (TableDescriptor desc) =>
                         {
-                            var c = desc.Cell()
+                            return desc.Cell()
                                 .Background(band)
                                 .BorderBottom(0.6f)
                                 .BorderColor(p.Line)
                                 .Padding(3.5f);
-                            return c;
                         };
 
                         // The ja-JP culture makes the ddd part a Japanese weekday abbreviation,
