@@ -53,10 +53,9 @@ public sealed class UniversalCalendarPdfExporter : IUniversalCalendarPdfExporter
             LetterMapMode.Pythagorean, MasterNumberMode.Keep112233, YClassificationMode.AlwaysConsonant,
             LifePathMethod.DigitSumAll, KarmicDebtMode.Detect, BirthdayNumberMode.PreserveMaster,
             PersonalCycleMode.PreserveMaster);
-        var yearEpoch = new DateOnly(request.Year, 1, 1);
         // Only the UniversalYear of this January 1 result is used, on the cover. Month and day
         // values come from separate per-date calls on the month pages.
-        var yearFirst = UniversalNumberCalculator.For(yearEpoch, calcProfile);
+        var yearFirst = UniversalNumberCalculator.For(new DateOnly(request.Year, 1, 1), calcProfile);
 
         var document = Document.Create(container =>
         {
