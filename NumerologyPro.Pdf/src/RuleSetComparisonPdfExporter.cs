@@ -245,10 +245,10 @@ public sealed class RuleSetComparisonPdfExporter : IRuleSetComparisonPdfExporter
 
                         // Values are strings, so the comparison is ordinal and exact: "11" and
                         // "11/2" count as different and are highlighted.
-                        Cell(table, p, zebra, entry.LifePath, entry.LifePath != baseline.LifePath, align: true);
-                        Cell(table, p, zebra, entry.Expression, entry.Expression != baseline.Expression, align: true);
-                        Cell(table, p, zebra, entry.SoulUrge, entry.SoulUrge != baseline.SoulUrge, align: true);
-                        Cell(table, p, zebra, entry.Personality, entry.Personality != baseline.Personality, align: true);
+                        Cell(table, p, zebra, entry.LifePath, entry.LifePath != baseline.LifePath, center: true);
+                        Cell(table, p, zebra, entry.Expression, entry.Expression != baseline.Expression, center: true);
+                        Cell(table, p, zebra, entry.SoulUrge, entry.SoulUrge != baseline.SoulUrge, center: true);
+                        Cell(table, p, zebra, entry.Personality, entry.Personality != baseline.Personality, center: true);
                     }
                 });
 
@@ -308,9 +308,9 @@ public sealed class RuleSetComparisonPdfExporter : IRuleSetComparisonPdfExporter
                         table.Cell().Background(zebra).BorderBottom(0.7f).BorderColor(p.Line).Padding(5)
                             .Text(entry.DisplayName).FontSize(8.8f).SemiBold().FontColor(p.Navy);
 
-                        Cell(table, p, zebra, entry.Birthday, entry.Birthday != baseline.Birthday, align: true);
-                        Cell(table, p, zebra, entry.Maturity, entry.Maturity != baseline.Maturity, align: true);
-                        // Karmic debts stay left-aligned in a smaller font, because align is not
+                        Cell(table, p, zebra, entry.Birthday, entry.Birthday != baseline.Birthday, center: true);
+                        Cell(table, p, zebra, entry.Maturity, entry.Maturity != baseline.Maturity, center: true);
+                        // Karmic debts stay left-aligned in a smaller font, because center is not
                         // passed here and the value may hold several items.
                         Cell(table, p, zebra, entry.KarmicDebts, entry.KarmicDebts != baseline.KarmicDebts, fontSize: 8);
 
@@ -437,7 +437,7 @@ public sealed class RuleSetComparisonPdfExporter : IRuleSetComparisonPdfExporter
         string zebraBg,
         string value,
         bool isDiff,
-        bool align = false,
+        bool center = false,
         float fontSize = 8.6f)
     {
         // A differing cell replaces the stripe colour rather than blending with it, so highlighted
@@ -445,7 +445,7 @@ public sealed class RuleSetComparisonPdfExporter : IRuleSetComparisonPdfExporter
         var bg = isDiff ? DiffHighlight : zebraBg;
         var cell = table.Cell().Background(bg).BorderBottom(0.7f).BorderColor(p.Line).Padding(5);
         // Text is centred only when asked; otherwise it keeps the default left alignment.
-        if (align)
+        if (center)
             cell = cell.AlignCenter();
 
         // A differing value also switches its text colour to Enji, so the difference still shows
