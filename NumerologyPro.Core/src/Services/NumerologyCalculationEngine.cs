@@ -73,9 +73,9 @@ public sealed class NumerologyCalculationEngine : INumerologyCalculationEngine
         var list = new List<LetterValue>(cleaned.Length);
         for (var i = 0; i < cleaned.Length; i++)
         {
-            var data = LetterValueTable.ValueOf(cleaned[i], ruleset.LetterMap);
+            var value = LetterValueTable.ValueOf(cleaned[i], ruleset.LetterMap);
             var isVowel = LetterValueTable.IsVowelAt(cleaned, i, ruleset.YClassification);
-            list.Add(new LetterValue(cleaned[i], data, isVowel));
+            list.Add(new LetterValue(cleaned[i], value, isVowel));
         }
         return list;
     }
