@@ -43,13 +43,13 @@ public static class AdvancedNumerologyCalculator
             StringSplitOptions.RemoveEmptyEntries);
         // Each part contributes only the value of its first letter after cleaning; parts that
         // clean to nothing are dropped rather than counted as zero.
-        var vowelValues = parts
+        var initialValues = parts
             .Select(part => LetterValueTable.CleanLetters(part))
             .Where(p => p.Length > 0)
             .Select(p => LetterValueTable.ValueOf(p[0], map))
             .ToList();
-        if (vowelValues.Count == 0) return 0;
-        return NumberReducer.ReduceToSingleDigit(vowelValues.Sum());
+        if (initialValues.Count == 0) return 0;
+        return NumberReducer.ReduceToSingleDigit(initialValues.Sum());
     }
 
     public static AdvancedNumerologyProfile Compute(NumerologyChart chart)
