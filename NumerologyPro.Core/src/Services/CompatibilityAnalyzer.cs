@@ -84,7 +84,7 @@ public static class CompatibilityAnalyzer
         }
 
         // ② 数秘用つづり系（ディスティニー・ソウルナンバー・パーソナリティ）
-        var hasLabels = a.Letters.Count > 0 && b.Letters.Count > 0;
+        var hasLetters = a.Letters.Count > 0 && b.Letters.Count > 0;
         var expA = Digit(a.Expression);
         var expB = Digit(b.Expression);
         var soulA = Digit(a.SoulUrge);
@@ -94,7 +94,7 @@ public static class CompatibilityAnalyzer
 
         // Name-based numbers count only when both charts have letters. Otherwise a single note
         // takes the place of those findings, and the theme bonuses below are withheld.
-        if (hasLabels)
+        if (hasLetters)
         {
             if (expA == expB)
             {
@@ -160,8 +160,8 @@ public static class CompatibilityAnalyzer
         var themes = new List<CompatibilityTheme>
         {
             new("総合", score, score >= 70 ? "自然に寄り添える好相性" : score >= 50 ? "工夫次第で安定する相性" : "違いを尊重する努力が要る相性"),
-            new("恋愛・結婚", Math.Clamp(score + (hasLabels && (soulA == soulB || soulA + soulB == 10) ? 5 : 0), 5, 98), "ソウルナンバー（内面の欲求）を重視した目安"),
-            new("仕事・協力", Math.Clamp(score + (hasLabels && (expA == expB || SameConcord(expA, expB)) ? 5 : -2), 5, 98), "ディスティニー（社会での表現）を重視した目安"),
+            new("恋愛・結婚", Math.Clamp(score + (hasLetters && (soulA == soulB || soulA + soulB == 10) ? 5 : 0), 5, 98), "ソウルナンバー（内面の欲求）を重視した目安"),
+            new("仕事・協力", Math.Clamp(score + (hasLetters && (expA == expB || SameConcord(expA, expB)) ? 5 : -2), 5, 98), "ディスティニー（社会での表現）を重視した目安"),
             new("家庭・生活", Math.Clamp(score + (birthdayA == birthdayB ? 5 : -2), 5, 98), "バースデー（日常のリズム）を重視した目安"),
         };
 
