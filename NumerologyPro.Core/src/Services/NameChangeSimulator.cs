@@ -17,7 +17,7 @@ namespace NumerologyPro.Core.Services
     public static class NameChangeSimulator
     {
         /// <summary>単一数（1-9）に還元した値。マスターは還元して比較する。</summary>
-        private static int D(CoreNumber n) => NumberReducer.ReduceToSingleDigit(n.Value);
+        private static int Digit(CoreNumber n) => NumberReducer.ReduceToSingleDigit(n.Value);
 
         /// <summary>
         /// Three fixed groups of single digits; two different digits in the same group, such as 1
@@ -128,11 +128,11 @@ namespace NumerologyPro.Core.Services
             // ライフパスを使う。
             var notes = new System.Collections.Generic.List<string>();
             int score = 50;
-            bool destinySource = ownerLifePath.HasValue;
-            // An explicit life path is reduced the same way D reduces chart numbers, so 11
+            bool hasOwnerLifePath = ownerLifePath.HasValue;
+            // An explicit life path is reduced the same way Digit reduces chart numbers, so 11
             // compares as 2.
-            int owner = destinySource ? NumberReducer.ReduceToSingleDigit(ownerLifePath!.Value) : D(current.LifePath);
-            int candDest = D(candidate.Expression);
+            int owner = hasOwnerLifePath ? NumberReducer.ReduceToSingleDigit(ownerLifePath!.Value) : Digit(current.LifePath);
+            int candDest = Digit(candidate.Expression);
 
             // ① 改名後のディスティニーが（誕生日由来の）ライフパスと一致（最強）
             if (candDest == owner)
