@@ -37,8 +37,8 @@ public static class NumerologyChangeTimelineBuilder
         var startYear = fromDate.Year;
         // The third argument is toDate.Year - startYear + 2, never below 1; a period from
         // 2025-03-10 to 2026-02-01 gives 3.
-        var endYear = System.Math.Max(1, toDate.Year - startYear + 2);
-        foreach (var year in engine.PersonalYearSeries(chart, startYear, endYear))
+        var yearCount = System.Math.Max(1, toDate.Year - startYear + 2);
+        foreach (var year in engine.PersonalYearSeries(chart, startYear, yearCount))
         {
             var date = new System.DateOnly(year.Year, 1, 1);
             if (date > fromDate && date <= toDate)
