@@ -37,11 +37,11 @@ public static class NumerologyCockpitSnapshotBuilder
 
         var dateResult = engine.Compute(chart.Input, chart.Profile, asOf);
         // First throws InvalidOperationException if the month's list has no entry for asOf.
-        var personalMonth = LuckyDayCalculator.ForMonth(engine, chart, asOf.Year, asOf.Month)
+        var today = LuckyDayCalculator.ForMonth(engine, chart, asOf.Year, asOf.Month)
             .First(d => d.Date == asOf);
 
         return new NumerologyCockpitSnapshot(
             pinnacle, challenge, dateResult.PersonalYear,
-            dateResult.PersonalMonth, personalMonth, age);
+            dateResult.PersonalMonth, today, age);
     }
 }
