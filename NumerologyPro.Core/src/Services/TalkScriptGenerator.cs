@@ -20,7 +20,7 @@ public static class TalkScriptGenerator
         var life = chart.LifePath;
         var soul = chart.SoulUrge;
         var expr = chart.Expression;
-        var pys = chart.PersonalYear;
+        var personalYear = chart.PersonalYear;
 
         var sb = new StringBuilder();
         sb.AppendLine($"■ トークスクリプト（{name}様 / テーマ：{theme}）");
@@ -55,7 +55,7 @@ public static class TalkScriptGenerator
 
         sb.AppendLine("【4. 今年の流れ（タイミング）】");
         // The year shown is the chart's reference date, not the current clock.
-        sb.AppendLine($"「今年（{chart.ReferenceDate.Year}年）の{name}様は、9年周期でいうとパーソナルイヤー{pys.Label}の年。{NumberCatalog.PersonalYearGuide(pys.Value)}。」");
+        sb.AppendLine($"「今年（{chart.ReferenceDate.Year}年）の{name}様は、9年周期でいうとパーソナルイヤー{personalYear.Label}の年。{NumberCatalog.PersonalYearGuide(personalYear.Value)}。」");
         sb.AppendLine($"「今月はパーソナルマンス{chart.PersonalMonth.Label}（{NumberCatalog.Theme(chart.PersonalMonth.Value)}）の流れです。」");
         // Age is a plain year difference that ignores month and day. For example, a birth on
         // 1990-12-01 with reference 2024-03-01 gives 34, though the person is 33. Math.Max clamps
@@ -69,7 +69,7 @@ public static class TalkScriptGenerator
         sb.AppendLine();
 
         sb.AppendLine("【5. 締め（開運アドバイス）】");
-        sb.AppendLine($"「まとめますと、{name}様は{NumberCatalog.Theme(life.Value)}を幹に持ち、今年は{NumberCatalog.Theme(pys.Value)}の流れ。迷ったときは、心の奥の願い（{NumberCatalog.Theme(soul.Value)}）を後回しにしないことが、一番の開運につながります。」");
+        sb.AppendLine($"「まとめますと、{name}様は{NumberCatalog.Theme(life.Value)}を幹に持ち、今年は{NumberCatalog.Theme(personalYear.Value)}の流れ。迷ったときは、心の奥の願い（{NumberCatalog.Theme(soul.Value)}）を後回しにしないことが、一番の開運につながります。」");
         sb.AppendLine($"「最終的に決めるのは{name}様ご自身です。数秘はその後押しとしてお使いくださいね。本日はありがとうございました。」");
 
         return sb.ToString();
