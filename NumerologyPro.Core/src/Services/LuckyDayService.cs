@@ -28,7 +28,7 @@ public static class LuckyDayCalculator
     {
         // The life path is reduced once, before the loop, so each day's reduced personal day can
         // be compared with it as a single digit.
-        var baseReduced = NumberReducer.ReduceToSingleDigit(chart.LifePath.Value);
+        var lifePathReduced = NumberReducer.ReduceToSingleDigit(chart.LifePath.Value);
         var result = new List<LuckyDay>();
 
         var daysInMonth = DateTime.DaysInMonth(year, month);
@@ -51,10 +51,10 @@ public static class LuckyDayCalculator
                 mark = "☆";
                 note = $"マスターナンバーの日（{pd.Value}）。直感が冴える特別日";
             }
-            else if (reduced == baseReduced)
+            else if (reduced == lifePathReduced)
             {
                 mark = "◎";
-                note = $"ライフパス（{baseReduced}）と共鳴する日。自分らしく動ける";
+                note = $"ライフパス（{lifePathReduced}）と共鳴する日。自分らしく動ける";
             }
             else if (reduced is 1 or 5 or 8)
             {
@@ -116,8 +116,8 @@ public static class LuckyDayCalculator
         // The month count is clamped to 1–24, so zero or a negative count still scans one month.
         for (int m = 0; m < Math.Clamp(monthsAhead, 1, 24); m++)
         {
-            var slot = cursor.AddMonths(m);
-            foreach (var day in ForMonth(engine, chart, slot.Year, slot.Month))
+            var monthStart = cursor.AddMonths(m);
+            foreach (var day in ForMonth(engine, chart, monthStart.Year, monthStart.Month))
             {
                 if (day.Date < from)
                     continue;
