@@ -23,7 +23,7 @@ public static class UniversalNumberCalculator
         // otherwise the profile's MasterNumber mode applies.
         var mode = profile.PersonalCycle == default
             ? profile.MasterNumber
-            : NumerologyPro.Core.Domain.MasterNumberMode.Keep112233;
+            : MasterNumberMode.Keep112233;
 
         var year = NumberReducer.Reduce(NumberReducer.SumDigits(date.Year), mode, KarmicDebtMode.None);
         // The month adds the reduced year rather than the raw year. For example, 2024 has digit
