@@ -46,14 +46,14 @@ public static class NumerologyFollowUpDetector
         string customerId,
         string customerName,
         DateOnly birthDate,
-        FortuneKit.Domain.Gender gender,
+        Gender gender,
         DateOnly today,
         int months,
         CalculationProfile? calcProfile = null)
     {
         var events = new List<NumerologyFollowUpEvent>();
         // months is clamped to 1..3, so 0 becomes one month and 6 becomes three; end is inclusive.
-        var end = today.AddMonths(System.Math.Clamp(months, 1, 3));
+        var end = today.AddMonths(Math.Clamp(months, 1, 3));
 
         NumerologyChart chart;
         try
@@ -61,7 +61,7 @@ public static class NumerologyFollowUpDetector
             var profile = calcProfile ?? DefaultProfile;
             // Only the name, birth date and gender are supplied; the remaining arguments are empty
             // strings and null.
-            var birth = new Domain.BirthProfile(customerName, "", "", null, birthDate, gender);
+            var birth = new BirthProfile(customerName, "", "", null, birthDate, gender);
             chart = engine.Compute(birth, profile, today);
         }
         catch
@@ -106,7 +106,7 @@ public static class NumerologyFollowUpDetector
     /// <summary>全顧客の切替・誕生日を検知する。</summary>
     public static IReadOnlyList<NumerologyFollowUpEvent> DetectAll(
         INumerologyCalculationEngine engine,
-        IEnumerable<(string Id, string Name, DateOnly BirthDate, FortuneKit.Domain.Gender Gender)> customers,
+        IEnumerable<(string Id, string Name, DateOnly BirthDate, Gender Gender)> customers,
         DateOnly today,
         int months,
         CalculationProfile? calcProfile = null)
@@ -120,7 +120,7 @@ public static class NumerologyFollowUpDetector
         // current culture.
         return events
             .OrderBy(e => e.Date)
-            .ThenBy(e => e.CustomerName, System.StringComparer.Ordinal)
+            .ThenBy(e => e.CustomerName, StringComparer.Ordinal)
             .ToList();
     }
 
@@ -134,14 +134,14 @@ public static class NumerologyFollowUpDetector
 
     private static DateOnly NextBirthday(DateOnly birthDate, DateOnly today)
     {
-        var day = System.Math.Min(birthDate.Day, System.DateTime.DaysInMonth(today.Year, birthDate.Month));
+        var day = Math.Min(birthDate.Day, DateTime.DaysInMonth(today.Year, birthDate.Month));
         var candidate = new DateOnly(today.Year, birthDate.Month, day);
         // A birthday on or before today moves to next year, and a 29 February birth becomes 28
         // February in common years; birth 2000-02-29 with today 2025-03-01 gives 2026-02-28.
         if (candidate <= today)
         {
-            day = System.Math.Min(birthDate.Day,
-                System.DateTime.DaysInMonth(today.Year + 1, birthDate.Month));
+            day = Math.Min(birthDate.Day,
+                DateTime.DaysInMonth(today.Year + 1, birthDate.Month));
             candidate = new DateOnly(today.Year + 1, birthDate.Month, day);
         }
         return candidate;
@@ -153,11 +153,11 @@ public static class NumerologyFollowUpDetector
     public static readonly CalculationProfile DefaultProfile = new(
         RuleSetId: "STANDARD_JP",
         DisplayName: "ピタゴラス式標準",
-        LetterMap: Domain.LetterMapMode.Pythagorean,
-        MasterNumber: Domain.MasterNumberMode.Keep112233,
-        YClassification: Domain.YClassificationMode.AlwaysConsonant,
-        LifePath: Domain.LifePathMethod.DigitSumAll,
-        KarmicDebt: Domain.KarmicDebtMode.Detect,
-        BirthdayNumber: Domain.BirthdayNumberMode.PreserveMaster,
-        PersonalCycle: Domain.PersonalCycleMode.PreserveMaster);
+        LetterMap: LetterMapMode.Pythagorean,
+        MasterNumber: MasterNumberMode.Keep112233,
+        YClassification: YClassificationMode.AlwaysConsonant,
+        LifePath: LifePathMethod.DigitSumAll,
+        KarmicDebt: KarmicDebtMode.Detect,
+        BirthdayNumber: BirthdayNumberMode.PreserveMaster,
+        PersonalCycle: PersonalCycleMode.PreserveMaster);
 }
