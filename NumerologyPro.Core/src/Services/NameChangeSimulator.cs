@@ -44,7 +44,7 @@ namespace NumerologyPro.Core.Services
             // candidate chart differs from the current one only through the name.
             var candidate = engine.Compute(candidateInput, current.Profile, current.ReferenceDate);
 
-            var rows = new System.Collections.Generic.List<NameComparisonRow>
+            var rows = new List<NameComparisonRow>
             {
                 NumberRow("ディスティニー（社会での表現）", current.Expression, candidate.Expression),
                 NumberRow("ソウル（心の奥の欲求）", current.SoulUrge, candidate.SoulUrge),
@@ -83,20 +83,20 @@ namespace NumerologyPro.Core.Services
             return new NameComparisonRow(item, before.Label, after.Label, remark);
         }
 
-        private static NameComparisonRow ListRow(string item, System.Collections.Generic.IReadOnlyList<int> before,
-            System.Collections.Generic.IReadOnlyList<int> after, bool fewerIsBetter)
+        private static NameComparisonRow ListRow(string item, IReadOnlyList<int> before,
+            IReadOnlyList<int> after, bool fewerIsBetter)
         {
             // Except gives distinct set differences, which are then sorted, so duplicates
             // collapse; for example, before {2,5} and after {5,7} give removed [2] and added [7].
-            var removed = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Except(before, after), n => n));
-            var added = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Except(after, before), n => n));
+            var removed = before.Except(after).OrderBy(n => n).ToList();
+            var added = after.Except(before).OrderBy(n => n).ToList();
             string remark;
             // fewerIsBetter picks the wording and the order: resolved lessons come before new
             // gaps, while passions list increases first; null parts are dropped, so a one-sided
             // change shows a single phrase.
             if (removed.Count == 0 && added.Count == 0) remark = "変化なし";
             else if (fewerIsBetter)
-                remark = string.Join("／", System.Linq.Enumerable.Where(
+                remark = string.Join("／", Enumerable.Where(
                     new[]
                     {
                         removed.Count > 0 ? "解消:" + string.Join("・", removed) : null,
@@ -104,7 +104,7 @@ namespace NumerologyPro.Core.Services
                     },
                     s => s is not null));
             else
-                remark = string.Join("／", System.Linq.Enumerable.Where(
+                remark = string.Join("／", Enumerable.Where(
                     new[]
                     {
                         added.Count > 0 ? "増:" + string.Join("・", added) : null,
@@ -118,7 +118,7 @@ namespace NumerologyPro.Core.Services
                 remark);
         }
 
-        private static (int score, string verdict, System.Collections.Generic.IReadOnlyList<string> notes)
+        private static (int score, string verdict, IReadOnlyList<string> notes)
             Evaluate(NumerologyChart current, NumerologyChart candidate, int? ownerLifePath)
         {
             // 改名後の名前から算出可能なのは名前ベースの数（ディスティニー・ソウル・
@@ -126,7 +126,7 @@ namespace NumerologyPro.Core.Services
             // 改名の影響を受けないため、ディスティニー×ライフパスの調和で評価する。
             // ownerLifePath が渡された場合はそちらを、それ以外は現在のチャートの
             // ライフパスを使う。
-            var notes = new System.Collections.Generic.List<string>();
+            var notes = new List<string>();
             int score = 50;
             bool hasOwnerLifePath = ownerLifePath.HasValue;
             // An explicit life path is reduced the same way Digit reduces chart numbers, so 11
@@ -191,8 +191,8 @@ namespace NumerologyPro.Core.Services
                 => d.Source is "ディスティニー" or "ソウル" or "パーソナリティ";
             // Only the difference in counts matters, for a fixed ±6, so swapping one name-side
             // debt for another scores nothing.
-            int candDebt = System.Linq.Enumerable.Count(candidate.KarmicDebts, d => IsNameSide(d));
-            int curDebt = System.Linq.Enumerable.Count(current.KarmicDebts, d => IsNameSide(d));
+            int candDebt = candidate.KarmicDebts.Count(d => IsNameSide(d));
+            int curDebt = current.KarmicDebts.Count(d => IsNameSide(d));
             if (candDebt < curDebt) { score += 6; notes.Add("名前系のカルミックデットが減ります"); }
             else if (candDebt > curDebt) { score -= 6; notes.Add("名前系のカルミックデットが増えます（過去から持ち越す学びのテーマが増えるとされます）"); }
 
@@ -213,8 +213,8 @@ namespace NumerologyPro.Core.Services
     /// <summary>改名比較の計算結果。</summary>
     public sealed record NameChangeResult(
         string CandidateSpelling,
-        System.Collections.Generic.IReadOnlyList<NameComparisonRow> Rows,
+        IReadOnlyList<NameComparisonRow> Rows,
         int Recommendation,
         string Verdict,
-        System.Collections.Generic.IReadOnlyList<string> Notes);
+        IReadOnlyList<string> Notes);
 }
