@@ -19,7 +19,7 @@ public static class PremiumBatchPlanner
     /// without a usable birth date are routed to <see cref="SelectionResult.SkippedNames"/>.
     /// </summary>
     public static SelectionResult SelectTargets(
-        IEnumerable<(string Id, string Name, string Maiden, DateOnly BirthDate, Gender Gender)> customers,
+        IEnumerable<(string Id, string Name, string Kana, DateOnly BirthDate, Gender Gender)> customers,
         IReadOnlyCollection<string>? selectedCustomerIds = null)
     {
         // A null or empty selection means no filter, so an empty list selects everyone. Selected
@@ -41,7 +41,7 @@ public static class PremiumBatchPlanner
                 continue;
             }
 
-            targets.Add(new PremiumBatchTarget(c.Id, c.Name, c.Maiden, c.BirthDate, c.Gender));
+            targets.Add(new PremiumBatchTarget(c.Id, c.Name, c.Kana, c.BirthDate, c.Gender));
         }
 
         return new SelectionResult(targets, skipped);
