@@ -1,7 +1,7 @@
 /*
  * The PDF exporters' contracts that the shell and App call and NumerologyPro.Pdf implements:
  * one interface per report with its request and result records (the universal calendar's and the
- * takujitsu request live in UniversalCalendarPdfService.cs). Each result reports the written file's
+ * takujitsu request live in CalendarPdfTypes.cs). Each result reports the written file's
  * path, size in bytes, page count read back from the file, creation time and a message.
  */
 using FortuneKit.Application.Operations;
