@@ -8,7 +8,7 @@ using FortuneKit.Application.Operations;
 namespace NumerologyPro.Application.Operations;
 
 /// <summary>
-/// 萬年曆 PDF 任務請求。
+/// 世界数暦 PDF の作成依頼。
 /// </summary>
 public sealed record UniversalCalendarPdfRequest(
     int Year,
