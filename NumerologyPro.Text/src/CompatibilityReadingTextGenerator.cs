@@ -61,7 +61,7 @@ public sealed class CompatibilityReadingTextGenerator : ICompatibilityReadingTex
         if (PremiumReadingLibrary.Enabled)
         {
             var aBase = NumberReducer.ReduceToSingleDigit(chartA.LifePath.Value);
-            var bBase = NumerologyPro.Core.Services.NumberReducer.ReduceToSingleDigit(chartB.LifePath.Value);
+            var bBase = NumberReducer.ReduceToSingleDigit(chartB.LifePath.Value);
             // When B's life path is a master number, the forward reading is B's master overview;
             // otherwise it is the pair entry looked up with A's reduced value first. The backward
             // block mirrors this with the roles swapped, and a null lookup skips that heading.
