@@ -397,8 +397,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
                 // 仕事.
                 if (themeKey == "転職")
                 {
-                    var why = $"転職・独立はパーソナルイヤー1（開始）・5（変化）の年が追い風、4（基盤）・7（内省）の年は準備と学びに向きます。今年は{py}の年です。{NumberCatalog.PersonalYearGuide(py)}。";
-                    sb.AppendLine(why);
+                    sb.AppendLine($"転職・独立はパーソナルイヤー1（開始）・5（変化）の年が追い風、4（基盤）・7（内省）の年は準備と学びに向きます。今年は{py}の年です。{NumberCatalog.PersonalYearGuide(py)}。");
                 }
                 else
                 {
