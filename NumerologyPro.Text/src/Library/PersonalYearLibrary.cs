@@ -2,7 +2,7 @@
  * Holds a fixed, in-memory table of 48 reading entries and answers lookups against it. The table
  * has one entry for each of twelve personal years (1 through 9, plus 11, 22 and 33) paired with
  * one of four themes. BuildEntries runs once during type initialization, and its list becomes the
- * single static field All; no shown code writes to it afterward. Entries hands out that same list,
+ * single static field All; nothing writes to it afterward. Entries hands out that same list,
  * and Find scans it for a key it builds from a year and a theme string. No numerology arithmetic
  * happens here, so callers must already hold a personal year from the stored set, or Find returns
  * null.
