@@ -53,10 +53,10 @@ public partial class App : System.Windows.Application
         ConfigureServices(services);
         _serviceProvider = services.BuildServiceProvider();
 
-        var genLicense = TryGetArgValue(e.Args, "--license-keygen");
-        if (genLicense is not null)
+        var keygenDir = TryGetArgValue(e.Args, "--license-keygen");
+        if (keygenDir is not null)
         {
-            LicenseCli.GenerateKeys(genLicense);
+            LicenseCli.GenerateKeys(keygenDir);
             Shutdown(0);
             return;
         }
@@ -581,11 +581,11 @@ public partial class App : System.Windows.Application
             var compat = CompatibilityAnalyzer.Analyze(chart, chartB);
             var reading = provider.GetRequiredService<ICompatibilityReadingTextGenerator>().Generate(chart, chartB, compat);
             var lines = ShellViewModel.BuildCompatibilityReportLines(chart, chartB, compat);
-            var request2 = new ReportExportRequest(
+            var compatibilityRequest = new ReportExportRequest(
                 "サンプル 太郎様＆サンプル 花子様",
                 "相性鑑定", shell.SelectedRuleSetName, reading, lines, dir, kind, profile,
                 null, isTrial);
-            result = exporter.ExportAsync(request2).GetAwaiter().GetResult();
+            result = exporter.ExportAsync(compatibilityRequest).GetAwaiter().GetResult();
         }
         else
         {
@@ -742,7 +742,7 @@ public partial class App : System.Windows.Application
         var from = !string.IsNullOrWhiteSpace(fromText) && System.DateOnly.TryParse(fromText, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)
             ? d
             : System.DateOnly.FromDateTime(DateTime.Now);
-        var days = int.TryParse(daysText, out var d2) ? Math.Max(d2, 1) : 30;
+        var days = int.TryParse(daysText, out var parsedDays) ? Math.Max(parsedDays, 1) : 30;
 
         provider.GetRequiredService<InitializePracticeStoreUseCase>().ExecuteAsync().GetAwaiter().GetResult();
         var appointments = provider.GetRequiredService<ListAppointmentsUseCase>().ExecuteAsync(5000).GetAwaiter().GetResult();
@@ -797,11 +797,11 @@ public partial class App : System.Windows.Application
         var idFilter = string.IsNullOrWhiteSpace(idsText) ? null : idsText.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
 
         provider.GetRequiredService<FortuneKit.Application.Customers.InitializeCustomerStoreUseCase>().ExecuteAsync().GetAwaiter().GetResult();
-        var searchAll = provider.GetRequiredService<FortuneKit.Application.Customers.SearchCustomersUseCase>()
+        var allCustomers = provider.GetRequiredService<FortuneKit.Application.Customers.SearchCustomersUseCase>()
             .ExecuteAsync(new FortuneKit.Application.Customers.CustomerSearchQuery("", 500, 0)).GetAwaiter().GetResult();
 
         var selection = PremiumBatchPlanner.SelectTargets(
-            searchAll.Select(c => (c.CustomerId, c.DisplayName, c.Kana, c.BirthDate, c.Gender)),
+            allCustomers.Select(c => (c.CustomerId, c.DisplayName, c.Kana, c.BirthDate, c.Gender)),
             idFilter);
 
         var execute = provider.GetRequiredService<ExecuteReadingUseCase>();
@@ -895,7 +895,7 @@ public partial class App : System.Windows.Application
                 Year = year,
                 Month = now.Month,
                 Kinds = kinds.Select(k => k.ToString()).ToList(),
-                CustomerCount = searchAll.Count,
+                CustomerCount = allCustomers.Count,
                 TargetCount = selection.Targets.Count,
                 SkippedCount = selection.SkippedNames.Count,
                 SkippedNames = selection.SkippedNames,
@@ -989,7 +989,7 @@ public partial class App : System.Windows.Application
         var from = !string.IsNullOrWhiteSpace(fromText) && System.DateOnly.TryParse(fromText, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)
             ? d
             : System.DateOnly.FromDateTime(DateTime.Now);
-        var days = int.TryParse(daysText, out var d2) ? d2 : 90;
+        var days = int.TryParse(daysText, out var parsedDays) ? parsedDays : 90;
 
         var dir = Path.GetFullPath(outputDirectory);
         Directory.CreateDirectory(dir);
