@@ -1341,7 +1341,7 @@ public partial class App : System.Windows.Application
         var steps = NumerologyPro.Application.Learning.LecturerKitContentBuilder.BuildSteps(chart, level);
         var quiz = NumerologyPro.Application.Learning.LecturerKitContentBuilder.BuildQuiz(chart, level);
         var faqSource = level == NumerologyPro.Application.Operations.LecturerKitLevel.Beginner
-            ? (IReadOnlyList<NumerologyPro.Presentation.Models.LearningFaqRow>)MasterCatalog.LearningFaq.Take(5).ToList()
+            ? MasterCatalog.LearningFaq.Take(5).ToList()
             : MasterCatalog.LearningFaq;
         var faqs = faqSource.Select(f => new NumerologyPro.Application.Operations.LecturerKitFaqDto(f.Question, f.Answer)).ToList();
 
