@@ -355,15 +355,11 @@ public partial class App : System.Windows.Application
         services.AddSingleton(_ => new FortuneKit.LocalAi.LlamaServerHost(NumerologyAppPlatform.LocalAi));
         services.AddSingleton<ILocalTextPolisher>(sp => new LlamaServerTextPolisher(
             sp.GetRequiredService<FortuneKit.LocalAi.LlamaServerHost>(),
-            "あなたは数秘術の鑑定文を整える日本語の編集者です。渡された鑑定文を、意味・事実・占いの判断を一切変えずに、より自然で読みやすい敬体の日本語へ整えてください。" +
-            "ライフパス・ディスティニー・ソウル・パーソナリティ・マスターナンバー・カルミックデット・ピナクルなどの占い専門用語は意味を解釈し直さず、そのままの表記で残すこと。" +
-            "数字（11・22・33や32/5のような表記）は決して変更しないこと。" +
-            "新しい主張・断定・運勢の予言・誇張は決して追加しないこと。同じ内容を繰り返さないこと。" +
-            "セクション見出し【...】と文章の構成はそのまま保つこと。出力は整えた鑑定文の本文のみとし、説明や前置き・箇条書き化は行わないこと。",
-            new OfflineTextPolisher("本鑑定は数秘術上の傾向整理としてお読みください。")));
+            NumerologyAppPlatform.PolisherSystemPrompt,
+            new OfflineTextPolisher(NumerologyAppPlatform.OfflinePolisherTrailer)));
         services.AddSingleton<ILocalAiChat>(sp => new LocalAiChatService(
             sp.GetRequiredService<FortuneKit.LocalAi.LlamaServerHost>(),
-            "このPCでは軽量AIが利用できないため、AIによる回答はできません。操作方法は「お読みください」ガイド、占いの用語は「流派・マスタ」→「用語辞典」をご覧ください。"));
+            NumerologyAppPlatform.ChatUnavailableGuidance));
         services.AddTransient<AskAiAssistantUseCase>();
         services.AddSingleton<OfflineSocialPostComposer>();
         services.AddSingleton<ISocialPostGenerator>(sp => new LlamaServerSocialPostGenerator(
@@ -833,7 +829,7 @@ public partial class App : System.Windows.Application
             NumerologyPro.Core.Domain.NumerologyChart chart;
             try
             {
-                chart = execute.ComputeChart(birth, "STANDARD_JP", today);
+                chart = execute.ComputeChart(birth, RuleSetIds.PythagoreanBase, today);
             }
             catch (Exception ex)
             {
@@ -874,7 +870,7 @@ public partial class App : System.Windows.Application
                         case PremiumBatchKind.MonthlyDeepReportPdf:
                         {
                             var monthDate = new DateOnly(year, now.Month, 1);
-                            var monthChart = execute.ComputeChart(birth, "STANDARD_JP", monthDate);
+                            var monthChart = execute.ComputeChart(birth, RuleSetIds.PythagoreanBase, monthDate);
                             var r = monthlyExporter.Export(new MonthlyDeepReportPdfRequest(target.DisplayName, year, now.Month, monthChart, perDir, profile));
                             results.Add(new { target.CustomerId, target.DisplayName, Kind = "monthly", r.OutputPath, r.PageCount });
                             break;
@@ -1220,7 +1216,7 @@ public partial class App : System.Windows.Application
 
         var engine = provider.GetRequiredService<INumerologyCalculationEngine>();
         var catalog = provider.GetRequiredService<IRuleSetCatalog>();
-        var ruleSet = catalog.GetRequired("STANDARD_JP");
+        var ruleSet = catalog.GetRequired(RuleSetIds.PythagoreanBase);
         var spellingStore = provider.GetRequiredService<ISpellingStore>();
         var today = DateOnly.FromDateTime(DateTime.Now);
 
