@@ -53,10 +53,10 @@ public partial class App : System.Windows.Application
         ConfigureServices(services);
         _serviceProvider = services.BuildServiceProvider();
 
-        var genLicense = TryGetArgValue(e.Args, "--license-keygen");
-        if (genLicense is not null)
+        var keygenDir = TryGetArgValue(e.Args, "--license-keygen");
+        if (keygenDir is not null)
         {
-            LicenseCli.GenerateKeys(genLicense);
+            LicenseCli.GenerateKeys(keygenDir);
             Shutdown(0);
             return;
         }
@@ -355,15 +355,11 @@ public partial class App : System.Windows.Application
         services.AddSingleton(_ => new FortuneKit.LocalAi.LlamaServerHost(NumerologyAppPlatform.LocalAi));
         services.AddSingleton<ILocalTextPolisher>(sp => new LlamaServerTextPolisher(
             sp.GetRequiredService<FortuneKit.LocalAi.LlamaServerHost>(),
-            "あなたは数秘術の鑑定文を整える日本語の編集者です。渡された鑑定文を、意味・事実・占いの判断を一切変えずに、より自然で読みやすい敬体の日本語へ整えてください。" +
-            "ライフパス・ディスティニー・ソウル・パーソナリティ・マスターナンバー・カルミックデット・ピナクルなどの占い専門用語は意味を解釈し直さず、そのままの表記で残すこと。" +
-            "数字（11・22・33や32/5のような表記）は決して変更しないこと。" +
-            "新しい主張・断定・運勢の予言・誇張は決して追加しないこと。同じ内容を繰り返さないこと。" +
-            "セクション見出し【...】と文章の構成はそのまま保つこと。出力は整えた鑑定文の本文のみとし、説明や前置き・箇条書き化は行わないこと。",
-            new OfflineTextPolisher("本鑑定は数秘術上の傾向整理としてお読みください。")));
+            NumerologyAppPlatform.PolisherSystemPrompt,
+            new OfflineTextPolisher(NumerologyAppPlatform.OfflinePolisherTrailer)));
         services.AddSingleton<ILocalAiChat>(sp => new LocalAiChatService(
             sp.GetRequiredService<FortuneKit.LocalAi.LlamaServerHost>(),
-            "このPCでは軽量AIが利用できないため、AIによる回答はできません。操作方法は「お読みください」ガイド、占いの用語は「流派・マスタ」→「用語辞典」をご覧ください。"));
+            NumerologyAppPlatform.ChatUnavailableGuidance));
         services.AddTransient<AskAiAssistantUseCase>();
         services.AddSingleton<OfflineSocialPostComposer>();
         services.AddSingleton<ISocialPostGenerator>(sp => new LlamaServerSocialPostGenerator(
@@ -581,11 +577,11 @@ public partial class App : System.Windows.Application
             var compat = CompatibilityAnalyzer.Analyze(chart, chartB);
             var reading = provider.GetRequiredService<ICompatibilityReadingTextGenerator>().Generate(chart, chartB, compat);
             var lines = ShellViewModel.BuildCompatibilityReportLines(chart, chartB, compat);
-            var request2 = new ReportExportRequest(
+            var compatibilityRequest = new ReportExportRequest(
                 "サンプル 太郎様＆サンプル 花子様",
                 "相性鑑定", shell.SelectedRuleSetName, reading, lines, dir, kind, profile,
                 null, isTrial);
-            result = exporter.ExportAsync(request2).GetAwaiter().GetResult();
+            result = exporter.ExportAsync(compatibilityRequest).GetAwaiter().GetResult();
         }
         else
         {
@@ -742,7 +738,7 @@ public partial class App : System.Windows.Application
         var from = !string.IsNullOrWhiteSpace(fromText) && System.DateOnly.TryParse(fromText, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)
             ? d
             : System.DateOnly.FromDateTime(DateTime.Now);
-        var days = int.TryParse(daysText, out var d2) ? Math.Max(d2, 1) : 30;
+        var days = int.TryParse(daysText, out var parsedDays) ? Math.Max(parsedDays, 1) : 30;
 
         provider.GetRequiredService<InitializePracticeStoreUseCase>().ExecuteAsync().GetAwaiter().GetResult();
         var appointments = provider.GetRequiredService<ListAppointmentsUseCase>().ExecuteAsync(5000).GetAwaiter().GetResult();
@@ -797,11 +793,11 @@ public partial class App : System.Windows.Application
         var idFilter = string.IsNullOrWhiteSpace(idsText) ? null : idsText.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
 
         provider.GetRequiredService<FortuneKit.Application.Customers.InitializeCustomerStoreUseCase>().ExecuteAsync().GetAwaiter().GetResult();
-        var searchAll = provider.GetRequiredService<FortuneKit.Application.Customers.SearchCustomersUseCase>()
+        var allCustomers = provider.GetRequiredService<FortuneKit.Application.Customers.SearchCustomersUseCase>()
             .ExecuteAsync(new FortuneKit.Application.Customers.CustomerSearchQuery("", 500, 0)).GetAwaiter().GetResult();
 
         var selection = PremiumBatchPlanner.SelectTargets(
-            searchAll.Select(c => (c.CustomerId, c.DisplayName, c.Kana, c.BirthDate, c.Gender)),
+            allCustomers.Select(c => (c.CustomerId, c.DisplayName, c.Kana, c.BirthDate, c.Gender)),
             idFilter);
 
         var execute = provider.GetRequiredService<ExecuteReadingUseCase>();
@@ -833,7 +829,7 @@ public partial class App : System.Windows.Application
             NumerologyPro.Core.Domain.NumerologyChart chart;
             try
             {
-                chart = execute.ComputeChart(birth, "STANDARD_JP", today);
+                chart = execute.ComputeChart(birth, RuleSetIds.PythagoreanBase, today);
             }
             catch (Exception ex)
             {
@@ -874,7 +870,7 @@ public partial class App : System.Windows.Application
                         case PremiumBatchKind.MonthlyDeepReportPdf:
                         {
                             var monthDate = new DateOnly(year, now.Month, 1);
-                            var monthChart = execute.ComputeChart(birth, "STANDARD_JP", monthDate);
+                            var monthChart = execute.ComputeChart(birth, RuleSetIds.PythagoreanBase, monthDate);
                             var r = monthlyExporter.Export(new MonthlyDeepReportPdfRequest(target.DisplayName, year, now.Month, monthChart, perDir, profile));
                             results.Add(new { target.CustomerId, target.DisplayName, Kind = "monthly", r.OutputPath, r.PageCount });
                             break;
@@ -895,7 +891,7 @@ public partial class App : System.Windows.Application
                 Year = year,
                 Month = now.Month,
                 Kinds = kinds.Select(k => k.ToString()).ToList(),
-                CustomerCount = searchAll.Count,
+                CustomerCount = allCustomers.Count,
                 TargetCount = selection.Targets.Count,
                 SkippedCount = selection.SkippedNames.Count,
                 SkippedNames = selection.SkippedNames,
@@ -989,7 +985,7 @@ public partial class App : System.Windows.Application
         var from = !string.IsNullOrWhiteSpace(fromText) && System.DateOnly.TryParse(fromText, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)
             ? d
             : System.DateOnly.FromDateTime(DateTime.Now);
-        var days = int.TryParse(daysText, out var d2) ? d2 : 90;
+        var days = int.TryParse(daysText, out var parsedDays) ? parsedDays : 90;
 
         var dir = Path.GetFullPath(outputDirectory);
         Directory.CreateDirectory(dir);
@@ -1220,7 +1216,7 @@ public partial class App : System.Windows.Application
 
         var engine = provider.GetRequiredService<INumerologyCalculationEngine>();
         var catalog = provider.GetRequiredService<IRuleSetCatalog>();
-        var ruleSet = catalog.GetRequired("STANDARD_JP");
+        var ruleSet = catalog.GetRequired(RuleSetIds.PythagoreanBase);
         var spellingStore = provider.GetRequiredService<ISpellingStore>();
         var today = DateOnly.FromDateTime(DateTime.Now);
 
@@ -1341,7 +1337,7 @@ public partial class App : System.Windows.Application
         var steps = NumerologyPro.Application.Learning.LecturerKitContentBuilder.BuildSteps(chart, level);
         var quiz = NumerologyPro.Application.Learning.LecturerKitContentBuilder.BuildQuiz(chart, level);
         var faqSource = level == NumerologyPro.Application.Operations.LecturerKitLevel.Beginner
-            ? (IReadOnlyList<NumerologyPro.Presentation.Models.LearningFaqRow>)MasterCatalog.LearningFaq.Take(5).ToList()
+            ? MasterCatalog.LearningFaq.Take(5).ToList()
             : MasterCatalog.LearningFaq;
         var faqs = faqSource.Select(f => new NumerologyPro.Application.Operations.LecturerKitFaqDto(f.Question, f.Answer)).ToList();
 
