@@ -57,7 +57,7 @@ public static class ChartSvgBuilder
         // The essence timeline starts one year before the current age;
         // both values are clamped at 0.
         var nowAge = System.Math.Max(0, chart.ReferenceDate.Year - chart.Input.BirthDate.Year);
-        var lifeCycleFromAge = System.Math.Max(0, nowAge - 1);
+        var essenceFromAge = System.Math.Max(0, nowAge - 1);
 
         // The first three entries are the same charts, in the same order, that Build returns, so
         // indices 0 to 2 agree between the two lists.
@@ -69,7 +69,7 @@ public static class ChartSvgBuilder
             LifeCycleTimelineSvg(chart, engine),
             InclusionGridSvg(chart),
             PlanesSvg(chart),
-            EssenceTimelineSvg(chart, fromAge: lifeCycleFromAge, count: 12),
+            EssenceTimelineSvg(chart, fromAge: essenceFromAge, count: 12),
             NumberWheelSvg(chart)
         };
     }

@@ -218,13 +218,13 @@ public sealed partial class LibraryViewerViewModel : ObservableObject
             Add(PersonalYearLibrary.Find(chart.PersonalYear.Value, theme), set);
         }
         // カルミック・デット（該当する数ごとに全４分野）
-        foreach (int size in chart.KarmicDebts.Select(d => d.Debt).Distinct())
+        foreach (int debt in chart.KarmicDebts.Select(d => d.Debt).Distinct())
         {
             // Distinct ensures each debt number is looked up once across the four domains, even
             // when the chart lists it more than once.
             foreach (string domain in KarmicDebtDomains)
             {
-                Add(KarmicLibrary.FindDebt(size, domain), set);
+                Add(KarmicLibrary.FindDebt(debt, domain), set);
             }
         }
         // 隠れた情熱数・欠けている数

@@ -366,12 +366,12 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 spelling?.AltSpelling,
                 target.BirthDate,
                 target.Gender);
-            NumerologyPro.Core.Domain.NumerologyChart update;
+            NumerologyPro.Core.Domain.NumerologyChart chart;
             try
             {
                 // The batch always uses the fixed STANDARD_JP rule set with today's date, not
                 // SelectedRuleSetId.
-                update = _executeReading.ComputeChart(profileForBatch, "STANDARD_JP", today);
+                chart = _executeReading.ComputeChart(profileForBatch, "STANDARD_JP", today);
             }
             catch
             {
@@ -389,7 +389,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                             _kaiunTechoPdfExporter.Export(new KaiunTechoPdfRequest(
                                 target.DisplayName,
                                 year,
-                                update,
+                                chart,
                                 folder,
                                 profile,
                                 false,
@@ -399,8 +399,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                         case PremiumBatchKind.DiffReportPdf:
                             // The timeline covers today through six months ahead. The cockpit
                             // snapshot describes today.
-                            var timeline = NumerologyChangeTimelineBuilder.Build(_engine, update, today, today.AddMonths(6));
-                            var cockpit = NumerologyCockpitSnapshotBuilder.Build(_engine, update, today);
+                            var timeline = NumerologyChangeTimelineBuilder.Build(_engine, chart, today, today.AddMonths(6));
+                            var cockpit = NumerologyCockpitSnapshotBuilder.Build(_engine, chart, today);
                             // The pinnacle part is appended only when the cockpit has a current
                             // pinnacle. Otherwise the summary holds just the year and month
                             // labels.

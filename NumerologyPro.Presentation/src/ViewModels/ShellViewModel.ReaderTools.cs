@@ -478,9 +478,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
                 try
                 {
-                    var parsed = _createCustomer.ExecuteAsync(new CreateCustomerRequest(
+                    var created = _createCustomer.ExecuteAsync(new CreateCustomerRequest(
                         displayName, kana, birth, null, gender, "", "")).GetAwaiter().GetResult();
-                    item = item with { CustomerId = parsed.CustomerId };
+                    item = item with { CustomerId = created.CustomerId };
                 }
                 catch { /* DB未接続時は一時IDのまま */ }
 

@@ -259,13 +259,13 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         if (profileA is null) { StatusMessage = validationMessage; return false; }
         // Without an explicit partner, the first customer whose id differs from the selected one
         // is used. With no selected customer, this is simply the first customer in the list.
-        var profileB = SelectedCompatibilityCustomerB ?? Customers.FirstOrDefault(c => c.CustomerId != SelectedCustomer?.CustomerId);
-        if (profileB is null)
+        var customerB = SelectedCompatibilityCustomerB ?? Customers.FirstOrDefault(c => c.CustomerId != SelectedCustomer?.CustomerId);
+        if (customerB is null)
         {
             StatusMessage = "相性鑑定の相手が選択されていません。";
             return false;
         }
-        var birthProfileB = BuildProfileForCustomer(profileB);
+        var birthProfileB = BuildProfileForCustomer(customerB);
         try
         {
             // Both people are read under the same rule set with a fixed theme, synchronously on
@@ -277,7 +277,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // recomputing them.
             _lastCompatibilityChartA = resultA.Chart;
             _lastCompatibilityChartB = resultB.Chart;
-            StatusMessage = profileA.DisplayName + " × " + profileB.DisplayName + " の相性を計算しました。";
+            StatusMessage = profileA.DisplayName + " × " + customerB.DisplayName + " の相性を計算しました。";
             return true;
         }
         catch (Exception ex)
