@@ -7,7 +7,6 @@
  * Documents folder and report the outcome through status properties. The batch command runs its
  * core work on a worker thread, guarded by IsPremiumBatchRunning.
  */
-#pragma warning disable CS0169, CS0414, CS0649
 using System;
 using System.Collections.Generic;
 using System.Globalization;

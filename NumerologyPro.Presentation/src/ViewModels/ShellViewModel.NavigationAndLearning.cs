@@ -178,21 +178,20 @@ public partial class ShellViewModel
         // The target is kept only for 1 to 9 or the master numbers 11, 22 and 33; input such as
         // "10" or "abc" becomes null, so no target is passed.
         int? target = int.TryParse(NamingTargetNumber.Trim(), out var t)
-            && (t is >= 1 and <= 9 or 11 or 22 or 33) ? t : (int?)null;
+            && (t is >= 1 and <= 9 or 11 or 22 or 33) ? t : null;
         // ビジネス評価には本人ライフパスを渡さない
-        int? owner = businessMode || !NamingUseOwnerLifePath || LastChart is null ? null : (int?)LastChart.LifePath.Value;
+        int? owner = businessMode || !NamingUseOwnerLifePath || LastChart is null ? null : LastChart.LifePath.Value;
         // In personal mode the owner's life path is passed only when that option is on and a chart
         // exists; results are added in the order the evaluator returns them.
         var results = _executeReading.EvaluateNaming(candidates, SelectedRuleSetId, target, owner, businessMode);
         foreach (var r in results) NamingResults.Add(r);
         // The null-forgiving LastChart access holds because owner is non-null only when LastChart
         // was present.
-        var note = businessMode
+        NamingStatus = businessMode
             ? $"{NamingResults.Count} 件のビジネス候補を評価しました。"
             : $"{NamingResults.Count} 件の名前候補を評価しました"
               + (owner is not null ? $"（本人ライフパス{LastChart!.LifePath.Label}との調和を判定）。" : "。")
               + (target is not null ? $" 目標ナンバー{target} と一致する候補を上位に表示。" : "");
-        NamingStatus = note;
     }
 
     [RelayCommand]
