@@ -129,8 +129,8 @@ public partial class ShellViewModel : FortuneKit.Presentation.ViewModels.Fortune
     [ObservableProperty] private string _angelQuery = string.Empty;
     [ObservableProperty] private string _angelResult = string.Empty;
     /// <summary>
-    /// Starts as ChartPresenter.Empty rather than null, so the property always holds an object
-    /// before the first chart exists.
+    /// Stays null until the first chart exists; RefreshPresenter rebuilds it whenever LastChart
+    /// changes.
     /// </summary>
     [ObservableProperty] private ChartPresenter? _presenter;
 
