@@ -120,7 +120,7 @@ public static class ChartSvgBuilder
         // dot shows the unreduced Value.
         double Y(CoreNumber n) => 170 - 146 * NumberReducer.ReduceToSingleDigit(n.Value) / 9.0;
         sb.Append($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 {w} {h}' font-family='serif'>");
-        sb.Append($"<line x1='{24 + 16}' y1='{170}' x2='{w - 16}' y2='{170}' stroke='{Line}' stroke-width='1'/>");
+        sb.Append($"<line x1='{24 + 16}' y1='170' x2='{w - 16}' y2='170' stroke='{Line}' stroke-width='1'/>");
         // Guide lines are drawn only for the odd digits 1, 3, 5, 7 and 9, using the same height
         // formula as Y.
         for (int i = 1; i <= 9; i += 2)
@@ -131,7 +131,7 @@ public static class ChartSvgBuilder
         }
         // With 12 points the step is (640-80)/11, about 50.9, so the last dot lands at x 600.
         // Math.Max keeps the divisor at least 1 when the series has a single point.
-        double step = (w - 80) / (double)Math.Max(1, series.Count - 1);
+        double step = (w - 80) / Math.Max(1, series.Count - 1);
         var path = new StringBuilder();
         for (int i = 0; i < series.Count; i++)
         {
@@ -223,7 +223,7 @@ public static class ChartSvgBuilder
         // WaveY interpolates linearly between the two ends: digit 5 gives 150 + (40-150)*4/8 = 95.
         double WaveY(int digit) => y1 + (y9 - y1) * (digit - 1) / 8.0;
         var sb = new StringBuilder();
-        sb.Append($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 {760} {290}' font-family='serif'>");
+        sb.Append($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 760 290' font-family='serif'>");
         // The loop includes 90, so there are ten vertical guides, at ages 0, 10 and so on up to
         // 90.
         for (int age = 0; age <= maxAge; age += 10)
@@ -354,14 +354,14 @@ public static class ChartSvgBuilder
             double y = pad + i * rowH;
             // All bars share one scale: the 394 units left after a 166-unit margin, measured
             // against the largest count. A count of 6 against a maximum of 8 gives 295.5.
-            double barW = (w - 166) * pl.LetterCount / (double)maxCount;
+            double barW = (w - 166) * pl.LetterCount / maxCount;
             // Only the plane equal to DominantPlane is gold and fully opaque. When several planes
             // tie on count, only that one is highlighted.
             bool dom = pl.Plane == profile.DominantPlane;
-            sb.Append($"<text x='{86}' y='{y + 15 + 5}' text-anchor='end' font-size='13' fill='{Ink}'>{Kana(pl.Plane)}</text>");
+            sb.Append($"<text x='86' y='{y + 15 + 5}' text-anchor='end' font-size='13' fill='{Ink}'>{Kana(pl.Plane)}</text>");
             // A zero-count plane still gets a 2-unit stub, and its text is placed after that same
             // clamped width so the label never overlaps the bar.
-            sb.Append($"<rect x='{96}' y='{y}' width='{Math.Max(2, barW):0.#}' height='{30}' fill='{(dom ? Gold : Navy)}' opacity='{(dom ? 1.0 : 0.7)}'/>");
+            sb.Append($"<rect x='96' y='{y}' width='{Math.Max(2, barW):0.#}' height='30' fill='{(dom ? Gold : Navy)}' opacity='{(dom ? 1.0 : 0.7)}'/>");
             sb.Append($"<text x='{96 + Math.Max(2, barW) + 8:0.#}' y='{y + 15 + 5}' font-size='12' fill='{Ink}'>{pl.LetterCount} - {pl.ReducedValue}</text>");
         }
         sb.Append("</svg>");
