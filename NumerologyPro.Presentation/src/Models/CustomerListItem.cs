@@ -2,7 +2,7 @@ using System;
 
 namespace NumerologyPro.Presentation.Models;
 
-/// <param name="BirthTime">設定している場合のみ（否定・自緩和の判定に使用する現地時刻）。</param>
+/// <param name="BirthTime">出生時刻（現地時刻）。設定している場合のみ。</param>
 public sealed record CustomerListItem(
     string CustomerId,
     string DisplayName,

@@ -38,7 +38,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             LastChart = result.Chart;
             PreviewText = ApplyTrialTextNotice(result.Text.DraftText);
 
-            // 等値・テーマ・数秘プロフィールをキーに「現在入力している鑑書」が何かを特定する。
+            // 入力プロフィール・ルールセット・テーマをキーに「現在入力している鑑定書」が何かを特定する。
             // 同じ人・同じテーマで再計算しても読み物を潰さず、別の人・別のルールセットに切り替わったときだけ
             // 既定の読み物で上書きする。
             var subjectKey = MakeReadingSubjectKey(profile, SelectedRuleSetId, ReadingTheme);
