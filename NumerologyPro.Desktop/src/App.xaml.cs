@@ -859,7 +859,7 @@ public partial class App : System.Windows.Application
                                 target.DisplayName,
                                 today, today,
                                 HasPrevious: false,
-                                UpcomingEvents: Array.Empty<NumerologyPro.Core.Services.NumerologyChangeEvent>(),
+                                EventsSincePrevious: Array.Empty<NumerologyPro.Core.Services.NumerologyChangeEvent>(),
                                 Timeline: timeline,
                                 CockpitSnapshot: snapshotLabel,
                                 OutputDirectory: perDir,
@@ -1102,7 +1102,7 @@ public partial class App : System.Windows.Application
         var hasPrevious = DateOnly.TryParse(fromText, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var fromDate);
         var previousReference = hasPrevious ? fromDate : now;
 
-        var upcomingTimeline = hasPrevious
+        var eventsSincePrevious = hasPrevious
             ? NumerologyPro.Core.Services.NumerologyChangeTimelineBuilder.Build(engine, chart, previousReference, now)
             : Array.Empty<NumerologyPro.Core.Services.NumerologyChangeEvent>();
         var timeline = NumerologyPro.Core.Services.NumerologyChangeTimelineBuilder.Build(engine, chart, now, now.AddMonths(6));
@@ -1115,7 +1115,7 @@ public partial class App : System.Windows.Application
             previousReference,
             now,
             hasPrevious,
-            upcomingTimeline,
+            eventsSincePrevious,
             timeline,
             snapshotSummary,
             dir,

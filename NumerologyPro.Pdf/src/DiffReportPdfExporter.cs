@@ -25,7 +25,7 @@ public sealed class DiffReportPdfExporter : IDiffReportPdfExporter
             throw new ArgumentException("Customer name is required.", nameof(request));
         }
         var ctx = PremiumPdfJob.Begin(request.OutputDirectory, request.Profile, request.IsTrial, request.DesignThemeId);
-        IReadOnlyList<NumerologyChangeEvent> since = request.HasPrevious ? request.UpcomingEvents : [];
+        IReadOnlyList<NumerologyChangeEvent> since = request.HasPrevious ? request.EventsSincePrevious : [];
 
         var document = Document.Create(container => PremiumPdfJob.FlowPage(container, ctx, "前回からの変化レポート",
             $"{request.CustomerName}　様　{request.CurrentReference:yyyy年M月d日}時点", column =>

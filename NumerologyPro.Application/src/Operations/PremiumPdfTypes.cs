@@ -11,7 +11,7 @@ using NumerologyPro.Core.Services;
 namespace NumerologyPro.Application.Operations;
 
 /// <summary>
-/// UpcomingEvents are the changes between the previous reading (PreviousReference) and this one
+/// EventsSincePrevious are the changes between the previous reading (PreviousReference) and this one
 /// (CurrentReference), empty when HasPrevious is false; Timeline the changes of the months ahead.
 /// </summary>
 public sealed record DiffReportPdfRequest(
@@ -19,7 +19,7 @@ public sealed record DiffReportPdfRequest(
     DateOnly PreviousReference,
     DateOnly CurrentReference,
     bool HasPrevious,
-    IReadOnlyList<NumerologyChangeEvent> UpcomingEvents,
+    IReadOnlyList<NumerologyChangeEvent> EventsSincePrevious,
     IReadOnlyList<NumerologyChangeEvent> Timeline,
     string CockpitSnapshot,
     string OutputDirectory,
