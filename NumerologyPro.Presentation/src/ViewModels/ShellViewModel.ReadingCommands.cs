@@ -41,11 +41,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // example, an entry with three matching keywords ranks above one with a single match.
         // OrderByDescending is stable, so entries with equal counts keep their catalog order.
         var pool = FaqEntries
-            .Select(e => (n: e.Item2, hit: e.Item1.Count(k => question.Contains(k, StringComparison.Ordinal))))
+            .Select(e => (n: e.Answer, hit: e.Keys.Count(k => question.Contains(k, StringComparison.Ordinal))))
             .Where(x => x.hit > 0).OrderByDescending(x => x.hit).Select(x => x.n).Take(2).ToList();
         // The fallback indexes entries 0 and 3 directly, so FaqEntries must hold at least four
         // items.
-        if (pool.Count == 0) pool = new() { FaqEntries[0].Item2, FaqEntries[3].Item2 };
+        if (pool.Count == 0) pool = new() { FaqEntries[0].Answer, FaqEntries[3].Answer };
         return pool;
     }
 
