@@ -121,7 +121,7 @@ public static class CalculationExplainer
     private static ExplanationStep BuildMasterDebtStep(NumerologyChart chart, int index)
     {
         // Only these six numbers are checked for master values; PersonalYear is not included.
-        var masters = (new[]
+        var masters = (new (string Label, CoreNumber Number)[]
         {
             ("ライフパス", chart.LifePath),
             ("ディスティニー", chart.Expression),
@@ -130,13 +130,13 @@ public static class CalculationExplainer
             ("バースデー", chart.Birthday),
             ("マチュリティ", chart.Maturity),
         })
-        .Where(x => x.Item2.IsMaster)
+        .Where(x => x.Number.IsMaster)
         .ToList();
 
         var body = new StringBuilder();
         body.AppendLine(masters.Count == 0
             ? "・マスターナンバー（11・22・33）：今回は該当なし。"
-            : "・マスターナンバー：" + string.Join("／", masters.Select(m => $"{m.Item1}={m.Item2.Value}")));
+            : "・マスターナンバー：" + string.Join("／", masters.Select(m => $"{m.Label}={m.Number.Value}")));
 
         body.AppendLine(chart.KarmicDebts.Count == 0
             ? "・カルミックデット（13・14・16・19）：今回は該当なし。"
