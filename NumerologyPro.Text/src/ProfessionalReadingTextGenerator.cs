@@ -177,8 +177,8 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         }
 
         // ---- マスターナンバー / カルミックデット ----
-        var masters = new[] { ("ライフパス", lp), ("ディスティニー", ex), ("ソウル", su), ("パーソナリティ", per), ("バースデー", bd), ("マチュリティ", mat) }
-            .Where(x => x.Item2.IsMaster).ToList();
+        var masters = new (string Label, CoreNumber Number)[] { ("ライフパス", lp), ("ディスティニー", ex), ("ソウル", su), ("パーソナリティ", per), ("バースデー", bd), ("マチュリティ", mat) }
+            .Where(x => x.Number.IsMaster).ToList();
         // The whole section is skipped only when no core number is a master and the chart has no
         // karmic debts. The masters list keeps a Japanese source label with each number, so every
         // line names where the master appears.
@@ -210,7 +210,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
             // masters with the same value print their reduced digit only once.
             if (masters.Count > 0)
                 sb.AppendLine("マスターナンバーは「優れている」ではなく「振れ幅が大きい」数です。疲れたときは1桁に還元した数（" +
-                              string.Join("・", masters.Select(m => NumberReducer.ReduceToSingleDigit(m.Item2.Value)).Distinct()) + "）の堅実さに戻って構いません。");
+                              string.Join("・", masters.Select(m => NumberReducer.ReduceToSingleDigit(m.Number.Value)).Distinct()) + "）の堅実さに戻って構いません。");
             sb.AppendLine();
         }
 
