@@ -1847,7 +1847,7 @@ public partial class App : System.Windows.Application
         }
 
         Exception? pdfError = null;
-        var pdfPath = default(string);
+        string? pdfPath = null;
         if (compatError is null && shell.LastCompatibility is not null)
         {
             shell.PdfSaveFolder = Path.Combine(Path.GetTempPath(), "numerology-pro-verify-compat-pdf");
